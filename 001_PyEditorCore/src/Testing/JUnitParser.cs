@@ -27,7 +27,7 @@ public static class JUnitParser
             var error = el.Element("error");
             var skip = el.Element("skipped");
             var outcome = fail != null ? TestOutcome.Failed
-                : error != null ? TestOutcome.Errored
+                : error != null ? TestOutcome.Error
                 : skip != null ? TestOutcome.Skipped
                 : TestOutcome.Passed;
             // Only one child is reported, in the same priority as the outcome: failure, then
@@ -38,7 +38,7 @@ public static class JUnitParser
             // The attribute counts lines from zero, so one is added; frame lines parsed below are
             // already one-based.
             int? line = int.TryParse((string)el.Attribute("line"), out var l) ? l + 1 : null;
-            if (outcome is TestOutcome.Failed or TestOutcome.Errored)
+            if (outcome is TestOutcome.Failed or TestOutcome.Error)
             {
                 var frames = Regex.Matches(detail?.Value ?? "",
                     @"^(?<file>(?:[A-Za-z]:)?[^\r\n:]+\.py):(?<line>\d+):",

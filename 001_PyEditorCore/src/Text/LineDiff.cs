@@ -1,8 +1,13 @@
 namespace PyEditor.Core.Text;
 
-/// <summary>The kind of a line in a diff.</summary>
+/// <summary>
+/// The kind of a line in a diff: context lines appear on both sides; only Added and Removed mark changes.
+/// </summary>
 public enum DiffLineKind { Context, Added, Removed }
 
+/// <summary>
+/// OldLine and NewLine are 1-based and null on the side where the line does not exist.
+/// </summary>
 public sealed record DiffLine(DiffLineKind Kind, string Text, int? OldLine, int? NewLine);
 
 /// <summary>Line-based diffing: an LCS (Myers) diff plus unified-diff rendering.</summary>

@@ -119,7 +119,7 @@ public static class TextFileCodec
                 // The last edited line gets no break, so a file ending without a newline keeps
                 // that.
                 if (line.NewLine is { } n && n < lines.Length)
-                    builder.Append(line.Kind == DiffLineKind.Unchanged && line.OldLine is { } o && o <= matches.Length
+                    builder.Append(line.Kind == DiffLineKind.Context && line.OldLine is { } o && o <= matches.Length
                         ? matches[o - 1] : originalLineEnding);
             }
         var body = Utf8.GetBytes(builder.ToString());
