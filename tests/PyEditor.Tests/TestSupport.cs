@@ -39,3 +39,31 @@ public static class TestMachine
         return dir?.FullName ?? throw new InvalidOperationException("Repository root not found.");
     }
 }
+
+/// <summary>
+/// A stand-in server from stubs/ started for one test on a free loopback port and stopped when the test ends.
+/// Every Python stand-in takes <c>--port</c> (0 picks a free one) and prints its base address as its first line.
+/// </summary>
+public sealed class StubServer : IDisposable
+{
+    readonly System.Diagnostics.Process _process;
+
+    /// <summary>The stand-in's base address, ending in a slash.</summary>
+    public Uri Address { get; }
+
+    public StubServer(string script, params string[] arguments)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo(TestMachine.Python) { RedirectStandardOutput = true };
+        start.ArgumentList.Add(System.IO.Path.Combine(TestMachine.RepositoryRoot, "stubs", script));
+        foreach (var argument in (string[])["--port", "0", .. arguments]) start.ArgumentList.Add(argument);
+        _process = System.Diagnostics.Process.Start(start)!;
+        // The first line comes only once the socket listens, so the test can connect straight away.
+        Address = new Uri(_process.StandardOutput.ReadLine() ?? throw new InvalidOperationException($"{script} did not start."));
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(entireProcessTree: true);
+        _process.Dispose();
+    }
+}
