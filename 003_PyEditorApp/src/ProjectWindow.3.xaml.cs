@@ -35,9 +35,9 @@ public sealed partial class ProjectWindow
         }
 
         // Lookup order is left, dock, right; an id in none of them throws KeyNotFoundException.
-        var panel = _leftTools.TryGetValue(id, out var left) ? left.Make()
-            : _dockTools.TryGetValue(id, out var dock) ? dock.Make()
-            : _rightTools[id].Make();
+        var panel = _leftTools.TryGetValue(id, out var left) ? left.Factory()
+            : _dockTools.TryGetValue(id, out var dock) ? dock.Factory()
+            : _rightTools[id].Factory();
         _panels[id] = panel;
         return (T)panel;
     }
@@ -196,17 +196,17 @@ public sealed partial class ProjectWindow
     private void BuildSplitters()
     {
         _leftSplitter = new Splitter(
-            horizontal: true,
+            vertical: true,
             () => LeftColumn.ActualWidth,
             width => { LeftColumn.Width = new GridLength(width); _layout.LeftWidth = width; },
             min: 180, max: 640, direction: 1);
         _rightSplitter = new Splitter(
-            horizontal: true,
+            vertical: true,
             () => RightColumn.ActualWidth,
             width => { RightColumn.Width = new GridLength(width); _layout.RightWidth = width; },
             min: 260, max: 760, direction: -1);
         _dockSplitter = new Splitter(
-            horizontal: false,
+            vertical: false,
             () => DockRow.ActualHeight,
             height => { DockRow.Height = new GridLength(height); _layout.BottomHeight = height; },
             min: 120, max: 900, direction: -1);
@@ -266,7 +266,7 @@ public sealed partial class ProjectWindow
             width,
             _layout.LeftVisible, _layout.LeftWidth,
             _layout.RightVisible, _layout.RightWidth,
-            searchAndAssistant: _layout.RightTool == "preview"
+            keepRightContent: _layout.RightTool == "preview"
                 && Workspace.Selected?.IsPreviewOnly == true);
 
         // The saved width is clamped again here because a restored or scripted layout may hold any

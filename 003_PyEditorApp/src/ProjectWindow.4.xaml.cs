@@ -15,11 +15,9 @@ using PyEditor.App.Views.Settings;
 using PyEditor.Core.Debugging;
 using PyEditor.Core.Diagnostics;
 using PyEditor.Core.Git;
-using PyEditor.Core.Jupyter;
 using PyEditor.Core.Localization;
 using PyEditor.Core.Projects;
 using PyEditor.Desktop;
-using PyEditor.Desktop.Extensions;
 using Windows.System;
 using Path = System.IO.Path;
 
@@ -28,7 +26,7 @@ namespace PyEditor.App;
 /// <summary>
 /// <see cref="ProjectWindow"/> is a project's surface, one project per window.
 ///
-/// Everything hangs off one <see cref="WorkspaceController"/>: the documents being edited,
+/// Everything hangs off one <see cref="WorkspaceModel"/>: the documents being edited,
 /// the one shown, the interpreter, Git, the editor that works. The window is the arrangement
 /// around them — tool buttons, the menus, the dock panels.
 /// </summary>
@@ -88,15 +86,20 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
     private MenuFlyout TabMenu(EditorDocument document)
     {
         var menu = new MenuFlyout();
-        Add(AppText.T("Save As…"), () => SaveAsAsync());
+        Add(AppText.T("Save As…"), async () =>
+        {
+            // SaveAsAsync works on the selected document, so this tab is selected first.
+            await Workspace.SelectAsync(document, null, 1);
+            await SaveAsAsync();
+        });
         Add(AppText.T("Close"), () => Workspace.CloseAsync(document));
-        Add(AppText.T("Close Others"), () => CloseOthersAsync(document));
-        Add(AppText.T("Close All"), () => CloseAllAsDefaultTabsAsync());
+        Add(AppText.T("Close Others"), () => CloseOtherDocumentsAsync(document));
+        Add(AppText.T("Close All"), () => CloseAllDocumentsAsync());
         menu.Items.Add(new MenuFlyoutSeparator());
         Add(AppText.T("Copy Path"), async () => CopyText(document.Path));
         Add(AppText.T("Copy Relative Path"), async () => CopyText(ProjectPaths.Relative(document.Path, Workspace.Project.Root)));
         Add(AppText.T("Show in File Explorer"), async () => { if (File.Exists(document.Path)) _ = Launcher.LaunchFolderPathAsync(Path.GetDirectoryName(document.Path)!); });
-        Add(AppText.T("Pin"), async () => Print("Pin tabs to the left is not in this release yet."));
+        Add(AppText.T("Pin"), async () => Panel<PinsPanel>("pins").Pin(document.Path));
         Add(AppText.T("Local History…"), () => Dialogs.ShowAsync(new LocalHistoryDialog(Workspace, document), Content.XamlRoot));
         void Add(string text, Func<Task> run)
         {
@@ -122,11 +125,11 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
     {
         switch (e.PropertyName)
         {
-            case nameof(WorkspaceController.ProjectFolderMissing):
+            case nameof(WorkspaceModel.ProjectFolderMissing):
                 MissingProjectBar.IsOpen = Workspace.ProjectFolderMissing;
                 MissingProjectBar.Message = ProjectLocation.MissingMessage;
                 break;
-            case nameof(WorkspaceController.Selected):
+            case nameof(WorkspaceModel.Selected):
                 UpdateEditorStatusVisibility();
                 UpdateMissingFileNotice();
                 // The reference check avoids setting the same item again, which would raise
@@ -143,10 +146,10 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
                     ShowRight("preview", focus: false);
                 ApplyLayout();
                 break;
-            case nameof(WorkspaceController.Interpreter):
+            case nameof(WorkspaceModel.Interpreter):
                 UpdateInterpreterStatus();
                 break;
-            case nameof(WorkspaceController.GitStatus):
+            case nameof(WorkspaceModel.GitStatus):
                 {
                     var status = Workspace.GitStatus;
                     BranchButton.Visibility = status.Branch == null ? Visibility.Collapsed : Visibility.Visible;
@@ -155,7 +158,7 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
                     BranchText.Text = status.Branch + (status.Changes.Count > 0 ? $" · {status.Changes.Count}" : "");
                     break;
                 }
-            case nameof(WorkspaceController.StatusText):
+            case nameof(WorkspaceModel.StatusText):
                 StatusMessage.Text = Workspace.StatusText;
                 break;
         }
@@ -469,9 +472,9 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
     {
         var entries = new List<(string Display, string Action)>();
         var menus = Menu.Items.ToList();
-        foreach (var menu in menus)
-            foreach (var item in menu.Items.OfType<MenuFlyoutItem>())
-                entries.Add((menu.Title + " › " + item.Text, item.Text));
+        foreach (var bar in menus)
+            foreach (var item in bar.Items.OfType<MenuFlyoutItem>())
+                entries.Add((bar.Title + " › " + item.Text, item.Text));
         var chosen = await QuickOpenDialog.PickCommandAsync(Content.XamlRoot, entries.Select(e => e.Display).ToList());
         if (chosen is null)
             return;

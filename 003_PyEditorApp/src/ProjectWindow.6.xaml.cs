@@ -6,7 +6,6 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using PyEditor.Core;
-using PyEditor.Core.Security;
 using PyEditor.Desktop;
 using Windows.Storage;
 using Windows.Storage.Pickers;

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using PyEditor.App.Panels;
 using PyEditor.App.Services;
 using PyEditor.App.Views;
@@ -11,7 +12,6 @@ using PyEditor.Core.Settings;
 using PyEditor.Core.Tools;
 using PyEditor.Desktop;
 using Dialogs = PyEditor.App.Services.Dialogs;
-using Web = PyEditor.App.Views.Web;
 using System;
 using System.IO;
 using System.Linq;
@@ -148,7 +148,7 @@ public sealed partial class ProjectWindow
                         ? AppText.T("Disable Breakpoint")
                         : AppText.T("Enable Breakpoint"),
                 };
-                enabled.Click += (_, _) => Workspace.SetBreakpoint(path, gutterLine, enabled: !breakpoint.Enabled);
+                enabled.Click += (_, _) => _ = Workspace.ToggleBreakpointEnabled(path, gutterLine);
                 menu.Items.Add(enabled);
                 var condition = new MenuFlyoutItem
                 {
@@ -159,9 +159,8 @@ public sealed partial class ProjectWindow
                     // The condition is read from the breakpoint captured when the menu was built,
                     // so a later change is not reflected until the menu opens again.
                     string current = breakpoint.Condition;
-                    // The gutter line is zero-based; the caption shows it one-based, so line 0
-                    // reads "Line 1".
-                    string caption = AppText.F($"Line {gutterLine + 1}");
+                    // The gutter line is one-based, like the breakpoint lines it is matched against.
+                    string caption = AppText.F($"Line {gutterLine}");
                     string? value = await Dialogs.ExpandablePromptAsync(
                         Content.XamlRoot,
                         AppText.T("Edit Breakpoint Condition"),
@@ -173,7 +172,7 @@ public sealed partial class ProjectWindow
                         hintText: AppText.T("Leave empty to stop every time this line executes."));
                     // A null result means the dialog was cancelled; an empty string is still
                     // applied and clears the condition.
-                    if (value is not null) Workspace.SetBreakpoint(path, gutterLine, value);
+                    if (value is not null) await Workspace.SetBreakpointCondition(path, gutterLine, value);
                 };
                 menu.Items.Add(condition);
             }
@@ -184,9 +183,13 @@ public sealed partial class ProjectWindow
         menu.Items.Add(new MenuFlyoutSeparator());
         Entry(AppText.T("Cut"), "cut", "Ctrl+X"); Entry(AppText.T("Copy"), "copy", "Ctrl+C");
         var paste = new MenuFlyoutItem { Text = AppText.T("Paste"), KeyboardAcceleratorTextOverride = "Ctrl+V" };
-        // Paste goes through the editor like the other Entry items but is built separately because
-        // its shortcut text is set inline.
-        paste.Click += (_, _) => _ = Editor.ExecuteAsync("paste");
+        // The clipboard is read here and handed to the editor, which cannot read it itself.
+        paste.Click += async (_, _) =>
+        {
+            var content = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
+            if (content.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text))
+                await Editor.PasteAsync(await content.GetTextAsync());
+        };
         menu.Items.Add(paste);
         Entry(AppText.T("Select All"), "selectall", "Ctrl+A");
         menu.Items.Add(new MenuFlyoutSeparator());
@@ -199,15 +202,20 @@ public sealed partial class ProjectWindow
         Command(AppText.T("Toggle Comment"), "edit.comment", "Ctrl+/");
         Command(AppText.T("Run Selection in Console"), "run.selection");
         var ask = new MenuFlyoutItem { Text = AppText.T("Ask AI About Selection") };
-        ask.Click += (_, _) => _ = Driver.ExecuteAsync("ai.askSelection", Workspace.ContextFor());
+        ask.Click += async (_, _) =>
+        {
+            var selected = await Workspace.Editor.GetSelectedTextAsync();
+            // The panel is shown before the question is handed to it.
+            ShowRight("assistant", false);
+            Panel<AssistantPanel>("assistant").AskAbout(selected);
+        };
         menu.Items.Add(ask);
         menu.Items.Add(new MenuFlyoutSeparator());
         Command(AppText.T("Run File"), "run.run", "F5");
         }
-        // Run to Cursor is disabled unless the debugger is paused, so the click handler
-        // effectively always sends debug.resume.
+        // Run to Cursor is disabled unless the debugger is paused.
         var cursor = new MenuFlyoutItem { Text = AppText.T("Run to Cursor"), KeyboardAcceleratorTextOverride = "Ctrl+F10", IsEnabled = DebuggerPaused };
-        cursor.Click += (_, _) => _ = Driver.ExecuteAsync(DebuggerPaused ? "debug.resume" : "run.runToCursor");
+        cursor.Click += (_, _) => _ = ExecuteAsync("run.toCursor");
         menu.Items.Add(cursor);
         // The last shown menu is kept so ShowEditorMenu and InvokeEditorMenu can inspect and
         // trigger its items.
@@ -218,14 +226,14 @@ public sealed partial class ProjectWindow
         void Entry(string label, string sender, string shortcut)
         {
             var item = new MenuFlyoutItem { Text = label, KeyboardAcceleratorTextOverride = shortcut };
-            item.Click += (_, _) => _ = Editor.ExecuteAsync(sender);
+            item.Click += (_, _) => _ = Editor.RunCommandAsync(sender);
             menu.Items.Add(item);
         }
 
         void Command(string label, string command, string? shortcut = null)
         {
             var item = new MenuFlyoutItem { Text = label, KeyboardAcceleratorTextOverride = shortcut };
-            item.Click += (_, _) => _ = Driver.ExecuteAsync(command, Workspace.ContextFor());
+            item.Click += (_, _) => _ = ExecuteAsync(command);
             menu.Items.Add(item);
         }
     }

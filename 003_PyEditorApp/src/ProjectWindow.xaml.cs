@@ -17,12 +17,8 @@ using PyEditor.Core.Python;
 using PyEditor.Core.Projects;
 using PyEditor.Core.Tools;
 using PyEditor.Core.Text;
-using PyEditor.App.Workspace;
 using PyEditor.App.Views;
-using PyEditor.Core.VersionControl;
 using PyEditor.Desktop;
-using PyEditor.Preview;
-using PyEditor.Search;
 using System.ComponentModel;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
@@ -35,7 +31,7 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
 {
     private readonly PyEditor.Core.Projects.WindowState _layout;
     private bool _closingConfirmed;
-    private readonly DispatcherQueueTimer _layoutTimer;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _layoutTimer;
     private MenuFlyoutItem _runToCursorMenu = null!;
     private Splitter _leftSplitter = null!;
     private Splitter _rightSplitter = null!;

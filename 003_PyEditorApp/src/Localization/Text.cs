@@ -36,9 +36,6 @@ public sealed class Text : DependencyObject {
             case MenuFlyoutSubItem subItem:
                 subItem.Text = value;
                 break;
-            case ToggleMenuFlyoutItem toggle:
-                toggle.Text = value;
-                break;
         }
     }
 

@@ -40,7 +40,7 @@ public sealed partial class AssistantPanel : UserControl, IFocusablePanel, IDisp
     readonly TextBlock _note = Ui.Caption("");
     readonly TextBlock _contextNote = Ui.Caption("");
     readonly Button _send;
-    readonly DispatcherQueueTimer _modelTimer;
+    readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _modelTimer;
     CancellationTokenSource? _streaming, _modelRefresh;
     int _modelGeneration, _activationRefreshes;
     bool _disposed;
@@ -193,7 +193,7 @@ public sealed partial class AssistantPanel : UserControl, IFocusablePanel, IDisp
         _modelTimer.Stop();
         CancelModelRefresh();
     }
-    void OnWindowActivated(object sender, WindowActivatedEventArgs args)
+    void OnWindowActivated(object sender, Microsoft.UI.Xaml.WindowActivatedEventArgs args)
     {
         // Activation reports any state other than Deactivated, so returning to the window
         // refreshes Ollama models; the counter is exposed through NativeState.
@@ -361,7 +361,8 @@ public sealed partial class AssistantPanel : UserControl, IFocusablePanel, IDisp
         _prompt.Text = "";
         _messages.Add(new ChatRow(true, question));
         long token = _history.Begin(question);
-        var answer = new ChatRow(false, "…") { RetryRequested = () =>
+        ChatRow answer = null!;
+        answer = new ChatRow(false, "…") { RetryRequested = () =>
         {
             // Retry puts the original question back into the prompt and sends it as a new turn;
             // CanRetry is false while streaming or with no model selected.

@@ -90,7 +90,7 @@ public sealed class GitPanel : UserControl, IFocusablePanel
             await RefreshAsync();
         };
 
-        var commit = Ui.TextButton(AppText.T("Commit"), (_, _) => CommitAsync(), icon: "\uE73E", accentPrimary: true);
+        var commit = Ui.TextButton(AppText.T("Commit"), (_, _) => CommitAsync(), icon: "\uE73E", primary: true);
         var commitAll = Ui.TextButton(AppText.T("Commit All"), (_, _) => CommitAsync(all: true));
         // This overrides the MaxHeight of 140 set in the initializer, so the message box can fill
         // the star-sized row of the commit bar.
@@ -172,7 +172,7 @@ public sealed class GitPanel : UserControl, IFocusablePanel
         Grid.SetColumn(leftPivot, 3);
         _repository.Children.Add(leftPivot);
 
-        var initButton = Ui.TextButton(AppText.T("Initialize Repository"), (_, _) => InitAsync(), icon: "\uE710", accentPrimary: true);
+        var initButton = Ui.TextButton(AppText.T("Initialize Repository"), (_, _) => InitAsync(), icon: "\uE710", primary: true);
         _noRepository = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         // Git's presence is checked only here at construction. The text and the
         // download/initialise choice do not change if Git is installed while the panel is open.
@@ -274,11 +274,11 @@ public sealed class GitPanel : UserControl, IFocusablePanel
             // A file with both staged and unstaged edits gets a row in each list. Each row records
             // which list it belongs to, and that decides whether the staged or unstaged diff is
             // shown.
-            if (change.Staged) { _staged.Add(new GitChangeRow(change, staged: true)); }
+            if (change.Staged) { _staged.Add(new GitChangeRow(change, StagedSection: true)); }
             // Untracked files are listed only under Changes, even if the status does not mark them
             // as unstaged.
             if (change.Unstaged || change.Kind is GitChangeKind.Untracked)
-            { _unstaged.Add(new GitChangeRow(change, staged: false)); }
+            { _unstaged.Add(new GitChangeRow(change, StagedSection: false)); }
         }
 
         _sync.Text = status.Upstream is null

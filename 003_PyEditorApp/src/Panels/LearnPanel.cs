@@ -4,12 +4,9 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using PyEditor.App.Log;
 using PyEditor.App.Controls;
 using PyEditor.App.Services;
 using PyEditor.App.Views;
-using PyEditor.Core.Ai;
-using PyEditor.Core.Installation;
 using PyEditor.Core.Learn;
 using PyEditor.Core.Localization;
 using PyEditor.Core.Packages;
@@ -123,7 +120,7 @@ public sealed class LearnPanel : UserControl
             // is opened.
             if (!await Dialogs.ConfirmAsync(XamlRoot!, item.Title,
                 AppText.F($"Copy “{Path.GetFileName(item.SourcePath)}” into this project's learn folder so you can edit and run it?"),
-                AppText.T("Copy and Open"), primaryStyle: false))
+                AppText.T("Copy and Open"), destructive: false))
             {
                 return;
             }

@@ -119,7 +119,7 @@ public sealed class OllamaPanel : UserControl, IFocusablePanel
             // The list is cleared only after both calls succeed, so a failure part-way goes to the
             // catch below, which clears it too.
             _installed.Clear();
-            foreach (var m in models) _installed.Add(new OllamaModelRow(m, installed: true));
+            foreach (var m in models) _installed.Add(new OllamaModelRow(m, Installed: true));
             _status.Text = AppText.F($"Ollama {version} is running at {AppServices.Settings.Current.OllamaUrl.TrimEnd('/')} · {models.Count} installed");
             _setup.Visibility = Visibility.Collapsed;
         }
@@ -154,7 +154,7 @@ public sealed class OllamaPanel : UserControl, IFocusablePanel
             .Where(m => query.Length == 0 || m.Name.Contains(query, StringComparison.OrdinalIgnoreCase))
             .Take(100))
         {
-            _catalog.Add(new OllamaModelRow(model, installed: false));
+            _catalog.Add(new OllamaModelRow(model, Installed: false));
         }
     }
 

@@ -223,7 +223,7 @@ public sealed class PackagesPanel : UserControl
                 // result is never reported as up to date.
                 _info.Text = result.OutdatedError != null ? ""
                     : upgradable == 0 ? AppText.T("Everything is up to date.")
-                    : AppText.F("{0} packages can be upgraded (right-click → Upgrade).", upgradable);
+                    : AppText.F($"{upgradable} packages can be upgraded (right-click → Upgrade).");
             }
         }
         catch (InvalidOperationException ex)
@@ -273,8 +273,7 @@ public sealed class PackagesPanel : UserControl
         ShowPythonRequirementProblem(existingProject
             || _model.Interpreter.Mode == InterpreterMode.ManagedEnvironment
             ? requirement.ExistingMismatch(version)
-            : AppText.F("Python {0} does not satisfy {1}. Select a compatible Custom Python in Project Settings.",
-            version, requirement.Description));
+            : AppText.F($"Python {version} does not satisfy {requirement.Description}. Select a compatible Custom Python in Project Settings."));
         return false;
     }
 
@@ -615,7 +614,7 @@ public sealed class PackagesPanel : UserControl
         if (!await CheckPythonRequirementAsync(python)) return;
 
         _busy.IsActive = true;
-        _log.AppendLine(AppText.F("Installing project dependencies into {0}…", _model.Interpreter.Description));
+        _log.AppendLine(AppText.F($"Installing project dependencies into {_model.Interpreter.Description}…"));
         try
         {
             var plan = await ProjectDependencies.PlanAsync(_model.Project.Root, python);
@@ -623,7 +622,7 @@ public sealed class PackagesPanel : UserControl
             _log.Append(result.CombinedOutput);
             _log.AppendLine(result.Succeeded
                 ? (plan.HasDependencies ? AppText.T("✓ Project dependencies installed.") : "")
-                : AppText.F("pip exited with code {0}.", result.ExitCode));
+                : AppText.F($"pip exited with code {result.ExitCode}."));
         }
         catch (InvalidOperationException ex) { _log.AppendLine(ex.Message); }
         finally { _busy.IsActive = false; }
@@ -642,9 +641,9 @@ public sealed class PackagesPanel : UserControl
         try
         {
             var info = await _pypi.LookupAsync(name);
-            _info.Text = info == null ? AppText.F("“{0}” is not on PyPI.", name)
+            _info.Text = info == null ? AppText.F($"“{name}” is not on PyPI.")
                 : $"{info.Name} {info.Version} — {info.Summary}" +
-                  (info.RequiresPython == null ? "" : AppText.F(" (Python {0})", info.RequiresPython));
+                  (info.RequiresPython == null ? "" : AppText.F($" (Python {info.RequiresPython})"));
         }
         catch (Exception ex) when (ex is HttpRequestException or ArgumentException or TaskCanceledException) { _info.Text = ex.Message; }
     }
@@ -664,7 +663,7 @@ public sealed class PackagesPanel : UserControl
             _info.Text = requirement + ": " + Win32Wheels.Explanation;
             return;
         }
-        await RunPipAsync(AppText.F("Installing {0}…", requirement),
+        await RunPipAsync(AppText.F($"Installing {requirement}…"),
             PackageManager.InstallAsync(python, requirement, upgrade));
         // The input box is cleared only after pip finishes, whether or not it succeeded.
         _requirement.Text = "";
@@ -672,14 +671,14 @@ public sealed class PackagesPanel : UserControl
 
     private async Task UninstallAsync(string name)
     {
-        if (!await Dialogs.ConfirmAsync(XamlRoot, AppText.F("Uninstall {0}?", name),
-            AppText.F("Remove {0} from {1}?", name, _model.Interpreter.Description),
+        if (!await Dialogs.ConfirmAsync(XamlRoot, AppText.F($"Uninstall {name}?"),
+            AppText.F($"Remove {name} from {_model.Interpreter.Description}?"),
             AppText.T("Uninstall"), destructive: true)) return;
         // Uninstall uses the current interpreter directly and does not run the
         // environment-selection flow.
         var python = _model.Interpreter.Executable;
         if (python is null) return;
-        await RunPipAsync(AppText.F("Uninstalling {0}…", name), PackageManager.UninstallAsync(python, name));
+        await RunPipAsync(AppText.F($"Uninstalling {name}…"), PackageManager.UninstallAsync(python, name));
     }
 
     private async Task InstallRequirementsAsync()
@@ -692,7 +691,7 @@ public sealed class PackagesPanel : UserControl
         }
         var python = await TargetInterpreterAsync();
         if (python is null) return;
-        await RunPipAsync(AppText.F("Installing {0}…", file),
+        await RunPipAsync(AppText.F($"Installing {file}…"),
             PackageManager.RunPipAsync(python, ["install", "-r", Path.Combine(_model.Project.Root, file)], _model.Project.Root));
     }
 
@@ -728,7 +727,7 @@ public sealed class PackagesPanel : UserControl
         var result = await operation;
         _log.Append(result.CombinedOutput);
         if (PackageManager.IsPipMissing(result.CombinedOutput)) ShowPipMissing();
-        _log.AppendLine(result.Succeeded ? AppText.T("Done.") : AppText.F("pip exited with code {0}.", result.ExitCode));
+        _log.AppendLine(result.Succeeded ? AppText.T("Done.") : AppText.F($"pip exited with code {result.ExitCode}."));
         _busy.IsActive = false;
         await RefreshAsync();
     }

@@ -1,10 +1,8 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
-using PyEditor.Core.Debug;
 using PyEditor.Core.Git;
 using PyEditor.Core.Localization;
 using PyEditor.App.Services;
-using PyEditor.App.ViewModels;
 
 namespace PyEditor.App.Panels;
 

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using PyEditor.App.Controls;
-using PyEditor.App.ViewModels;
 using PyEditor.App.Views;
 using PyEditor.Core.Localization;
 using PyEditor.Core.Projects;

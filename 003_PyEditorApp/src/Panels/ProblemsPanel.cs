@@ -77,7 +77,7 @@ public sealed class ProblemsPanel : UserControl
             Orientation = Orientation.Horizontal, Spacing = 4, Padding = new Thickness(6, 4, 6, 4),
             Children =
             {
-                Ui.TextButton(AppText.T("Check All"), (_, _) => RunAllChecksAsync(), "\uE9D5", accent: true),
+                Ui.TextButton(AppText.T("Check All"), (_, _) => RunAllChecksAsync(), "\uE9D5", primary: true),
                 Ui.TextButton(AppText.T("Syntax"), (_, _) => RunAsync("compile")),
                 Ui.TextButton("Ruff", (_, _) => RunAsync("ruff")),
                 Ui.TextButton("mypy", (_, _) => RunAsync("mypy")),
@@ -133,8 +133,7 @@ public sealed class ProblemsPanel : UserControl
         {
             var problems = _model.Problems;
             _summary.Text = problems.Count == 0 ? AppText.T("No problems")
-                : AppText.F($"{problems.Count(p => p.Severity == DiagnosticSeverity.Error)} errors, " +
-                            $"{problems.Count(p => p.Severity == DiagnosticSeverity.Warning)} warnings");
+                : AppText.F($"{problems.Count(p => p.Severity == DiagnosticSeverity.Error)} errors, {problems.Count(p => p.Severity == DiagnosticSeverity.Warning)} warnings");
         }
     }
 

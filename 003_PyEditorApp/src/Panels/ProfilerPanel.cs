@@ -55,11 +55,11 @@ public sealed class ProfilerPanel : UserControl
             // are ignored. Line numbers below 1 are raised to 1 so the editor always gets a valid
             // line.
             if (e.ClickedItem is ProfileRow { Entry: { } entry } && !entry.IsBuiltin && System.IO.File.Exists(entry.File))
-                _ = _model.OpenFileAsync(entry.File, System.Math.Max(entry.Line, 1), navigate: true);
+                _ = _model.OpenFileAsync(entry.File, System.Math.Max(entry.Line, 1));
         };
         list.Header = HeaderRow();
         _output.LocationActivated += (file, line) =>
-            _ = _model.OpenFileAsync(file, line, navigate: true);
+            _ = _model.OpenFileAsync(file, line);
         _sort.SelectionChanged += (_, _) => Apply();
         _projectOnly.Toggled += (_, _) => Apply();
         _pivot.Items.Add(new PivotItem

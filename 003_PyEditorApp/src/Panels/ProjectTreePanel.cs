@@ -24,6 +24,8 @@ using Windows.System;
 
 namespace PyEditor.App.Panels;
 
+using Localization = PyEditor.Core.Localization;
+
 /// <summary>The project explorer: a hierarchical tree of the open project.</summary>
 public sealed class ProjectTreePanel : UserControl, IFocusablePanel
 {
@@ -463,7 +465,7 @@ public sealed class ProjectTreePanel : UserControl, IFocusablePanel
     private async Task DeleteAsync(FileRow row)
     {
         // Nothing is deleted unless the user confirms.
-        if (!await Dialogs.ConfirmAsync(XamlRoot, Localization.AppText.F($"Delete {row.Name}?"), Localization.AppText.F($"{row.Name} will be moved to the Recycle Bin."), Localization.AppText.T("Move to Recycle Bin"), primary: true)) return;
+        if (!await Dialogs.ConfirmAsync(XamlRoot, Localization.AppText.F($"Delete {row.Name}?"), Localization.AppText.F($"{row.Name} will be moved to the Recycle Bin."), Localization.AppText.T("Move to Recycle Bin"), destructive: true)) return;
         try
         {
             await _model.DeleteAsync(row.Path);

@@ -24,7 +24,7 @@ public sealed class StructurePanel : UserControl
 	private readonly WorkspaceModel _model;
 	private readonly ObservableCollection<OutlineRow> _rows = new();
 	private readonly TextBlock _empty = Ui.Caption(AppText.T("Open a Python file to see its structure."), true);
-	private DispatcherTimerLike? _refresh;
+	private Debouncer? _refresh;
 
 	public StructurePanel(ProjectWindow window)
 	{
@@ -69,11 +69,10 @@ public sealed class StructurePanel : UserControl
 		// dispatcher, so the handler is marshalled first.
 		_model.Editor.ContentChanged += () => DispatcherQueue.TryEnqueue(() =>
 		{
-			// Dropping the pending timer before starting a new one restarts the 800 ms wait on
-			// every edit, so a refresh runs only after typing pauses; without the cancel each
-			// keystroke would still fire its own rebuild.
-			_refresh?.Cancel();
-			_refresh = new DispatcherTimerLike(TimeSpan.FromMilliseconds(800), () => _ = RefreshAsync());
+			// Each trigger drops the pending wait and restarts the 800 ms wait on every edit, so a
+			// refresh runs only after typing pauses.
+			_refresh ??= new Debouncer(SynchronizationContext.Current!, TimeSpan.FromMilliseconds(800), () => _ = RefreshAsync());
+			_refresh.Trigger();
 		});
 
 		Loaded += (_, _) => _ = RefreshAsync();

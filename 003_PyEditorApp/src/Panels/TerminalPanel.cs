@@ -117,7 +117,7 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
             _directory = directory;
         }
 
-        _window.ShowDock("terminal", active: true);
+        _window.ShowDock("terminal", focus: true);
         if (_pageReady)
         {
             await RequestNewSessionAsync(directory);
@@ -323,8 +323,8 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
             }
             string mark = PyEditor.Core.Python.TerminalActivation.Notice(probed?.Version);
             commandLine = PyEditor.Core.Python.TerminalActivation.ShellCommand(
-                commandLine, readsPromptMark: true, customShell: usesCustomShell,
-                powerShell: title.Contains("PowerShell", StringComparison.OrdinalIgnoreCase),
+                commandLine, isProjectEnvironment: true, isCustomShell: usesCustomShell,
+                isPowerShell: title.Contains("PowerShell", StringComparison.OrdinalIgnoreCase),
                 notice: mark);
             if (usesCustomShell && interpreter.Executable is { } python)
             {

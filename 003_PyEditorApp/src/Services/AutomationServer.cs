@@ -291,8 +291,8 @@ public static class AutomationServer
 					case "new": assistant.InvokeNewChat(); break;
 					case "retry": assistant.InvokeRetry(int.Parse(aiRequest[1])); break;
 					case "select-model": assistant.SelectModel(aiRequest[1]); break;
-					case "refresh": await assistant.RefreshModelsAsync(force: false); break;
-					case "background-refresh": await assistant.RefreshModelsAsync(force: true); break;
+					case "refresh": await assistant.RefreshModelsAsync(background: false); break;
+					case "background-refresh": await assistant.RefreshModelsAsync(background: true); break;
 					case "activate": window.BringToFront(); break;
 					case "configure-fixture":
 						var fixtureUri = new Uri(aiRequest[1]);

@@ -24,14 +24,14 @@ public static class QuickOpenDialog
         // responsive.
         var items = await Task.Run(() => FileTreeWalker.Files(projectRoot)
             .Take(20000).Select(f => (f, ProjectPaths.Relative(f, projectRoot) ?? f)).ToList());
-        return await PickAsync(root, "Go to File".T(), "Type part of a file name".T(), items);
+        return await PickAsync(root, AppText.T("Go to File"), AppText.T("Type part of a file name"), items);
     }
 
     public static async Task<int?> PickSymbolAsync(XamlRoot root, string source)
     {
         var symbols = PythonOutline.Flatten(PythonOutline.Parse(source))
-            .Select(s => (s.Line.ToString(), AppText.F($"{s.Name}{(s.Signature.StartsWith('(') ? s.Signature : "")}   · {s.Kind.ToString().T()} · line {s.Line}"))).ToList();
-        string? picked = await PickAsync(root, "Go to Symbol".T(), "Type a class or function name".T(), symbols);
+            .Select(s => (s.Line.ToString(), AppText.F($"{s.Name}{(s.Signature.StartsWith('(') ? s.Signature : "")}   · {AppText.T(s.Kind.ToString())} · line {s.Line}"))).ToList();
+        string? picked = await PickAsync(root, AppText.T("Go to Symbol"), AppText.T("Type a class or function name"), symbols);
         // The Value was built from s.Line.ToString() above, so it always parses back to the line
         // number.
         return picked is null ? null : int.Parse(picked);
@@ -39,7 +39,7 @@ public static class QuickOpenDialog
 
     /// <summary>Command Palette (Ctrl+Shift+P) — fuzzy-search over the menu/command names.</summary>
     public static Task<string?> PickCommandAsync(XamlRoot root, IReadOnlyList<string> commands) =>
-        PickAsync(root, "Command Palette".T(), "Type a command".T(),
+        PickAsync(root, AppText.T("Command Palette"), AppText.T("Type a command"),
             commands.Select(c => (c, c)).ToList());
 
     /// <summary>Shows a filter box over <paramref name="items"/>; returns the chosen Value.</summary>
@@ -54,7 +54,7 @@ public static class QuickOpenDialog
         {
             Title = title,
             Content = new StackPanel { Spacing = 8, Children = { box, list } },
-            CloseButtonText = "Cancel".T(),
+            CloseButtonText = AppText.T("Cancel"),
         };
         List<(string Value, string Label)> shown = new();
         void Filter()

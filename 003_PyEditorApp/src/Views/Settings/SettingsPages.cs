@@ -119,7 +119,7 @@ internal static class SettingsPages
             SettingsUi.Row(null, AppText.T("Check for updates now"),
                 SettingsUi.Button(AppText.T("Check Now"), async (_, _) =>
                 {
-                    await UpdateService.CheckAsync(interactive: true, UpdateUi.Instance);
+                    await UpdateService.CheckAsync(true, UpdateUi.Instance);
                     // The label shows the current local time after the check returns, whatever the
                     // check found.
                     lastCheck.Text = AppText.F($"Last checked {DateTime.Now:g}.");
