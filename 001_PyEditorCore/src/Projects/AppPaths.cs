@@ -13,6 +13,12 @@ public sealed class AppPaths(string dataRoot)
     /// <summary>The shared environment used when a project has none of its own.</summary>
     public string DefaultEnvironmentDirectory => Path.Combine(DataRoot, "DefaultEnvironment");
 
-    /// <summary>The editor page ships with the app, so it sits next to the program rather than under the data root.</summary>
-    public string AceDirectory => Path.Combine(AppContext.BaseDirectory, "Ace");
+    /// <summary>
+    /// The editor page ships with the app, so it sits next to the program rather than under the data
+    /// root, in Assets like the terminal page (TerminalLaunch.AssetsDirectory).
+    /// </summary>
+    public string AceDirectory => Path.Combine(AppContext.BaseDirectory, "Assets", "ace");
+
+    /// <summary>Lessons, examples, guides and starter projects ship with the app, next to the program like the editor page.</summary>
+    public string LearnDirectory => Path.Combine(AppContext.BaseDirectory, "Learn");
 }
