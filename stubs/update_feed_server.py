@@ -2,7 +2,7 @@
 """Stand-in for Py Editor's update feed, for tests and for trying the update check.
 
 It serves, at any path ending in .json, the manifest UpdateFeed reads:
-{"Version", "Notes", "Downloads": {"x64"|"arm64"|"x86": {"Url", "Sha256", "Size"}}}, built on
+{"version", "notes", "downloads": {"x64"|"arm64"|"x86": {"url", "sha256", "size"}}}, built on
 each request from the installer file it is given (its SHA-256 and size), so the manifest always
 describes that file. UpdateFeed accepts only https download URLs and this stand-in speaks plain
 HTTP, so the manifest names the file at https://127.0.0.1:<port>/ and the download and install
@@ -30,10 +30,10 @@ class Handler(BaseHTTPRequestHandler):
         with open(arguments.installer, "rb") as installer:
             content = installer.read()
         name = os.path.basename(arguments.installer)
-        download = {"Url": f"https://127.0.0.1:{self.server.server_port}/{name}",
-                    "Sha256": hashlib.sha256(content).hexdigest(), "Size": len(content)}
-        data = json.dumps({"Version": arguments.version, "Notes": arguments.notes,
-                           "Downloads": {architecture: download for architecture in ("x64", "arm64", "x86")}}).encode()
+        download = {"url": f"https://127.0.0.1:{self.server.server_port}/{name}",
+                    "sha256": hashlib.sha256(content).hexdigest(), "size": len(content)}
+        data = json.dumps({"version": arguments.version, "notes": arguments.notes,
+                           "downloads": {architecture: download for architecture in ("x64", "arm64", "x86")}}).encode()
         self.send_response(200)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(data)))
