@@ -40,10 +40,10 @@ public sealed partial class EditorDocument : ObservableObject
     public bool IsPreviewOnly { get; set; }
     [ObservableProperty] private bool isDirty;
 
-    public string Buffer { get; set; }
+    public string? Buffer { get; set; }
 
     /// <summary>Last text read from / written to disk (disk comparisons).</summary>
-    public string SavedText { get; set; }
+    public string? SavedText { get; set; }
     public DateTime LastWriteTimeUtc { get; set; }
     public string LineEnding { get; set; } = "\n";
     public bool IsEditable { get; set; } = true;

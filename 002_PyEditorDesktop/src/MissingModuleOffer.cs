@@ -4,4 +4,4 @@ namespace PyEditor.Desktop;
 /// What the dialog that follows a script dying with <c>ModuleNotFoundError</c>
 /// says, and which package it offers to install.
 /// </summary>
-public sealed record MissingModuleOffer(string Title,string Message,string InstallPackage);
+public sealed record MissingModuleOffer(string Title,string Message,string? InstallPackage);

@@ -72,7 +72,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         // argument turns false so no install is offered.
         var message = blocked.Count > 0
             ? AppText.F($"{names} {copy} not installed in {interpreter.Description}. {string.Join(", ", blocked)}: {Win32Wheels.Explanation}")
-            : interpreter.Mode is InterpreterMode.Venv or InterpreterMode.Uv
+            : interpreter.Mode is InterpreterMode.ProjectEnvironment
                 ? AppText.F($"{names} {copy} not installed in {interpreter.Description}.")
                 : AppText.F($"{names} {copy} not installed in {interpreter.Description}. Py Editor creates a project .venv and installs the project's dependencies there.");
         return (false, new DependencyPrompt(message, blocked.Count == 0));
@@ -550,8 +550,8 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
             // save goes on.
             if (on_disk != document.SavedText)
             {
-                var choice = await _ui.ResolveExternalChangeAsync(document, on_disk);
-                if (choice == ExternalChangeChoice.KeepDisk)
+                var choice = await _ui.AskExternalChangeAsync(document.Name, saving: true);
+                if (choice == ExternalChangeChoice.ReloadFromDisk)
                 {
                     await ReloadFromDiskAsync(document);
                     return true;
@@ -570,6 +570,20 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         if (text is null)
         {
             return false;
+        }
+        // Formatting comes before the write, so the file and the editor end up with the same text.
+        if (AppServices.Settings.Current.FormatOnSave && document.IsPython)
+        {
+            var (formatted, _) = await Tools.FormatAsync(document.Path, text);
+            if (formatted is not null && formatted != text)
+            {
+                text = formatted;
+                // A background document just writes the formatted text.
+                if (ReferenceEquals(Selected, document))
+                {
+                    await Editor.ReplaceContentAsync(formatted);
+                }
+            }
         }
         var path = document.Path;
         try
@@ -1235,7 +1249,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                     OnPropertyChanged(nameof(Selected));
                     continue;
                 }
-                var choice = await _ui.ResolveExternalChangeAsync(document, text);
+                var choice = await _ui.AskExternalChangeAsync(document.Name, saving: false);
                 if (choice == ExternalChangeChoice.Overwrite)
                 {
                     // The user's choice stands: record the moved-on disk version so the
@@ -1245,7 +1259,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                     document.LastWriteTimeUtc = changed;
                     document.LastExternalNoticeTimeUtc = null;
                 }
-                else if (choice == ExternalChangeChoice.KeepDisk)
+                else if (choice == ExternalChangeChoice.ReloadFromDisk)
                 {
                     await ReloadFromDiskAsync(document);
                 }
@@ -1511,5 +1525,4 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         _rootWatcher?.Dispose();
         _filesChangedTimer.Dispose();
     }
-    private bool _checkingDiskChanges;
 }
