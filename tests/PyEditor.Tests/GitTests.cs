@@ -8,9 +8,11 @@ public sealed class GitTests
 {
     static GitTests()
     {
-        // Commits need an identity; the environment gives one without touching the user's global config.
+        // Commits need an identity; the environment gives one, and a global config file of the tests'
+        // own keeps the user's from being read or written.
         foreach (var (name, value) in new[] { ("GIT_AUTHOR_NAME", "Test"), ("GIT_AUTHOR_EMAIL", "test@example.com"),
-                     ("GIT_COMMITTER_NAME", "Test"), ("GIT_COMMITTER_EMAIL", "test@example.com") })
+                     ("GIT_COMMITTER_NAME", "Test"), ("GIT_COMMITTER_EMAIL", "test@example.com"),
+                     ("GIT_CONFIG_GLOBAL", Path.Combine(Path.GetTempPath(), $"pyeditor-test-{Guid.NewGuid():N}.gitconfig")) })
             Environment.SetEnvironmentVariable(name, value);
     }
 
@@ -150,6 +152,15 @@ public sealed class GitTests
         Assert.Empty(await git.LogAsync(200));
         Assert.Empty(await (await RepositoryAsync(folder)).LogAsync(200));
         Assert.False((await git.CommitAsync("nothing")).Succeeded);
+    }
+
+    [Fact]
+    public async Task IdentityIsWrittenTrimmedAndReadBack()
+    {
+        var git = GitClient.FindGit()!;
+        Assert.Equal(("", ""), await GitIdentity.ReadAsync(git));
+        Assert.True((await GitIdentity.WriteAsync(git, " Ada Lovelace ", "ada@example.com ")).Succeeded);
+        Assert.Equal(("Ada Lovelace", "ada@example.com"), await GitIdentity.ReadAsync(git));
     }
 
     [Fact]
