@@ -136,7 +136,10 @@ public sealed class PageTests
             await page.SetRequestInterceptionAsync(true);
             page.Request += async (_, e) =>
             {
-                if (serve(new Uri(e.Request.Url)) is { } found)
+                // Ace draws some icons from data: addresses, which never reach a host.
+                if (e.Request.Url.StartsWith("data:", StringComparison.Ordinal))
+                    await e.Request.ContinueAsync();
+                else if (serve(new Uri(e.Request.Url)) is { } found)
                     await e.Request.RespondAsync(new ResponseData { Status = HttpStatusCode.OK, BodyData = found.Body, ContentType = found.Type });
                 else
                     await e.Request.AbortAsync();

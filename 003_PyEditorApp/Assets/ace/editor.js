@@ -96,8 +96,10 @@
     box.appendChild(input);
     input.addEventListener('keydown', e => {
       e.stopPropagation();
-      if (e.key === 'Escape') { hideHover(); editor.focus(); }
-      if (e.key !== 'Enter') return;
+      if (e.key !== 'Enter' && e.key !== 'Escape') return;
+      // The key must not follow the focus back into the editor.
+      e.preventDefault();
+      if (e.key === 'Escape') { hideHover(); editor.focus(); return; }
       const newName = input.value.trim();
       hideHover();
       editor.focus();
