@@ -80,33 +80,9 @@ public sealed class ToolRunner
         // never executes. It skips environment, cache and build folders and prints one JSON object
         // per failing file on stdout. The file count goes to stderr so it never reaches the
         // parser.
-        const string Checker = """
-import json, os, sys
-root = sys.argv[1]
-skip = {".git", ".venv", "venv", "env", "__pycache__", "node_modules", "build", "dist",
-        ".tox", ".mypy_cache", ".pytest_cache", ".ruff_cache", "site-packages"}
-count = 0
-for directory, dirs, files in os.walk(root):
-    dirs[:] = [d for d in dirs if d not in skip and not d.endswith(".egg-info")]
-    for name in files:
-        if not name.endswith(".py"):
-            continue
-        path = os.path.join(directory, name)
-        count += 1
-        try:
-            with open(path, "rb") as handle:
-                source = handle.read()
-            compile(source, path, "exec", dont_inherit=True)
-        except SyntaxError as error:
-            print(json.dumps({"file": path, "line": error.lineno or 1, "column": error.offset or 1,
-                              "message": f"{type(error).__name__}: {error.msg}"}))
-        except (OSError, ValueError) as error:
-            print(json.dumps({"file": path, "line": 1, "column": 1, "message": str(error)}))
-print(f"Checked {count} files", file=sys.stderr)
-""";
         // The project root is passed as argv[1], so the script text stays constant and the path
         // needs no quoting inside it.
-        var command = new ProcessCommand(_interpreter.Executable!, ["-c", Checker, _project.Root])
+        var command = new ProcessCommand(_interpreter.Executable!, ["-c", ToolScripts.SyntaxCheck, _project.Root])
         {
             WorkingDirectory = _project.Root,
             Environment = PythonLaunch.BaseEnvironment(),
