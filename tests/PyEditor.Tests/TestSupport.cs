@@ -67,3 +67,11 @@ public sealed class StubServer : IDisposable
         _process.Dispose();
     }
 }
+
+/// <summary>Points AppServices at a temporary data root before any test touches it, so no test run reads or writes the user's own settings, recent projects or history.</summary>
+static class TestDataRoot
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize() =>
+        Environment.SetEnvironmentVariable("PYEDITOR_DATA_ROOT", Directory.CreateTempSubdirectory("pyeditor-data-").FullName);
+}
