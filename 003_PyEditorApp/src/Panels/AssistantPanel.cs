@@ -62,7 +62,7 @@ public sealed partial class AssistantPanel : UserControl, IFocusablePanel, IDisp
                 Content = provider switch
                 {
                     AssistantProviderId.Ollama => "Ollama",
-                    AssistantProviderId.Claude => "Claude",
+                    AssistantProviderId.Anthropic => "Claude",
                     _ => "Gemini"
                 },
                 Tag = provider

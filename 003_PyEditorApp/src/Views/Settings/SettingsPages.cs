@@ -145,9 +145,8 @@ internal static class SettingsPages
 
         var cards = new List<(AppTheme Theme, Border Border, FontIcon Check)>();
 
-        // System first, then Dark and High Contrast; the other themes follow.
-        var ordered = ThemePalette.All.OrderBy(palette => palette.Theme == AppTheme.System ? 0
-            : palette.Theme == AppTheme.Dark ? 1 : palette.Theme == AppTheme.HighContrast ? 2 : 3);
+        // Midnight, the dark theme, first; the other themes follow.
+        var ordered = ThemePalette.All.OrderBy(palette => palette.Theme == AppTheme.Midnight ? 0 : 1);
 
         var index = 0;
         foreach (var palette in ordered)
