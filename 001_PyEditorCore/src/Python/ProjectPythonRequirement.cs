@@ -43,7 +43,7 @@ public sealed record ProjectPythonRequirement(string? Specifier,string? Pin){
  /// The -I flag runs the interpreter isolated so user site and environment variables cannot change
  /// what it prints; any start failure counts as no version.
  /// </summary>
- public static async Task<string?> ProbeVersionAsync(string python,CancellationToken token=default){try{var r=await ProcessRunner.RunAsync(new ProcessCommand(python,["-I","-c","import platform;print(platform.python_version())"]),TimeSpan.FromSeconds(5),token:token);return r.Succeeded&&r.StandardOutput.Trim().Length>0?r.StandardOutput.Trim():null;}catch(Exception e)when(e is System.ComponentModel.Win32Exception||e is IOException){return null;}}
+ public static async Task<string?> ProbeVersionAsync(string python,CancellationToken token=default){try{var r=await ProcessRunner.RunAsync(new ProcessCommand(python,["-I","-c","import platform;print(platform.python_version())"]),TimeSpan.FromSeconds(5),cancellationToken:token);return r.Succeeded&&r.StandardOutput.Trim().Length>0?r.StandardOutput.Trim():null;}catch(Exception e)when(e is System.ComponentModel.Win32Exception||e is IOException){return null;}}
  /// <summary>
  /// Probing stops at the first match, so later paths are never run; only versions actually probed
  /// are reported in the mismatch text.
