@@ -65,7 +65,7 @@ public static class TerminalLaunch
             env["PATH"]=string.Join(';',pathParts)+";"+env.GetValueOrDefault("PATH","");
             // A venv interpreter sits in <venv>\Scripts, so the parent of that folder is the venv
             // root.
-            if (interpreter.Mode==InterpreterMode.Venv)env["VIRTUAL_ENV"]=Path.GetDirectoryName(dir!)!;
+            if (interpreter.Mode==InterpreterMode.ProjectEnvironment)env["VIRTUAL_ENV"]=Path.GetDirectoryName(dir!)!;
         }
         // Set on every launch so Python output into the terminal is UTF-8 whatever the console
         // code page is.

@@ -72,7 +72,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         // argument turns false so no install is offered.
         var message = blocked.Count > 0
             ? AppText.F($"{names} {copy} not installed in {interpreter.Description}. {string.Join(", ", blocked)}: {Win32Wheels.Explanation}")
-            : interpreter.Mode is InterpreterMode.ProjectEnvironment
+            : interpreter.Mode is InterpreterMode.ProjectEnvironment or InterpreterMode.Custom
                 ? AppText.F($"{names} {copy} not installed in {interpreter.Description}.")
                 : AppText.F($"{names} {copy} not installed in {interpreter.Description}. Py Editor creates a project .venv and installs the project's dependencies there.");
         return (false, new DependencyPrompt(message, blocked.Count == 0));

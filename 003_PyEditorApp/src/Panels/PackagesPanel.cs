@@ -187,7 +187,7 @@ public sealed class PackagesPanel : UserControl
             environmentLabel.Text = createLabel;
         AutomationProperties.SetName(_createEnvironment, createLabel);
         _existingEnvironment.Visibility = existingEnvironment ? Visibility.Visible : Visibility.Collapsed;
-        _createEnvironment.Visibility = interpreter.Mode == InterpreterMode.ManagedEnvironment
+        _createEnvironment.Visibility = interpreter.Mode == InterpreterMode.ProjectEnvironment
             && interpreter.IsAvailable
                 ? Visibility.Collapsed : Visibility.Visible;
         if (!interpreter.IsAvailable)
@@ -195,7 +195,7 @@ public sealed class PackagesPanel : UserControl
             _rows.Clear();
             // An unavailable managed interpreter whose folder still exists is taken to be an
             // incomplete venv, so the repair warning is shown.
-            if (interpreter.Mode == InterpreterMode.ManagedEnvironment
+            if (interpreter.Mode == InterpreterMode.ProjectEnvironment
                 && Directory.Exists(_model.Project.EnvironmentPath)) ShowPipMissing();
             return;
         }
@@ -271,7 +271,7 @@ public sealed class PackagesPanel : UserControl
         // Managed and existing environments get the mismatch message from ExistingMismatch; other
         // interpreters get advice to pick a compatible Custom Python.
         ShowPythonRequirementProblem(existingProject
-            || _model.Interpreter.Mode == InterpreterMode.ManagedEnvironment
+            || _model.Interpreter.Mode == InterpreterMode.ProjectEnvironment
             ? requirement.ExistingMismatch(version)
             : AppText.F($"Python {version} does not satisfy {requirement.Description}. Select a compatible Custom Python in Project Settings."));
         return false;
@@ -282,7 +282,7 @@ public sealed class PackagesPanel : UserControl
         // Managed or project environments are reported as incomplete; other interpreters are
         // reported as lacking pip. Create .venv is shown again in either case.
         _pipWarning.Message = projectEnvironment
-            || _model.Interpreter.Mode == InterpreterMode.ManagedEnvironment
+            || _model.Interpreter.Mode == InterpreterMode.ProjectEnvironment
             ? VirtualEnvironmentManager.IncompleteProjectMessage
             : VirtualEnvironmentManager.PipUnavailableMessage;
         _pipWarning.IsOpen = true;
@@ -387,7 +387,7 @@ public sealed class PackagesPanel : UserControl
             return ExistingEnvironmentChoice.Cancel;
         }
         if (!await CheckPythonRequirementAsync(python)) return ExistingEnvironmentChoice.Cancel;
-        _model.Project.State.InterpreterMode = InterpreterMode.CustomProject;
+        _model.Project.State.InterpreterMode = InterpreterMode.Custom;
         _model.Project.State.CustomInterpreterPath = python;
         _model.Project.Save();
         _model.RefreshInterpreter();
@@ -402,7 +402,7 @@ public sealed class PackagesPanel : UserControl
         var interpreter = _model.Interpreter;
         // An existing venv is offered only when the project has no custom interpreter and its own
         // environment path has no Python yet.
-        var offerExisting = interpreter.Mode != InterpreterMode.CustomProject
+        var offerExisting = interpreter.Mode != InterpreterMode.Custom
             && PythonInterpreterResolver.VirtualEnvironmentPython(_model.Project.EnvironmentPath) == null;
         if (offerExisting)
         {
@@ -450,7 +450,7 @@ public sealed class PackagesPanel : UserControl
             await CreateProjectEnvironmentAsync();
             // Creation can fail or be cancelled inside the call, so the managed mode is checked
             // rather than assuming the new venv is active.
-            return _model.Interpreter.Mode == InterpreterMode.ManagedEnvironment
+            return _model.Interpreter.Mode == InterpreterMode.ProjectEnvironment
                 ? _model.Interpreter.Executable : null;
         }
         if (choice == ContentDialogResult.Secondary)
@@ -572,10 +572,10 @@ public sealed class PackagesPanel : UserControl
             }
         }
         _pipWarning.IsOpen = false;
-        // An existing venv keeps the CustomProject mode set when it was chosen; only a venv
-        // created here becomes ManagedEnvironment.
+        // An existing venv keeps the Custom mode set when it was chosen; only a venv
+        // created here becomes ProjectEnvironment.
         if (!selectedExisting)
-            _model.Project.State.InterpreterMode = InterpreterMode.ManagedEnvironment;
+            _model.Project.State.InterpreterMode = InterpreterMode.ProjectEnvironment;
         _model.Project.Save();
         _model.RefreshInterpreter();
         _model.ShowStatus(selectedExisting
@@ -599,8 +599,8 @@ public sealed class PackagesPanel : UserControl
         if (!_model.EnsureProjectFolder()) return;
         _window.ShowDock("packages", focus: false);
         // Never dump the project into the bundled Python. Offer an environment first.
-        if (_model.Project.State.InterpreterMode != InterpreterMode.CustomProject
-            && _model.Interpreter.Mode != InterpreterMode.ManagedEnvironment
+        if (_model.Project.State.InterpreterMode != InterpreterMode.Custom
+            && _model.Interpreter.Mode != InterpreterMode.ProjectEnvironment
             && !await CreateProjectEnvironmentCoreAsync(false, true)) return;
 
         // The interpreter is refreshed because environment setup above may have changed it.

@@ -299,7 +299,7 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
         _model.RefreshInterpreter();
         var interpreter = _model.Interpreter;
         var environment = TerminalLaunch.EnvironmentFor(interpreter);
-        if (interpreter.Mode == PyEditor.Core.Python.InterpreterMode.ProjectVenv)
+        if (interpreter.Mode == PyEditor.Core.Python.InterpreterMode.ProjectEnvironment)
         {
             // A user-chosen shell (pwsh, bash, ...) may not read PROMPT, so the project venv
             // is also activated explicitly below, once the interpreter version is probed.

@@ -112,9 +112,9 @@ public sealed class ProjectSettingsDialog : ContentDialog
 
         void UpdateState()
         {
-            // The custom path and Browse are only usable in CustomExecutable mode. The status line
+            // The custom path and Browse are only usable in Custom mode. The status line
             // re-resolves the interpreter after every change to mode, path or environment folder.
-            custom.IsEnabled = browse.IsEnabled = _state.InterpreterMode == InterpreterMode.CustomExecutable;
+            custom.IsEnabled = browse.IsEnabled = _state.InterpreterMode == InterpreterMode.Custom;
             var resolved = AppServices.Interpreters.Resolve(
                 _state.InterpreterMode, _model.Project.EnvironmentPath, _state.CustomInterpreterPath);
             status.Text = resolved.IsAvailable ? "✓ " + resolved.Executable : "⚠ " + resolved.Problem;

@@ -566,7 +566,7 @@ internal static class SettingsPages
             envStatus.Text = AppText.T("Creating…");
             // The button is disabled during the copy and re-enabled whatever the outcome. A
             // failure shows the tool's own output.
-            var result = await VirtualEnvironmentManager.CreateAsync(baseInterpreter, defaultEnv, withPip: true);
+            var result = await VirtualEnvironmentManager.CreateAsync(baseInterpreter, defaultEnv, systemSitePackages: true, pip: true);
             create.IsEnabled = true;
             if (result.Succeeded) { RefreshEnv(); }
             else { envStatus.Text = result.CombinedOutput.Trim(); }
