@@ -41,6 +41,7 @@ public sealed class DebugSession : IAsyncDisposable
     private int _sequence;
     private int _threadId;
     private DebugStop? _lastStop;
+    private Task _errorsRead = Task.CompletedTask;
     private string? _runToCursorPath;
     private bool _disposed;
     private Action<DebugStop>? _stopped;
@@ -251,15 +252,15 @@ public sealed class DebugSession : IAsyncDisposable
 
     private void Start()
     {
-        _ = Task.Run(ReadLoopAsync);
-        _ = Task.Run(EventLoopAsync);
-        _ = Task.Run(async () =>
+        _errorsRead = Task.Run(async () =>
         {
             // The adapter's stderr is drained so it never blocks, and kept for the error message
             // of an adapter that dies (debugpy missing from that interpreter, for instance).
             var text = await _adapter.StandardError.ReadToEndAsync();
             lock (_adapterErrors) _adapterErrors.Append(text);
         });
+        _ = Task.Run(ReadLoopAsync);
+        _ = Task.Run(EventLoopAsync);
     }
 
     private IReadOnlyList<BreakpointSpec> BreakpointsOf(string path)
@@ -355,6 +356,8 @@ public sealed class DebugSession : IAsyncDisposable
             }
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or JsonException or FormatException) { }
+        // The adapter's last words on stderr go into the error, when they come soon enough.
+        await Task.WhenAny(_errorsRead, Task.Delay(TimeSpan.FromSeconds(1)));
         // Once the adapter's output ends, nothing is pending any more and the session is over.
         var gone = AdapterGone();
         foreach (var sequence in _pending.Keys)
@@ -366,8 +369,6 @@ public sealed class DebugSession : IAsyncDisposable
 
     private DapException AdapterGone()
     {
-        // Give the stderr reader a moment to collect the adapter's last words.
-        Thread.Sleep(100);
         string errors;
         lock (_adapterErrors) errors = _adapterErrors.ToString().Trim();
         return new DapException(AppText.T("The debug adapter has exited.") + (errors.Length > 0 ? "\n" + errors : ""));
