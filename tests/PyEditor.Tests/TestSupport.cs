@@ -75,3 +75,32 @@ static class TestDataRoot
     internal static void Initialize() =>
         Environment.SetEnvironmentVariable("PYEDITOR_DATA_ROOT", Directory.CreateTempSubdirectory("pyeditor-data-").FullName);
 }
+
+/// <summary>
+/// The bundled toolchain as the app ships it, assembled from this machine's node and npm's pyright
+/// (`npm ci` in the repository root) by linking them into a toolchain folder.
+/// </summary>
+public static class TestToolchain
+{
+    static readonly object Gate = new();
+
+    /// <summary>Links node/node and pyright/ into <paramref name="root"/>, keeping whatever else the folder holds.</summary>
+    public static PyEditor.Core.Tools.BundledToolchain Assemble(string root)
+    {
+        var node = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(System.IO.Path.PathSeparator)
+            .Select(directory => System.IO.Path.Combine(directory, OperatingSystem.IsWindows() ? "node.exe" : "node"))
+            .First(File.Exists);
+        lock (Gate)
+        {
+            var nodeLink = System.IO.Path.Combine(root, "node", System.IO.Path.GetFileName(node));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(nodeLink)!);
+            if (!File.Exists(nodeLink)) File.CreateSymbolicLink(nodeLink, node);
+            var pyright = System.IO.Path.Combine(root, "pyright");
+            if (!Directory.Exists(pyright)) Directory.CreateSymbolicLink(pyright, System.IO.Path.Combine(TestMachine.RepositoryRoot, "node_modules", "pyright"));
+        }
+        return new PyEditor.Core.Tools.BundledToolchain(root);
+    }
+
+    /// <summary>The folder AppServices.Toolchain reads, beside the test assembly, where the build already put lsp-request.js and rope-refactor.py.</summary>
+    public static PyEditor.Core.Tools.BundledToolchain AssembleAppToolchain() => Assemble(PyEditor.Desktop.AppServices.Toolchain.Root);
+}
