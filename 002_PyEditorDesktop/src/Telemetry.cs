@@ -35,6 +35,10 @@ public static class Telemetry
     /// <exception cref="PulseException">The choice could not be stored; sharing stays off.</exception>
     public static void EnableUsageDataSharing() => _client?.OptIn();
 
+    /// <summary>Queues one usage event (the app's windows count their sessions); nothing while sharing is off.</summary>
+    /// <exception cref="PulseException">The event could not be queued.</exception>
+    public static void Track(string name) => _client?.Track(name);
+
     public static Task DisableUsageDataSharingAsync(CancellationToken cancellationToken) =>
         _client?.OptOutAsync(cancellationToken) ?? Task.CompletedTask;
 }

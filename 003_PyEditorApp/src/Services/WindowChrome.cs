@@ -105,4 +105,32 @@ public static class WindowChrome {
     }
 
     public static nint Handle(Window window) => WinRT.Interop.WindowNative.GetWindowHandle(window);
+
+    private static string BoundsFile => Path.Combine(PyEditor.Desktop.AppServices.Paths.DataRoot, "window-position.json");
+
+    private sealed record SavedPosition(int X, int Y);
+
+    /// <summary>
+    /// The position a utility window (Settings) was last closed at, with the default size; the
+    /// size is not kept. No position when none was saved or the file cannot be read.
+    /// </summary>
+    public static (int? X, int? Y, int Width, int Height) LoadBounds(int defaultWidth, int defaultHeight) {
+        try {
+            if (File.Exists(BoundsFile) && System.Text.Json.JsonSerializer.Deserialize<SavedPosition>(File.ReadAllText(BoundsFile)) is { } saved)
+                return (saved.X, saved.Y, defaultWidth, defaultHeight);
+        } catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) {
+            PyEditor.Desktop.Log.Error("Saved window position unreadable", e);
+        }
+        return (null, null, defaultWidth, defaultHeight);
+    }
+
+    /// <summary>Keeps the window's position for the next LoadBounds.</summary>
+    public static void SaveBounds(Window window) {
+        try {
+            Directory.CreateDirectory(Path.GetDirectoryName(BoundsFile)!);
+            File.WriteAllText(BoundsFile, System.Text.Json.JsonSerializer.Serialize(new SavedPosition(window.AppWindow.Position.X, window.AppWindow.Position.Y)));
+        } catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
+            PyEditor.Desktop.Log.Error("Window position not saved", e);
+        }
+    }
 }

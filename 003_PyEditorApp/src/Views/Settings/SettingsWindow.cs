@@ -72,12 +72,12 @@ public sealed class SettingsWindow : Window
         };
 
         // Falls back to 760 by 600 when no saved bounds exist; only the position is reused, since
-        // persistSize is false and the size is not written back.
+        // the size is not written back.
         var (x, y, width, height) = WindowChrome.LoadBounds(760, 600);
-        WindowChrome.Configure(this, titleBar, width, height, 600, 480, personalization: true, savedX: x, savedY: y, persistSize: false);
+        WindowChrome.Configure(this, titleBar, width, height, 600, 480, tallTitleBar: true, x: x, y: y);
         // Without this reset, Show would try to reactivate a closed window instead of creating a
         // new one.
-        Closed += (_, _) => _instance = null;
+        Closed += (_, _) => { WindowChrome.SaveBounds(this); _instance = null; };
     }
 
     /// <summary>Opens Settings on a specific section.</summary>
