@@ -41,11 +41,12 @@ public sealed class PageTests
         await browser.Page.Keyboard.TypeAsync("y = 2\n");
 
         Assert.Equal("y = 2\nx = 1\n", await controller.GetContentAsync());
-        await Until(() => changes > 0 && statuses.LastOrDefault() is { Line: 2, Column: 1, LineEnding: "LF", UsesSpaces: true, TabSize: 4 });
+        await Until(() => { lock (statuses) return changes > 0 && statuses.LastOrDefault() is { Line: 2, Column: 1, LineEnding: "LF", UsesSpaces: true, TabSize: 4 }; });
 
         await controller.RunCommandAsync("togglePyEditorBreakpoint");
-        await Until(() => toggled.SequenceEqual([2]));
-        Assert.Equal("2", await controller.EvaluateAsync("document.querySelectorAll('.pyeditor-breakpoint').length"));
+        await Until(() => { lock (toggled) return toggled.SequenceEqual([2]); });
+        // Ace redraws the gutter on its next frame.
+        await Until(async () => await controller.EvaluateAsync("document.querySelectorAll('.pyeditor-breakpoint').length") == "2");
 
         await controller.ReplaceContentAsync("z = 3\n");
         Assert.Equal("z = 3\n", await controller.GetContentAsync());
@@ -54,7 +55,7 @@ public sealed class PageTests
 
         await controller.SetLanguageIntelligenceAsync(true, true, null);
         await controller.RunCommandAsync("projectGoToDefinition");
-        await Until(() => requests.Count == 1);
+        await Until(() => { lock (requests) return requests.Count == 1; });
         Assert.Equal("definition", requests[0].GetProperty("feature").GetString());
         Assert.Equal("y = 2\nx = 1\n", AceBridge.FromBase64(requests[0].GetProperty("content").GetString()!));
     }
@@ -66,13 +67,13 @@ public sealed class PageTests
         await using var browser = await PageBrowser.StartAsync(Folder(TerminalLaunch.VirtualHost, TerminalLaunch.AssetsDirectory),
             json => { lock (messages) messages.Add(JsonDocument.Parse(json).RootElement); });
         await browser.GoToAsync(TerminalLaunch.PageUri);
-        await Until(() => messages.Any(m => m.GetProperty("type").GetString() == "ready"));
+        await Until(() => { lock (messages) return messages.Any(m => m.GetProperty("type").GetString() == "ready"); });
 
         await browser.ExecuteScriptAsync(TerminalLaunch.WriteScript("héllo from the shell\r\n"));
         await Until(async () => (await browser.ExecuteScriptAsync("pyTerminal.text()"))!.Contains("héllo from the shell"));
         await browser.ExecuteScriptAsync("pyTerminal.focus()");
         await browser.Page.Keyboard.TypeAsync("ls");
-        await Until(() => string.Concat(messages.Where(m => m.GetProperty("type").GetString() == "input").Select(m => m.GetProperty("data").GetString())) == "ls");
+        await Until(() => { lock (messages) return string.Concat(messages.Where(m => m.GetProperty("type").GetString() == "input").Select(m => m.GetProperty("data").GetString())) == "ls"; });
     }
 
     [Fact]
@@ -85,7 +86,7 @@ public sealed class PageTests
             uri => uri.Host == PreviewResources.PageHost ? (page, "text/html") : libraries(uri),
             json => { lock (messages) messages.Add(json); });
         await browser.GoToAsync($"https://{PreviewResources.PageHost}/renderer.html");
-        await Until(() => messages.Contains("\"pyeditor-preview-renderer-ready\""));
+        await Until(() => { lock (messages) return messages.Contains("\"pyeditor-preview-renderer-ready\""); });
 
         var html = JsonSerializer.Deserialize<string>(await browser.ExecuteScriptAsync(
             MarkdownPreviewHtml.RenderRequest("# Notes\n\n- [x] done\n\n```python\nimport os\n```\n"))!)!;
