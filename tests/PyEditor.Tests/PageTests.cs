@@ -88,8 +88,8 @@ public sealed class PageTests
         await browser.GoToAsync($"https://{PreviewResources.PageHost}/renderer.html");
         await Until(() => { lock (messages) return messages.Contains("\"pyeditor-preview-renderer-ready\""); });
 
-        var html = JsonSerializer.Deserialize<string>(await browser.ExecuteScriptAsync(
-            MarkdownPreviewHtml.RenderRequest("# Notes\n\n- [x] done\n\n```python\nimport os\n```\n"))!)!;
+        var html = JsonSerializer.Deserialize<string>((await browser.ExecuteScriptAsync(
+            MarkdownPreviewHtml.RenderRequest("# Notes\n\n- [x] done\n\n```python\nimport os\n```\n")))!)!;
         Assert.Contains("<h1>Notes</h1>", html);
         Assert.Contains("type=\"checkbox\"", html);
         Assert.Contains("<span class=\"hljs-keyword\">import</span>", html);
