@@ -6,7 +6,7 @@ namespace PyEditor.Tests;
 public sealed class UpdateTests
 {
     static string Manifest(string version, string url = "https://example.test/PyEditorSetup.exe", string sha = "") =>
-        $$"""{"Version": "{{version}}", "Notes": "Faster start.", "Downloads": {"arm64": {"Url": "{{url}}", "Sha256": "{{(sha.Length > 0 ? sha : new string('a', 64))}}", "Size": 1024 } } }""";
+        $$"""{"version": "{{version}}", "notes": "Faster start.", "downloads": {"arm64": {"url": "{{url}}", "sha256": "{{(sha.Length > 0 ? sha : new string('a', 64))}}", "size": 1024 } } }""";
 
     [Fact]
     public void OnlyANewerBuildForThisArchitectureIsOffered()
@@ -25,6 +25,6 @@ public sealed class UpdateTests
         Assert.Throws<FormatException>(() => UpdateFeed.Check(Manifest("latest"), current, "arm64"));
         Assert.Throws<FormatException>(() => UpdateFeed.Check(Manifest("2.0", url: "http://example.test/setup.exe"), current, "arm64"));
         Assert.Throws<FormatException>(() => UpdateFeed.Check(Manifest("2.0", sha: "abc"), current, "arm64"));
-        Assert.Throws<FormatException>(() => UpdateFeed.Check("""{"Downloads": {}}""", current, "arm64"));
+        Assert.Throws<FormatException>(() => UpdateFeed.Check("""{"downloads": {}}""", current, "arm64"));
     }
 }
