@@ -42,6 +42,8 @@ public sealed class DebugSession : IAsyncDisposable
     private int _threadId;
     private DebugStop? _lastStop;
     private Task _errorsRead = Task.CompletedTask;
+    // Set once the adapter's output has ended; a request made after that fails with it.
+    private volatile DapException? _gone;
     private string? _runToCursorPath;
     private bool _disposed;
     private Action<DebugStop>? _stopped;
@@ -313,8 +315,17 @@ public sealed class DebugSession : IAsyncDisposable
         var sequence = Interlocked.Increment(ref _sequence);
         var answer = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         _pending[sequence] = answer;
-        if (_adapter.HasExited) answer.TrySetException(AdapterGone());
-        else await SendAsync(new { seq = sequence, type = "request", command, arguments });
+        if (_gone is { } gone) answer.TrySetException(gone);
+        else
+        {
+            try
+            {
+                await SendAsync(new { seq = sequence, type = "request", command, arguments });
+            }
+            // A write to an adapter that has exited fails; the reader then fails the answer with
+            // the adapter's own error, which says more than the broken pipe.
+            catch (IOException) { }
+        }
         var response = await answer.Task;
         if (!response.GetProperty("success").GetBoolean())
         {
@@ -359,7 +370,7 @@ public sealed class DebugSession : IAsyncDisposable
         // The adapter's last words on stderr go into the error, when they come soon enough.
         await Task.WhenAny(_errorsRead, Task.Delay(TimeSpan.FromSeconds(1)));
         // Once the adapter's output ends, nothing is pending any more and the session is over.
-        var gone = AdapterGone();
+        var gone = _gone = AdapterGone();
         foreach (var sequence in _pending.Keys)
             if (_pending.TryRemove(sequence, out var answer))
                 answer.TrySetException(gone);
