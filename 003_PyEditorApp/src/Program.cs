@@ -33,7 +33,7 @@ public static class Program
         WinRT.ComWrappersSupport.InitializeComWrappers();
         if (RedirectedToFirstInstance())
             return 0;
-        Application.Start(_ =>
+        Application.Start(start =>
         {
             // The same start-up as the generated Main: awaits in the app resume on the UI thread.
             SynchronizationContext.SetSynchronizationContext(

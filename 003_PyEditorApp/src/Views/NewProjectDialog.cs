@@ -95,7 +95,7 @@ public sealed class NewProjectDialog : ContentDialog
             string? interpreter = null;
             if (_venv.IsChecked == true)
             {
-                var requirement = new Core.Python.ProjectPythonRequirement(ProjectTemplates.PythonRequirement(kind));
+                var requirement = new Core.Python.ProjectPythonRequirement(ProjectTemplates.PythonRequirement(kind), null);
                 if (requirement.HasDeclarations)
                 {
                     var selection = await requirement.SelectInstalledAsync(await AppServices.Interpreters.InstalledCandidatesAsync());
