@@ -6,13 +6,11 @@ namespace PyEditor.Core.Git;
 /// <summary>
 /// The project's view of Git. Every operation runs the installed <c>git</c> program through
 /// <see cref="ProcessRunner"/>, so the repository is read exactly as the command line sees it and
-/// failures come back as Git's own text in a <see cref="ProcessResult"/>.
+/// failures come back as Git's own text in a <see cref="ProcessResult"/>. The root is the project
+/// folder; the repository may start there or in a folder above it.
 /// </summary>
 public sealed class GitClient(string root)
 {
-    /// <summary>The project folder; a repository may start here or in a folder above it.</summary>
-    public string Root { get; } = root;
-
     public bool IsAvailable => FindGit() is not null;
 
     /// <summary>
@@ -26,7 +24,7 @@ public sealed class GitClient(string root)
     {
         get
         {
-            var start = GitPaths.CanonicalPath(Root);
+            var start = GitPaths.CanonicalPath(root);
             for (string? folder = start; folder is not null; folder = Path.GetDirectoryName(folder))
             {
                 var marker = Path.Combine(folder, ".git");
@@ -62,7 +60,7 @@ public sealed class GitClient(string root)
 
     public async Task<bool> IsRepositoryAsync()
     {
-        var result = await RunIn(Root, ["rev-parse", "--is-inside-work-tree"]);
+        var result = await RunIn(root, ["rev-parse", "--is-inside-work-tree"]);
         return result.Succeeded && result.StandardOutput.Trim() == "true";
     }
 
@@ -211,7 +209,7 @@ public sealed class GitClient(string root)
         RunAsync(setUpstream && branch is not null ? ["push", "-u", "origin", branch] : ["push"]);
 
     /// <summary>Creates a repository in the project folder itself, even when a folder above it is one.</summary>
-    public Task<ProcessResult> InitAsync() => RunIn(Root, ["init"]);
+    public Task<ProcessResult> InitAsync() => RunIn(root, ["init"]);
 
     /// <summary>Runs any git command at the top of the work tree, where repository-relative paths resolve.</summary>
     public Task<ProcessResult> RunAsync(IEnumerable<string> arguments) => RunIn(RepositoryRoot, arguments);

@@ -16,9 +16,6 @@ public sealed class LocalHistoryStore(string folder)
 {
     private const string Extension = ".snapshot";
 
-    /// <summary>Where the store keeps its projects' folders.</summary>
-    public string Folder { get; } = folder;
-
     /// <summary>Larger texts are not recorded (2 MB), so a big data file saved often cannot fill the disk.</summary>
     public int MaximumSnapshotBytes => 2 * 1024 * 1024;
 
@@ -29,19 +26,19 @@ public sealed class LocalHistoryStore(string folder)
         if (bytes.Length > MaximumSnapshotBytes)
             return;
         var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        var folder = Directory.CreateDirectory(FolderOf(path, root)).FullName;
+        var directory = Directory.CreateDirectory(FolderOf(path, root)).FullName;
         // Ticks are zero-padded so names sort in time order.
         var name = DateTimeOffset.UtcNow.UtcTicks.ToString("D19", CultureInfo.InvariantCulture) + "-" + hash + Extension;
-        File.WriteAllBytes(Path.Combine(folder, name), bytes);
+        File.WriteAllBytes(Path.Combine(directory, name), bytes);
     }
 
     /// <summary>Newest first, as the history dialog lists them.</summary>
     public IReadOnlyList<LocalHistorySnapshot> Snapshots(string path, string root)
     {
-        var folder = FolderOf(path, root);
-        if (!Directory.Exists(folder))
+        var directory = FolderOf(path, root);
+        if (!Directory.Exists(directory))
             return [];
-        return Directory.EnumerateFiles(folder, "*" + Extension)
+        return Directory.EnumerateFiles(directory, "*" + Extension)
             .Select(file => Path.GetFileNameWithoutExtension(file).Split('-'))
             .Where(parts => parts.Length == 2 && long.TryParse(parts[0], CultureInfo.InvariantCulture, out _))
             .Select(parts => new LocalHistorySnapshot(parts[1], new DateTimeOffset(long.Parse(parts[0], CultureInfo.InvariantCulture), TimeSpan.Zero)))
@@ -52,8 +49,8 @@ public sealed class LocalHistoryStore(string folder)
     /// <summary>The text of one snapshot of <paramref name="path"/>; a hash the file has no snapshot of throws FileNotFoundException.</summary>
     public string Content(string hash, string path, string root)
     {
-        var folder = FolderOf(path, root);
-        var file = Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*-" + hash + Extension).FirstOrDefault() : null;
+        var directory = FolderOf(path, root);
+        var file = Directory.Exists(directory) ? Directory.EnumerateFiles(directory, "*-" + hash + Extension).FirstOrDefault() : null;
         return File.ReadAllText(file ?? throw new FileNotFoundException(Localization.AppText.T("This version is no longer in Local History."), hash), Encoding.UTF8);
     }
 
@@ -97,7 +94,7 @@ public sealed class LocalHistoryStore(string folder)
     /// </summary>
     private string FolderOf(string path, string root)
     {
-        var project = Path.Combine(Folder, Hash(ProjectPaths.Normalize(root)));
+        var project = Path.Combine(folder, Hash(ProjectPaths.Normalize(root)));
         var relative = ProjectPaths.Relative(path, root);
         return relative is null or "." or ""
             ? Path.Combine(project, "outside", Hash(ProjectPaths.Normalize(path)))
