@@ -31,6 +31,8 @@ public sealed class PageTests
         controller.StatusChanged += status => { lock (statuses) statuses.Add(status); };
         controller.BreakpointToggled += line => { lock (toggled) toggled.Add(line); };
         controller.LanguageRequest += request => { lock (requests) requests.Add(request.Clone()); };
+        var keys = new List<string>();
+        controller.HostKey += key => { lock (keys) keys.Add(key); };
 
         // EditorHost's order: navigate, report the finished navigation, then open through the bridge.
         await browser.GoToAsync(AceEditorController.StartUri);
@@ -58,6 +60,13 @@ public sealed class PageTests
         await Until(() => { lock (requests) return requests.Count == 1; });
         Assert.Equal("definition", requests[0].GetProperty("feature").GetString());
         Assert.Equal("y = 2\nx = 1\n", AceBridge.FromBase64(requests[0].GetProperty("content").GetString()!));
+
+        // EditorHost adds HostKeysScript to the page: the window's shortcuts reach the host, not Ace.
+        await controller.EvaluateAsync(AceEditorController.HostKeysScript);
+        await browser.Page.Keyboard.DownAsync("Control");
+        await browser.Page.Keyboard.PressAsync("KeyS");
+        await browser.Page.Keyboard.UpAsync("Control");
+        await Until(() => { lock (keys) return keys.SequenceEqual(["ctrl+s"]); });
     }
 
     [Fact]
