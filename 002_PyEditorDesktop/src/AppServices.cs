@@ -1,4 +1,3 @@
-using System.IO;
 using PyEditor.Core.History;
 using PyEditor.Core.Learn;
 using PyEditor.Core.Projects;
