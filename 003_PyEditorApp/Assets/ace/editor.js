@@ -50,12 +50,17 @@
     });
   };
   const viewState = () => ({ cursor: editor.getCursorPosition(), scrollTop: editor.session.getScrollTop(), scrollLeft: editor.session.getScrollLeft() });
-  // Cursor moves and scrolling come in bursts; one view state a quarter second later is enough.
+  const flushViewState = () => {
+    if (viewStateTimer && current) post('editor_view_state', { path: current.path, state: viewState() });
+    clearTimeout(viewStateTimer);
+    viewStateTimer = 0;
+  };
+  // Cursor moves and scrolling come in bursts; one view state a quarter second later is enough,
+  // and opening another document sends a pending one first.
   const queueViewState = () => {
     if (!current || opening) return;
-    const path = current.path;
     clearTimeout(viewStateTimer);
-    viewStateTimer = setTimeout(() => { if (current && current.path === path) post('editor_view_state', { path, state: viewState() }); }, 250);
+    viewStateTimer = setTimeout(flushViewState, 250);
   };
 
   const hideHover = () => { const hover = document.getElementById('pyeditor-hover'); if (hover) hover.remove(); };
@@ -181,6 +186,7 @@
 
   window.main = {
     open_document: (document, preferences) => {
+      flushViewState();
       opening = true;
       try {
         hideHover();
