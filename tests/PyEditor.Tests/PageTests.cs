@@ -104,7 +104,7 @@ public sealed class PageTests
         Assert.Contains("<span class=\"hljs-keyword\">import</span>", html);
     }
 
-    private static Func<Uri, (byte[], string)?> Folder(string host, string folder) => uri =>
+    internal static Func<Uri, (byte[], string)?> Folder(string host, string folder) => uri =>
     {
         var file = Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
         return uri.Host == host && File.Exists(file)
@@ -124,7 +124,7 @@ public sealed class PageTests
     }
 
     /// <summary>Headless Chromium from Debian with a fresh profile; requests go only to the given hosts.</summary>
-    private sealed class PageBrowser : IAsyncDisposable
+    internal sealed class PageBrowser : IAsyncDisposable
     {
         private readonly TempFolder _profile;
         private readonly IBrowser _browser;
