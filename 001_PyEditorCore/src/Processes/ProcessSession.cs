@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using PyEditor.Core.Localization;
 
 namespace PyEditor.Core.Processes;
 
@@ -32,8 +33,7 @@ public sealed class ProcessSession : IAsyncDisposable
 
     /// <summary>
     /// Starts the command; <paramref name="output"/> runs on a pool thread with each piece of
-    /// stdout or stderr text as soon as it is read, and <paramref name="command"/>'s
-    /// StandardInput, when set, is written first.
+    /// stdout or stderr text as soon as it is read.
     /// </summary>
     public static ProcessSession Start(ProcessCommand command, Action<string> output)
     {
@@ -45,13 +45,10 @@ public sealed class ProcessSession : IAsyncDisposable
         catch (Win32Exception error)
         {
             process.Dispose();
-            output($"Could not start {command.FileName}: {error.Message}\n");
+            output(AppText.F($"Could not start {command.FileName}: {error.Message}") + "\n");
             return new ProcessSession(null, Task.FromResult(-1));
         }
-        var session = new ProcessSession(process, RunAsync(process, output));
-        if (command.StandardInput is { } input)
-            _ = session.WriteAsync(input);
-        return session;
+        return new ProcessSession(process, RunAsync(process, output));
     }
 
     private static async Task<int> RunAsync(Process process, Action<string> output)
