@@ -19,7 +19,7 @@ namespace PyEditor.App.Panels;
 /// <see cref="MarkdownPreviewHtml.Document"/> around it, which runs no scripts. Both views may
 /// reach only the two preview hosts (<see cref="PreviewResources.IsAllowed"/>).
 /// </summary>
-public sealed class PreviewPanel : UserControl
+public sealed class PreviewPanel : UserControl, IDisposable
 {
     private const string RendererFile = "renderer.html";
     private const string PageFile = "preview.html";
@@ -28,6 +28,7 @@ public sealed class PreviewPanel : UserControl
     private readonly WebView2 _renderer = new() { Visibility = Visibility.Collapsed };
     private readonly WebView2 _web = new() { FlowDirection = FlowDirection.LeftToRight, DefaultBackgroundColor = Microsoft.UI.Colors.Transparent };
     private readonly TextBlock _title = Ui.Caption("");
+    private readonly Action _themeChanged;
     private readonly TaskCompletionSource _rendererReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private Debouncer? _refresh;
     private bool _initialized;
@@ -59,7 +60,9 @@ public sealed class PreviewPanel : UserControl
             _refresh ??= new Debouncer(SynchronizationContext.Current!, TimeSpan.FromMilliseconds(500), () => _ = RefreshAsync());
             _refresh.Trigger();
         });
-        ThemeService.Changed += () => DispatcherQueue.TryEnqueue(() => _ = RefreshAsync());
+        // The theme service outlives the window, so its handler is removed on close.
+        _themeChanged = () => DispatcherQueue.TryEnqueue(() => _ = RefreshAsync());
+        ThemeService.Changed += _themeChanged;
         Loaded += async (_, _) =>
         {
             await InitializeAsync();
@@ -134,6 +137,12 @@ public sealed class PreviewPanel : UserControl
         }
         _web.CoreWebView2.NavigationCompleted += Restore;
         _web.CoreWebView2.Navigate($"https://{PreviewResources.PageHost}/{PageFile}");
+    }
+
+    public void Dispose()
+    {
+        ThemeService.Changed -= _themeChanged;
+        _refresh?.Dispose();
     }
 
     private async Task<string> RenderAsync(string source, string kind, string language) =>
