@@ -4,7 +4,7 @@ using PyEditor.Core.Python;
 
 namespace PyEditor.Tests;
 
-/// <summary>The Run panel's and the Python console's programs, through ProcessSession as the panels start them.</summary>
+/// <summary>The Run panel's and the Python console's programs, through InteractiveProcess as the panels start them.</summary>
 public sealed class RunnerTests
 {
     [Fact]
@@ -17,7 +17,7 @@ public sealed class RunnerTests
         var environment = PythonLaunch.BaseEnvironment(project.Path);
         environment["GREETING"] = "from the configuration";
 
-        await using var session = ProcessSession.Start(
+        await using var session = InteractiveProcess.Start(
             PythonSessions.Program(TestMachine.Python, script, null, [], project.Path, environment), output.Add);
 
         // The prompt ends no line, so it only shows if output is handed over as it is read.
@@ -40,7 +40,7 @@ public sealed class RunnerTests
         project.Write("pkg/__init__.py", "");
         project.Write("pkg/__main__.py", "import sys\nprint(len(sys.stdin.read().splitlines()), 'lines', sys.argv[1:])\n");
         var output = new Output();
-        await using (var session = ProcessSession.Start(PythonSessions.Program(TestMachine.Python, null, "pkg", ["--x"],
+        await using (var session = InteractiveProcess.Start(PythonSessions.Program(TestMachine.Python, null, "pkg", ["--x"],
             project.Path, PythonLaunch.BaseEnvironment(project.Path)), output.Add))
         {
             await session.WriteAsync("a\nb\n");
@@ -49,13 +49,13 @@ public sealed class RunnerTests
             Assert.Contains("2 lines ['--x']", output.Text);
         }
 
-        var waiting = ProcessSession.Start(PythonSessions.Program(TestMachine.Python, project.Write("wait.py", "input()\n"), null, [],
+        var waiting = InteractiveProcess.Start(PythonSessions.Program(TestMachine.Python, project.Write("wait.py", "input()\n"), null, [],
             project.Path, PythonLaunch.BaseEnvironment(project.Path)), output.Add);
         waiting.Stop();
         Assert.NotEqual(0, await waiting.Completion.WaitAsync(TimeSpan.FromSeconds(10)));
         await waiting.DisposeAsync();
 
-        var missing = ProcessSession.Start(new ProcessCommand(Path.Combine(project.Path, "no-python"), []), output.Add);
+        var missing = InteractiveProcess.Start(new ProcessCommand(Path.Combine(project.Path, "no-python"), []), output.Add);
         Assert.Equal(-1, await missing.Completion);
         Assert.Contains("Could not start", output.Text);
     }
@@ -66,7 +66,7 @@ public sealed class RunnerTests
         using var project = new TempFolder();
         project.Write("helpers.py", "BASE = 40\n");
         var output = new Output();
-        await using var console = ProcessSession.Start(
+        await using var console = InteractiveProcess.Start(
             PythonSessions.Console(TestMachine.Python, project.Path, PythonLaunch.BaseEnvironment(project.Path)), output.Add);
         await output.WaitFor(">>> ");
 

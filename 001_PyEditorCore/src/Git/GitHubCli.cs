@@ -50,17 +50,32 @@ public static partial class GitHubCli
     /// waits for GitHub; <paramref name="oneTimeCode"/> receives the code as soon as it appears so
     /// the user can paste it on the device page. The process ends when the sign-in completes or fails.
     /// </summary>
-    public static InteractiveProcess StartSignIn(string gh, Action<string> oneTimeCode) =>
-        InteractiveProcess.Start(new ProcessCommand(gh, ["auth", "login", "--hostname", "github.com", "--git-protocol", "https", "--web"]),
-            line =>
+    public static InteractiveProcess StartSignIn(string gh, Action<string> oneTimeCode)
+    {
+        // Output arrives in pieces as it is read, so the code is looked for in all of it once its line has ended.
+        var output = new System.Text.StringBuilder();
+        var found = false;
+        var process = InteractiveProcess.Start(new ProcessCommand(gh, ["auth", "login", "--hostname", "github.com", "--git-protocol", "https", "--web"]),
+            text =>
             {
-                if (CodeLine().Match(line) is { Success: true } code)
-                    oneTimeCode(code.Groups[1].Value);
+                lock (output)
+                {
+                    output.Append(text);
+                    if (!found && CodeLine().Match(output.ToString()) is { Success: true } code)
+                    {
+                        found = true;
+                        oneTimeCode(code.Groups[1].Value);
+                    }
+                }
             });
+        // gh waits for Enter before it opens the browser; end of input lets it go on at once.
+        process.CloseInput();
+        return process;
+    }
 
     [GeneratedRegex(@"^\S+ (?<state>Logged in to|Failed to log in to) (?<host>\S+) account (?<login>\S+)")]
     private static partial Regex AccountLine();
 
-    [GeneratedRegex(@"one-time code: (\S+)")]
+    [GeneratedRegex(@"one-time code: (\S+)\s")]
     private static partial Regex CodeLine();
 }

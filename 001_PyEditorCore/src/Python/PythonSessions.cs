@@ -4,7 +4,7 @@ using PyEditor.Core.Processes;
 namespace PyEditor.Core.Python;
 
 /// <summary>
-/// The command lines of the two programs the user talks to through a <see cref="ProcessSession"/>:
+/// The command lines of the two programs the user talks to through a <see cref="InteractiveProcess"/>:
 /// a script or module run from the Run panel, and the Python console.
 /// </summary>
 public static class PythonSessions
