@@ -236,8 +236,9 @@
     run_command: name => {
       const command = aliases[name] || name;
       editor.focus();
-      // Ace leaves copy to the browser's clipboard event, which its text input answers.
-      if (command === 'copy') return document.execCommand('copy');
+      // Ace leaves the clipboard to the browser's copy and cut events, which its text input answers;
+      // its own cut command only deletes.
+      if (command === 'copy' || command === 'cut') return document.execCommand(command);
       return editor.execCommand(command);
     },
     select_line: (line, column) => {
