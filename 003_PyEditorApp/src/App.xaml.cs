@@ -48,7 +48,9 @@ public partial class App : Microsoft.UI.Xaml.Application
             // Non-launch activations carry no arguments, so they yield an empty path list.
             var raw = activation.Data is ILaunchActivatedEventArgs launch ? launch.Arguments : "";
             Log.Info($"Activation redirected: {activation.Kind} '{raw}'");
-            var forwarded = CommandLine.Paths(CommandLine.Split(raw));
+            // An unpackaged app's launch arguments begin with the executable path, which Skip(1)
+            // drops as at start-up.
+            var forwarded = CommandLine.Paths(CommandLine.Split(raw).Skip(1));
             // This handler may run off the UI thread, so opening the windows is queued on the
             // window dispatcher.
             WindowManager.Dispatcher.TryEnqueue(() => WindowManager.Open(forwarded));
