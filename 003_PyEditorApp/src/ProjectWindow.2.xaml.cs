@@ -45,6 +45,8 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
         // The install button is hidden when the prompt says installing is not possible, leaving
         // only the message and the close button.
         DependencyBar.ActionButton.Visibility = prompt.CanInstall ? Visibility.Visible : Visibility.Collapsed;
+        DependencyBar.Title = PyEditor.Desktop.DependencyPrompt.Title;
+        ((Button)DependencyBar.ActionButton).Content = PyEditor.Desktop.DependencyPrompt.InstallAction;
         DependencyBar.Message = prompt.Message;
         DependencyBar.IsOpen = true;
     }

@@ -132,11 +132,11 @@ public sealed partial class ProjectWindow
         }
         foreach (var (id, button) in _dockRailButtons)
         {
-            button.Visibility = hidden.Contains(id) ? Visibility.Collapsed : Visibility.Visible;
+            button.Visibility = IsPanelEnabled(hidden, id) ? Visibility.Collapsed : Visibility.Visible;
         }
         foreach (var (id, entry) in _dockTools)
         {
-            entry.Button.Visibility = hidden.Contains(id) ? Visibility.Collapsed : Visibility.Visible;
+            entry.Button.Visibility = IsPanelEnabled(hidden, id) ? Visibility.Collapsed : Visibility.Visible;
         }
 
         // An unknown or hidden left tool always falls back to Project, which this method never
@@ -150,11 +150,11 @@ public sealed partial class ProjectWindow
         {
             ShowRight(null);
         }
-        if (hidden.Contains(_layout.BottomTool))
+        if (IsPanelEnabled(hidden, _layout.BottomTool))
         {
             // Another visible dock tool takes the place of a hidden one, in dictionary order; when
             // none is left the dock closes.
-            if (_dockTools.Keys.FirstOrDefault(id => !hidden.Contains(id)) is { } first)
+            if (_dockTools.Keys.FirstOrDefault(id => !IsPanelEnabled(hidden, id)) is { } first)
             {
                 ShowDock(first);
             }
