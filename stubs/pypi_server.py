@@ -1,15 +1,15 @@
 #!/usr/bin/python3
 """Stand-in for PyPI, for tests and for trying the app where pypi.org can't be had.
 
-It serves, on 127.0.0.1, the distributions (wheels and sdists) found in one folder, read again on
-every request so files can be dropped in while it runs:
+It serves, on 127.0.0.1, the wheels found in one folder, read again on every request so files can
+be dropped in while it runs:
   GET /pypi/<name>/json   the JSON lookup PyPIClient.LookupAsync makes (info of the latest version:
-                          name, version, summary, requires_python; releases; urls), 404 when absent
-  GET /simple/ and /simple/<name>/   a PEP 503 simple index that pip installs from
-  GET /files/<filename>   the distribution files the index links to (with #sha256= hashes)
-Names and versions come from each distribution's own metadata (METADATA in a wheel, PKG-INFO in an sdist).
+                          name, version, summary, requires_python), 404 when absent
+  GET /simple/<name>/     a PEP 503 simple index page that pip installs from
+  GET /files/<filename>   the wheels the index links to (with #sha256= hashes)
+Names and versions come from each wheel's own METADATA.
 
-Start: /usr/bin/python3 stubs/pypi_server.py [--port 8081] <folder of .whl/.tar.gz/.zip files>
+Start: /usr/bin/python3 stubs/pypi_server.py [--port 8081] <folder of .whl files>
        (its first output line is its URL)
 Point pip at it: PIP_INDEX_URL=<URL>simple/ (or index-url in pip.conf); PyPIClient: new PyPIClient("<URL>").
 """
@@ -20,7 +20,6 @@ import html
 import json
 import os
 import re
-import tarfile
 import zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import quote, unquote
@@ -41,28 +40,20 @@ def version_key(version):
 
 
 def metadata(path):
-    """The distribution's core metadata as a message, or None when the file holds none."""
+    """The wheel's core metadata as a message, or None when the file holds none."""
     text = None
-    if path.endswith(".whl") or path.endswith(".zip"):
+    if path.endswith(".whl"):
         with zipfile.ZipFile(path) as archive:
             for member in archive.namelist():
                 parts = member.split("/")
-                if (len(parts) == 2 and parts[0].endswith(".dist-info") and parts[1] == "METADATA") or \
-                        (len(parts) == 2 and parts[1] == "PKG-INFO"):
+                if len(parts) == 2 and parts[0].endswith(".dist-info") and parts[1] == "METADATA":
                     text = archive.read(member).decode("utf-8", "replace")
-                    break
-    elif path.endswith(".tar.gz"):
-        with tarfile.open(path) as archive:
-            for member in archive.getmembers():
-                parts = member.name.split("/")
-                if len(parts) == 2 and parts[1] == "PKG-INFO":
-                    text = archive.extractfile(member).read().decode("utf-8", "replace")
                     break
     return email.parser.Parser().parsestr(text, headersonly=True) if text else None
 
 
 def distributions():
-    """Every distribution in the folder, grouped by normalized project name."""
+    """Every wheel in the folder, grouped by normalized project name."""
     projects = {}
     for filename in sorted(os.listdir(folder)):
         path = os.path.join(folder, filename)
@@ -70,7 +61,7 @@ def distributions():
             continue
         try:
             info = metadata(path)
-        except (OSError, zipfile.BadZipFile, tarfile.TarError):
+        except (OSError, zipfile.BadZipFile):
             continue
         if not info or not info.get("Name") or not info.get("Version"):
             continue
@@ -79,7 +70,6 @@ def distributions():
         projects.setdefault(normalize(info["Name"]), []).append({
             "filename": filename, "sha256": digest, "name": info["Name"], "version": info["Version"],
             "summary": info.get("Summary") or "", "requires_python": info.get("Requires-Python") or "",
-            "packagetype": "bdist_wheel" if filename.endswith(".whl") else "sdist",
         })
     return projects
 
@@ -95,14 +85,6 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    def file_entry(self, item):
-        return {"filename": item["filename"], "url": self.base() + "files/" + quote(item["filename"]),
-                "digests": {"sha256": item["sha256"]}, "requires_python": item["requires_python"] or None,
-                "packagetype": item["packagetype"]}
-
-    def base(self):
-        return "http://%s:%d/" % self.server.server_address[:2]
-
     def do_GET(self):
         path = unquote(self.path.split("?", 1)[0])
         lookup = re.fullmatch(r"/pypi/([^/]+)/json/?", path)
@@ -111,16 +93,9 @@ class Handler(BaseHTTPRequestHandler):
             if not files:
                 return self.send(404, json.dumps({"message": "Not Found"}).encode(), "application/json")
             latest = max(files, key=lambda item: version_key(item["version"]))
-            releases = {}
-            for item in files:
-                releases.setdefault(item["version"], []).append(self.file_entry(item))
             body = {"info": {"name": latest["name"], "version": latest["version"], "summary": latest["summary"],
-                             "requires_python": latest["requires_python"]},
-                    "releases": releases, "urls": releases[latest["version"]]}
+                             "requires_python": latest["requires_python"]}}
             return self.send(200, json.dumps(body).encode(), "application/json")
-        if path == "/simple/":
-            links = "".join('<a href="/simple/%s/">%s</a>\n' % (name, html.escape(name)) for name in distributions())
-            return self.send(200, ("<!DOCTYPE html><html><body>\n%s</body></html>" % links).encode(), "text/html")
         project = re.fullmatch(r"/simple/([^/]+)/?", path)
         if project:
             files = distributions().get(normalize(project.group(1)))
@@ -142,7 +117,7 @@ def main():
     global folder
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--port", type=int, default=8081)
-    parser.add_argument("folder", help="folder holding the distributions to serve")
+    parser.add_argument("folder", help="folder holding the wheels to serve")
     arguments = parser.parse_args()
     folder = os.path.abspath(arguments.folder)
     server = ThreadingHTTPServer(("127.0.0.1", arguments.port), Handler)

@@ -15,12 +15,12 @@ public sealed class PyPIClient(string baseAddress = "https://pypi.org/")
     readonly Uri _baseAddress = new(baseAddress.EndsWith('/') ? baseAddress : baseAddress + "/");
 
     /// <summary>Null when the index has no such project; other failures throw HttpRequestException.</summary>
-    public async Task<PyPIRelease?> LookupAsync(string name, CancellationToken cancellationToken = default)
+    public async Task<PyPIRelease?> LookupAsync(string name)
     {
-        using var response = await Http.GetAsync(new Uri(_baseAddress, "pypi/" + Uri.EscapeDataString(name) + "/json"), cancellationToken);
+        using var response = await Http.GetAsync(new Uri(_baseAddress, "pypi/" + Uri.EscapeDataString(name) + "/json"));
         if (response.StatusCode == HttpStatusCode.NotFound) return null;
         response.EnsureSuccessStatusCode();
-        using var json = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(cancellationToken), cancellationToken: cancellationToken);
+        using var json = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync());
         var info = json.RootElement.GetProperty("info");
         string? text(string property) => info.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         // PyPI gives an empty string, not null, for a release that declares no Python requirement.

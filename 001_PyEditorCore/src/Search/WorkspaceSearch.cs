@@ -61,14 +61,13 @@ public static class WorkspaceSearch
         return results;
     }
 
-    public static ReplaceOutcome ReplaceAll(string root, string query, string replacement, SearchOptions options, CancellationToken cancellationToken = default)
+    public static ReplaceOutcome ReplaceAll(string root, string query, string replacement, SearchOptions options)
     {
         var pattern = Pattern(query, options);
         int files = 0, replacements = 0;
         var skipped = new List<string>();
         foreach (var (file, relative) in Files(root, options))
         {
-            cancellationToken.ThrowIfCancellationRequested();
             if (Read(file) is not { } text) continue;
             var count = pattern.Matches(text).Count;
             if (count == 0) continue;

@@ -21,7 +21,6 @@ namespace PyEditor.App.Panels;
 /// </summary>
 public sealed class SearchPanel : UserControl, IFocusablePanel
 {
-    private readonly ProjectWindow _window;
     private readonly WorkspaceModel _model;
     private readonly TextBox _query = new LiteralTextBox { PlaceholderText = AppText.T("Search (Enter)") };
     private readonly TextBox _replacement = new LiteralTextBox { PlaceholderText = AppText.T("Replace with") };
@@ -41,7 +40,6 @@ public sealed class SearchPanel : UserControl, IFocusablePanel
 
     public SearchPanel(ProjectWindow window)
     {
-        _window = window;
         _model = window.Workspace;
         _list = new ListView
         {

@@ -110,7 +110,7 @@ public static class Dialogs
     /// dialog open, or null.
     /// </summary>
     public static async Task<string?> PromptAsync(XamlRoot? root, string title, string label, string initial, string actionText,
-        Func<string, string?>? validate = null, bool allowEmpty = false)
+        Func<string, string?>? validate = null)
     {
         var box = new TextBox { Header = label, Text = initial, IsSpellCheckEnabled = false, MinWidth = 320 };
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = ThemeService.Brush("PyErrorBrush"), Visibility = Visibility.Collapsed };
@@ -121,11 +121,11 @@ public static class Dialogs
             PrimaryButtonText = actionText,
             CloseButtonText = AppText.T("Cancel"),
             DefaultButton = ContentDialogButton.Primary,
-            IsPrimaryButtonEnabled = allowEmpty || initial.Trim().Length > 0,
+            IsPrimaryButtonEnabled = initial.Trim().Length > 0,
         };
         box.TextChanged += (_, _) =>
         {
-            dialog.IsPrimaryButtonEnabled = allowEmpty || box.Text.Trim().Length > 0;
+            dialog.IsPrimaryButtonEnabled = box.Text.Trim().Length > 0;
             error.Visibility = Visibility.Collapsed;
         };
         box.Loaded += (_, _) => { box.Focus(FocusState.Programmatic); box.SelectAll(); };
