@@ -80,11 +80,12 @@ public sealed class PythonInterpreterResolver(string? bundledPython, string defa
         if (OperatingSystem.IsWindows())
         {
             // "py -0p" prints one installed interpreter a line, its tag first and its full path last;
-            // the path may hold spaces, so it is taken from its drive letter on.
+            // the path may hold spaces, so it is taken from its drive letter on, without the " *"
+            // that older launchers put after the default one.
             var launcher = await ProcessRunner.RunAsync(new ProcessCommand("py", ["-0p"]), TimeSpan.FromSeconds(10));
             if (launcher.Succeeded)
                 candidates.AddRange(launcher.StandardOutput.Split('\n')
-                    .Select(line => Regex.Match(line, @"[A-Za-z]:\\.*\S").Value)
+                    .Select(line => Regex.Match(line, @"[A-Za-z]:\\.*\S").Value.TrimEnd(' ', '*'))
                     .Where(File.Exists));
         }
         var name = OperatingSystem.IsWindows() ? "python.exe" : "python3";
