@@ -52,7 +52,8 @@ public sealed class LanguageService(BundledToolchain toolchain)
             {
                 return new(false, AppText.T("Rename needs a Python interpreter, a new name and the bundled rope script."));
             }
-            var environment = new Dictionary<string, string?>();
+            // Like every Python child, rope starts from the base environment, so its errors come back as UTF-8.
+            var environment = PyEditor.Core.Python.PythonLaunch.BaseEnvironment();
             // The bundled runtime finds rope among the modules that ship with the app.
             if (usesBundledRuntime && toolchain.PythonPath is { } bundled)
             {
