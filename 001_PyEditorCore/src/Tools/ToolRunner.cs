@@ -158,7 +158,8 @@ public sealed class ToolRunner
             return (null, reason);
         var organized = await ProcessRunner.RunAsync(command with { StandardInput = content },
             timeout: TimeSpan.FromSeconds(60), cancellationToken: cancellationToken);
-        return organized.Succeeded ? (organized.StandardOutput, null) : (null, organized.StandardError.Trim());
+        // isort writes through Python's text-mode stdout, which on Windows turns each "\n" into "\r\n".
+        return organized.Succeeded ? (Text.TextFileCodec.Normalize(organized.StandardOutput), null) : (null, organized.StandardError.Trim());
     }
 
     public async Task<ToolOutcome> MypyAsync(CancellationToken cancellationToken = default)
