@@ -1476,8 +1476,8 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                     var open = Documents.FirstOrDefault(d => ProjectPaths.PathsEqual(d.Path, changed.FilePath));
                     if (open is not null)
                     {
-                        // The buffer is dropped so the edited file is read again from disk; any
-                        // unsaved edits in that tab are lost.
+                        // The buffer is dropped so the edited file is read again from disk. Rope
+                        // rewrote the asking tab from its text; unsaved edits in another tab are lost.
                         open.Buffer = null;
                         open.IsDirty = false;
                         if (ReferenceEquals(Selected, open) && await ReadTextAsync(open) is { } text)

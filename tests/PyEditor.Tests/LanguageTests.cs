@@ -27,13 +27,23 @@ public sealed class LanguageTests
     public async Task Rename_rewrites_every_use_through_rope()
     {
         using var workspace = new Workspace();
-        var main = workspace.Folder.Write("main.py", "import helper\n\nhelper.greet('x')\n");
-        await workspace.OpenAsync("helper.py", "def greet(name):\n    return name\n");
+        var helper = workspace.Folder.Write("helper.py", "def greet(name):\n    return name\n");
+        await workspace.OpenAsync("main.py", "import helper\n\nhelper.greet('x')\n");
+        // An unsaved line moves the code down: the rename acts on the text the editor shows.
+        workspace.Editor.Type("# note\nimport helper\n\nhelper.greet('x')\n");
 
-        workspace.Editor.Ask("rename", 1, 6, "welcome");
+        workspace.Editor.Ask("rename", 4, 9, "welcome");
 
-        await Workspace.Until(() => workspace.Editor.Content.StartsWith("def welcome"));
-        Assert.Equal("import helper\n\nhelper.welcome('x')\n", File.ReadAllText(main));
+        await Workspace.Until(() => workspace.Editor.Content == "# note\nimport helper\n\nhelper.welcome('x')\n");
+        Assert.Equal("def welcome(name):\n    return name\n", File.ReadAllText(helper));
+        Assert.False(workspace.Model.Selected!.IsDirty);
+
+        // A module's rename moves its file, and the move counts as one edit.
+        workspace.Editor.Ask("rename", 2, 9, "tools");
+
+        await Workspace.Until(() => workspace.Editor.Content == "# note\nimport tools\n\ntools.welcome('x')\n");
+        Assert.True(File.Exists(Path.Combine(workspace.Root, "tools.py")));
+        await Workspace.Until(() => workspace.Model.StatusText == "Renamed to tools: 3 edits across 2 files");
     }
 
     [Fact]
