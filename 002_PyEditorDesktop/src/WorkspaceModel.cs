@@ -578,10 +578,14 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
             if (formatted is not null && formatted != text)
             {
                 text = formatted;
-                // A background document just writes the formatted text.
+                // A background document takes the formatted text as its buffer.
                 if (ReferenceEquals(Selected, document))
                 {
                     await Editor.ReplaceContentAsync(formatted);
+                }
+                else
+                {
+                    document.Buffer = formatted;
                 }
             }
         }

@@ -164,20 +164,28 @@ public sealed class WorkspaceTests
     public async Task Save_formats_python_when_the_setting_asks_for_it()
     {
         using var workspace = new Workspace();
-        var document = await workspace.OpenAsync("main.py", "x=1\n");
-        workspace.Editor.Type("x=[1,2]\n");
-        AppServices.Settings.Update(s => s.FormatOnSave = true);
+        // Without auto save, switching tabs leaves the first one edited in the background.
+        AppServices.Settings.Update(s => (s.FormatOnSave, s.AutoSave) = (true, false));
+        EditorDocument background, document;
         try
         {
-            Assert.True(await workspace.Model.SaveAsync(document));
+            background = await workspace.OpenAsync("bg.py", "q=1\n");
+            workspace.Editor.Type("q=[1,2]\n");
+            document = await workspace.OpenAsync("main.py", "x=1\n");
+            workspace.Editor.Type("x=[1,2]\n");
+            Assert.True(await workspace.Model.SaveAllAsync());
         }
         finally
         {
-            AppServices.Settings.Update(s => s.FormatOnSave = false);
+            AppServices.Settings.Update(s => (s.FormatOnSave, s.AutoSave) = (false, true));
         }
         // Ruff is not bundled here, so black formats, as ToolRunner falls back to it.
         Assert.Equal("x = [1, 2]\n", File.ReadAllText(document.Path));
         Assert.Equal("x = [1, 2]\n", workspace.Editor.Content);
+        // A background tab holds the formatted text too, and is clean.
+        Assert.Equal("q = [1, 2]\n", File.ReadAllText(background.Path));
+        Assert.Equal("q = [1, 2]\n", background.Buffer);
+        Assert.False(background.IsDirty);
     }
 
     [Fact]
