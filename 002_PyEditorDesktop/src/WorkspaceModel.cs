@@ -216,7 +216,8 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         editor.StatusChanged += status =>
         {
             EditorLine = status.Line;
-            EditorStatusChanged?.Invoke(status);
+            // The page holds LF-normalised text; the status shows the line ending the file is saved with.
+            EditorStatusChanged?.Invoke(status with { LineEnding = Selected?.LineEnding == "\r\n" ? "CRLF" : "LF" });
         };
         // Looks up the alias so a view state reported under a pre-move path is stored under the
         // file's current path.

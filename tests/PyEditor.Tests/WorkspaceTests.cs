@@ -31,6 +31,9 @@ sealed class FakeEditor : IEditorSurface
         ContentChanged();
     }
 
+    /// <summary>What the page posts when the cursor moves: Ace's own newline, LF for the text it is given.</summary>
+    public void MoveCursor() => StatusChanged(new EditorStatus(1, 1, "LF", true, 4));
+
     /// <summary>What the page posts for completion, hover, definition, references and rename.</summary>
     public void Ask(string feature, int line, int column, string? newName = null) =>
         LanguageRequest?.Invoke(JsonSerializer.SerializeToElement(new
@@ -149,6 +152,10 @@ public sealed class WorkspaceTests
         await workspace.Model.OpenFileAsync(path);
         var document = workspace.Model.Selected!;
         Assert.Equal("first\nsecond\n", workspace.Editor.Content);
+        EditorStatus? shown = null;
+        workspace.Model.EditorStatusChanged += status => shown = status;
+        workspace.Editor.MoveCursor();
+        Assert.Equal("CRLF", shown?.LineEnding);
 
         workspace.Editor.Type("first\nchanged\n");
         Assert.True(document.IsDirty);
