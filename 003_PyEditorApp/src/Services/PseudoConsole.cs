@@ -22,10 +22,24 @@ public sealed class PseudoConsole : IDisposable
     private readonly FileStream _output;
     private readonly SafeWaitHandle _process;
     private readonly Lock _gate = new();
+    // The threads start with the console; what they read waits for the first handler, so
+    // output and an exit that come before anyone subscribes still reach it.
+    private readonly ManualResetEventSlim _outputClaimed = new(), _exitClaimed = new();
+    private Action<byte[]>? _onOutput;
+    private Action<int>? _onExited;
     private bool _disposed;
 
-    public event Action<byte[]>? Output;
-    public event Action<int>? Exited;
+    public event Action<byte[]>? Output
+    {
+        add { _onOutput += value; _outputClaimed.Set(); }
+        remove => _onOutput -= value;
+    }
+
+    public event Action<int>? Exited
+    {
+        add { _onExited += value; _exitClaimed.Set(); }
+        remove => _onExited -= value;
+    }
 
     public int ProcessId { get; }
     public bool HasExited { get; private set; }
@@ -135,6 +149,8 @@ public sealed class PseudoConsole : IDisposable
             if (_disposed) return;
             _disposed = true;
         }
+        _outputClaimed.Set();
+        _exitClaimed.Set();
         try
         {
             if (!HasExited) Process.GetProcessById(ProcessId).Kill(entireProcessTree: true);
@@ -156,9 +172,10 @@ public sealed class PseudoConsole : IDisposable
         var buffer = new byte[16 * 1024];
         try
         {
+            _outputClaimed.Wait();
             int read;
             while ((read = _output.Read(buffer, 0, buffer.Length)) > 0)
-                Output?.Invoke(buffer[..read]);
+                _onOutput?.Invoke(buffer[..read]);
         }
         catch (Exception e) when (e is IOException or ObjectDisposedException) { }
         finally
@@ -173,7 +190,8 @@ public sealed class PseudoConsole : IDisposable
         GetExitCodeProcess(_process, out var code);
         _process.Dispose();
         HasExited = true;
-        Exited?.Invoke((int)code);
+        _exitClaimed.Wait();
+        _onExited?.Invoke((int)code);
     }
 
     [StructLayout(LayoutKind.Sequential)]
