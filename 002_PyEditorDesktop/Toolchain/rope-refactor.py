@@ -26,22 +26,14 @@ def offset_of(text, line, column):
     return start + min(max(column - 1, 0), len(current.rstrip("\r\n")))
 
 
-def same_file(first, second):
-    return os.path.normcase(os.path.realpath(first)) == os.path.normcase(os.path.realpath(second))
-
-
 def reading_editor_text(root, path, text):
     """The project's file commands, with path read as the editor's text in the file's own line endings."""
     fscommands = create_fscommands(root)
     read_disk = fscommands.read
-
-    def read(target):
-        if not same_file(target, path):
-            return read_disk(target)
-        newline = "\r\n" if b"\r\n" in read_disk(target) else "\n"
-        return text.replace("\r\n", "\n").replace("\n", newline).encode("utf-8")
-
-    fscommands.read = read
+    newline = "\r\n" if b"\r\n" in read_disk(path) else "\n"
+    edited = text.replace("\r\n", "\n").replace("\n", newline).encode("utf-8")
+    key = os.path.normcase(os.path.realpath(path))
+    fscommands.read = lambda target: edited if os.path.normcase(os.path.realpath(target)) == key else read_disk(target)
     return fscommands
 
 
