@@ -719,7 +719,8 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         {
             TextFileCodec.RequireWritable(target);
             // The document may be a renamed, brand new file: the encoding is inherited from
-            // the file it was loaded from, and new files are UTF-8 with no BOM.
+            // the file it was loaded from, or from the bytes it was read as when that file is
+            // locked, and new files are UTF-8 with no BOM.
             byte[]? source = null;
             try
             {
@@ -730,6 +731,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
+                source = document.OriginalBytes;
             }
             var bytes = source is null
                 ? new UTF8Encoding(false, true).GetBytes(text)
@@ -1243,7 +1245,16 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                 {
                     continue;
                 }
-                var bytes = await File.ReadAllBytesAsync(path);
+                // A file another program still writes, locks or has just deleted waits for its next change.
+                byte[] bytes;
+                try
+                {
+                    bytes = await File.ReadAllBytesAsync(path);
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+                {
+                    continue;
+                }
                 var file = TextFileCodec.Decode(bytes, Path.GetExtension(path));
                 var text = TextFileCodec.Normalize(file.Text);
                 document.LastExternalNoticeTimeUtc = changed;
@@ -1266,13 +1277,25 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                 }
                 else if (choice == ExternalChangeChoice.ReloadFromDisk)
                 {
-                    await ReloadFromDiskAsync(document);
+                    try
+                    {
+                        await ReloadFromDiskAsync(document);
+                    }
+                    catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+                    {
+                    }
                 }
                 continue;
             }
             // Changes by other tools apply at once: the idle project has nothing of
-            // the user's to lose.
-            await ReloadFromDiskAsync(document);
+            // the user's to lose. A file that cannot be read yet waits for its next change.
+            try
+            {
+                await ReloadFromDiskAsync(document);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+            }
         }
         // The paths are drained only after the documents are handled, so paths queued meanwhile
         // wait for the next run.

@@ -241,6 +241,17 @@ public sealed class WorkspaceTests
         await Workspace.Until(() => workspace.Editor.Content == "a = 3\n");
         Assert.Equal(["external a.py False"], workspace.Ui.Asked);
         Assert.False(document.IsDirty);
+
+        // Another program still writing the file holds it locked: the change is taken once it lets go.
+        workspace.Editor.Type("a = 4\n");
+        using (var writer = new FileStream(document.Path, FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            writer.Write("a = 5\n"u8);
+            writer.Flush();
+            await Task.Delay(1000);
+        }
+        File.WriteAllText(document.Path, "a = 6\n");
+        await Workspace.Until(() => workspace.Editor.Content == "a = 6\n");
     }
 
     [Fact]
