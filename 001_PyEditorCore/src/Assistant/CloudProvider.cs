@@ -93,11 +93,11 @@ sealed class CloudProvider : IAssistantProvider
             request.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
         }
         request.Headers.Accept.Add(new("text/event-stream"));
-        Authenticate(request);
-        // Disposes the request once enumeration ends, whether by completion, exception or the
-        // caller stopping early; it is only created here because the request object is built in
-        // two branches above.
+        // Disposes the request once enumeration ends, whether by completion, exception (a missing
+        // key included) or the caller stopping early; it is only created here because the request
+        // object is built in two branches above.
         using var sentRequest = request;
+        Authenticate(request);
 
         // ResponseHeadersRead returns as soon as headers arrive so the body can be read as it
         // streams; without it the whole reply would be buffered before the first piece is yielded.
