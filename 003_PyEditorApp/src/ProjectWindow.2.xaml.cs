@@ -34,7 +34,11 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
     public async System.Threading.Tasks.Task CheckDependenciesAsync(bool afterFailedRun = false)
     {
         var (ready, prompt) = await Workspace.CheckDependenciesAsync(afterFailedRun);
-        if (ready) return;
+        if (ready)
+        {
+            DependencyBar.IsOpen = false;
+            return;
+        }
         // No prompt while not ready means nothing new to ask; the bar is closed only once no
         // dependencies remain missing, so a still-relevant warning stays visible.
         if (prompt is null)

@@ -143,7 +143,14 @@ public sealed partial class ProjectWindow
         // hides.
         if (hidden.Contains(_layout.LeftTool)) // Project itself can't be hidden
         {
+            // Only the tool is replaced: a collapsed left column stays collapsed.
+            var leftVisible = _layout.LeftVisible;
             ShowLeft("project");
+            if (!leftVisible)
+            {
+                _layout.LeftVisible = false;
+                ApplyLayout();
+            }
         }
         // A hidden right tool closes the right column instead of picking another tool.
         if (_layout.RightVisible && hidden.Contains(_layout.RightTool))
@@ -156,7 +163,14 @@ public sealed partial class ProjectWindow
             // none is left the dock closes.
             if (_dockTools.Keys.FirstOrDefault(id => !IsPanelEnabled(hidden, id)) is { } first)
             {
+                // Only the tool is swapped: a closed dock stays closed.
+                var dockVisible = _layout.BottomVisible;
                 ShowDock(first);
+                if (!dockVisible)
+                {
+                    _layout.BottomVisible = false;
+                    ApplyLayout();
+                }
             }
             else
             {

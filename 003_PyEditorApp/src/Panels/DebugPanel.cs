@@ -91,7 +91,7 @@ public sealed class DebugPanel : UserControl, IDisposable
                 var expression = _evaluate.Text.Trim();
                 _evaluate.Text = "";
                 try { _console.AppendLine(">>> " + expression + "\n" + await _session.EvaluateAsync(expression, _frameId)); }
-                catch (DapException ex) { _console.AppendLine(">>> " + expression + "\n" + ex.Message); }
+                catch (Exception ex) when (ex is DapException or IOException or ObjectDisposedException) { _console.AppendLine(">>> " + expression + "\n" + ex.Message); }
             }
         };
         _model.BreakpointsChanged += () =>
@@ -419,6 +419,9 @@ public sealed class DebugPanel : UserControl, IDisposable
         row.IsExpanded = true;
         // Expansion is capped at 500 children so large containers do not flood the list.
         var children = (await _session.VariablesAsync(row.Reference)).Take(500);
+        // Selecting another frame meanwhile refills the list, so the row is looked up again.
+        index = _variables.IndexOf(row);
+        if (index < 0) return;
         // Inserting at the same index in reverse order leaves the children in adapter order
         // directly below the parent; for A, B, C, C goes in first and A ends up first.
         foreach (var child in children.Reverse())

@@ -54,7 +54,8 @@ public sealed class GitPanel : UserControl, IFocusablePanel
                 _diff.Text = await _model.Git.ShowCommitAsync(row.Commit.Hash);
             };
 
-        _message.KeyDown += (_, e) =>
+        // The multi-line box takes Enter itself, so Ctrl+Enter is caught before it does.
+        _message.PreviewKeyDown += (_, e) =>
         {
             var ctrl = InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Control)
                 .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);

@@ -53,13 +53,15 @@ public sealed class LearnPanel : UserControl
             IsItemClickEnabled = true,
             SelectionMode = ListViewSelectionMode.None
         };
-        list.ItemClick += (_, e) =>
+        list.ItemClick += async (_, e) =>
         {
             if (e.ClickedItem is LearnRow row)
             {
                 // Rows carry only the source path, so the catalog item is found again by path; two
-                // items sharing a path would always open the first.
-                _ = OpenAsync(_items.First(i => i.SourcePath == row.Path));
+                // items sharing a path would always open the first. A copy that fails (a missing
+                // source, a read-only project folder) is reported.
+                try { await OpenAsync(_items.First(i => i.SourcePath == row.Path)); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await Dialogs.ShowMessageAsync(XamlRoot, row.Title, ex.Message); }
             }
         };
         if (kind == LearnItemKind.Example)

@@ -665,8 +665,9 @@ public sealed class PackagesPanel : UserControl
         }
         await RunPipAsync(AppText.F($"Installing {requirement}…"),
             PackageManager.InstallAsync(python, requirement, upgrade));
-        // The input box is cleared only after pip finishes, whether or not it succeeded.
-        _requirement.Text = "";
+        // The input box is cleared only after pip finishes, whether or not it succeeded, and only
+        // when it holds the requirement installed (not for an Upgrade from the list).
+        if (_requirement.Text.Trim() == requirement) _requirement.Text = "";
     }
 
     private async Task UninstallAsync(string name)

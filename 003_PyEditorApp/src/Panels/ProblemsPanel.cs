@@ -100,8 +100,9 @@ public sealed class ProblemsPanel : UserControl
         Grid.SetRow(list, 1);
 
         // ProblemsChanged may be raised off the UI thread, and _rows is bound to the ListView, so
-        // the refresh is queued on this control's dispatcher.
-        _model.ProblemsChanged += () => DispatcherQueue.TryEnqueue(Refresh);
+        // the refresh is then queued on this control's dispatcher. On the UI thread it runs at
+        // once, before RunAsync writes the tool's own summary.
+        _model.ProblemsChanged += () => { if (DispatcherQueue.HasThreadAccess) Refresh(); else DispatcherQueue.TryEnqueue(Refresh); };
         // Only the Current File filter depends on the selected file, so a selection change
         // refreshes the list only while that filter (index 3) is chosen.
         _model.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(WorkspaceModel.Selected) && _filter.SelectedIndex == 3) Refresh(); };

@@ -25,6 +25,7 @@ public sealed class StructurePanel : UserControl
 	private readonly ObservableCollection<OutlineRow> _rows = new();
 	private readonly TextBlock _empty = Ui.Caption(AppText.T("Open a Python file to see its structure."), true);
 	private Debouncer? _refresh;
+	private int _generation;
 
 	public StructurePanel(ProjectWindow window)
 	{
@@ -83,6 +84,7 @@ public sealed class StructurePanel : UserControl
 		// Rows are cleared before the awaits, so the list stays empty while the file is read and
 		// parsed.
 		_rows.Clear();
+		var generation = ++_generation;
 
 		var document = _model.Selected;
 		if (document is not { IsPython: true })
@@ -96,6 +98,11 @@ public sealed class StructurePanel : UserControl
 		// so that part stays here.
 		var text = await _model.TextOfAsync(document) ?? "";
 		var items = await Task.Run(() => PythonOutline.Parse(text));
+		// A later refresh started meanwhile owns the rows.
+		if (generation != _generation)
+		{
+			return;
+		}
 
 		Add(items, 0);
 

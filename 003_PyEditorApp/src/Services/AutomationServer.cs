@@ -478,9 +478,9 @@ public static class AutomationServer
 					if (argument == "layout" && dialog is Views.LocalHistoryDialog helpDialog) return helpDialog.LayoutState;
 					if (argument == "accessibility") return AccessibilityInspection.Read(dialog);
 					if (argument == "info") return new { Title = dialog.Title?.ToString(), Content = (dialog.Content as TextBlock)?.Text ?? dialog.Content?.ToString(), Texts = DialogTexts(dialog), dialog.PrimaryButtonText, dialog.SecondaryButtonText, dialog.CloseButtonText, Bounds = DialogBounds(dialog) };
-                    // Unknown arguments map to an empty name, which matches no named button, so
-                    // the search ends in "dialog button not found".
-                    string buttonName = argument switch { "primary" => "PrimaryButton", "secondary" => "SecondaryButton", "close" => "CloseButton", _ => "" };
+                    // Unknown arguments map to no name, which matches no button, not even an unnamed
+                    // one, so the search ends in "dialog button not found".
+                    string? buttonName = argument switch { "primary" => "PrimaryButton", "secondary" => "SecondaryButton", "close" => "CloseButton", _ => null };
 					// Breadth-first and iterative, so deep templates cannot overflow the stack.
 					// The button is pressed through its automation invoke pattern, as assistive
 					// technology would.

@@ -30,9 +30,10 @@ public static class WindowChrome {
             appWindow.TitleBar.PreferredHeightOption = tallTitleBar ? TitleBarHeightOption.Tall : TitleBarHeightOption.Standard;
         }
         ApplyTitleBarColors(window);
-        // The handler holds a reference to the window and is never removed, so each configured
-        // window stays subscribed to theme changes.
-        ThemeService.Changed += () => ApplyTitleBarColors(window);
+        // The handler holds a reference to the window, so it is removed when the window closes.
+        Action applyColors = () => ApplyTitleBarColors(window);
+        ThemeService.Changed += applyColors;
+        window.Closed += (_, _) => ThemeService.Changed -= applyColors;
         if (appWindow.Presenter is OverlappedPresenter presenter) {
             presenter.PreferredMinimumWidth = Scale(window, minWidth);
             presenter.PreferredMinimumHeight = Scale(window, minHeight);

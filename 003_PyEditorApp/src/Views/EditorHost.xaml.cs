@@ -122,6 +122,8 @@ public sealed partial class EditorHost : UserControl, IEditorSurface
         // as closed and returns early.
         _closed = true;
         _ace.Close();
+        // Closing the web view ends its browser process and releases its handlers.
+        _web.Close();
     }
 
     private async Task InitializeAsync()

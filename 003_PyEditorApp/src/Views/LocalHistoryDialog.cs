@@ -26,6 +26,7 @@ public sealed class LocalHistoryDialog : ContentDialog
     private readonly TextBlock _notice = Ui.Caption("");
     private readonly Grid _grid = new() { ColumnSpacing = 12 };
     private string _current = "";
+    private Panels.HistoryRow? _shown;
 
     public LocalHistoryDialog(WorkspaceModel model, EditorDocument document)
     {
@@ -142,12 +143,15 @@ public sealed class LocalHistoryDialog : ContentDialog
 
     private async System.Threading.Tasks.Task ShowDiffAsync(Panels.HistoryRow row)
     {
+        _shown = row;
         string saved = await System.Threading.Tasks.Task.Run(() =>
             AppServices.History.Content(row.Snapshot.ContentHash, _document.Path, _model.Project.Root));
         // Long files: keep the UI responsive rather than diffing thousands of lines on the
         // dispatcher thread.
         string diff = await System.Threading.Tasks.Task.Run(() =>
             Core.Text.LineDiff.Unified(saved, _current, _document.Name + " (" + row.When + ")", _document.Name + " (current)"));
+        // A row selected meanwhile shows its own diff.
+        if (_shown != row) return;
         _status.Text = diff.Length == 0
             ? AppText.T("This version is identical to the current text.")
             : AppText.T("Lines starting with − exist only in the saved version; + only in the current text.");

@@ -268,11 +268,15 @@ public sealed class ProjectSettingsDialog : ContentDialog
                 if(validation is not null) throw new ProjectConfigurationException(validation);
                 // Records are replaced, not mutated: the new instance goes into the same slot and
                 // becomes the one being edited, so the next Save and Remove find it by reference.
+                var renamed = updated.Name != editing.Name;
                 _state.RunConfigurations[index] = updated;
                 editing = updated;
                 error.Text = "";
+                // The list holds a snapshot of the names, so a new name is listed again.
+                if(renamed) { var selected = list.SelectedIndex; Load(); list.SelectedIndex = selected; }
             }
-            catch(ProjectConfigurationException exception) { error.Text = exception.Message; }
+            // A key given on two environment lines fails ToDictionary with an ArgumentException.
+            catch(Exception exception) when (exception is ProjectConfigurationException or ArgumentException) { error.Text = exception.Message; }
         }
         // One handler is shared by every field, so leaving any of them saves the whole entry at
         // once. A field that fails validation keeps the user's text on screen rather than

@@ -178,6 +178,8 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                 if (AppServices.Settings.Current.AutoSave) await SaveAsync(previous);
                 else previous.Buffer = await Editor.GetContentAsync();
             }
+            // A tab undone back to its saved text drops the text parked while it was dirty.
+            else if (previous is { IsDirty: false }) previous.Buffer = null;
 
             Selected = document;
 

@@ -711,9 +711,9 @@ internal static class SettingsPages
                         AppText.T("Sign Out"), destructive: true)) { return; }
                     var result = await GitHubCli.SignOutAsync(gh, account);
                     // A failed sign-out keeps GitHub CLI's message, and the list is still
-                    // refreshed.
-                    if (!result.Succeeded) { status.Text = result.CombinedOutput.Trim(); }
+                    // refreshed; the message is set after the reload, which clears the status.
                     await Reload();
+                    if (!result.Succeeded) { status.Text = result.CombinedOutput.Trim(); }
                 }));
 
                 accounts.Children.Add(SettingsUi.Row("\uE77B",
@@ -744,12 +744,14 @@ internal static class SettingsPages
                 await process.DisposeAsync();
                 signIn.IsEnabled = true;
                 // A failure message is added only if the status is still empty, so the
-                // one-time-code instructions are not overwritten.
-                if (exit != 0 && status.Text.Length == 0)
+                // one-time-code instructions are not overwritten. It is set after the reload,
+                // which clears the status.
+                var failed = exit != 0 && status.Text.Length == 0;
+                await Reload();
+                if (failed)
                 {
                     status.Text = AppText.T("GitHub sign-in did not complete.");
                 }
-                await Reload();
             };
             accounts.Children.Add(SettingsUi.Block(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children =
             {
