@@ -1,5 +1,5 @@
 using System.Text;
-using PyEditor.Search;
+using PyEditor.Core.Search;
 
 namespace PyEditor.Tests;
 

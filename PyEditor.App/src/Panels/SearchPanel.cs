@@ -7,9 +7,9 @@ using PyEditor.App.Controls;
 using PyEditor.App.Services;
 using PyEditor.App.Views;
 using PyEditor.Core.Localization;
+using PyEditor.Core.Search;
 using PyEditor.Core.Tools;
 using PyEditor.Desktop;
-using PyEditor.Search;
 using Windows.System;
 
 namespace PyEditor.App.Panels;

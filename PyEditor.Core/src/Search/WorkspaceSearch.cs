@@ -4,7 +4,7 @@ using PyEditor.Core.Localization;
 using PyEditor.Core.Projects;
 using PyEditor.Core.Text;
 
-namespace PyEditor.Search;
+namespace PyEditor.Core.Search;
 
 /// <summary>
 /// How a search reads its query and which files it looks at. Include and Exclude are glob lists
