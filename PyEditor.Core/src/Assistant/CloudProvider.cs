@@ -109,7 +109,7 @@ sealed class CloudProvider : IAssistantProvider
         }
         var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var reader = new StreamReader(stream);
-        var sawText = false;
+        var sawEvent = false;
         while (await reader.ReadLineAsync(cancellationToken) is { } line)
         {
             if (!line.StartsWith("data:", StringComparison.Ordinal)) continue;
@@ -120,7 +120,7 @@ sealed class CloudProvider : IAssistantProvider
             if (payload == "[DONE]") yield break;
             // Set for any non-empty data event, even one carrying no text, so a Gemini reply made
             // only of metadata events still counts as having started.
-            sawText = true;
+            sawEvent = true;
             var (delta, done) = ParseEvent(payload);
             if (!string.IsNullOrEmpty(delta)) yield return delta!;
             if (done) yield break;
@@ -128,7 +128,7 @@ sealed class CloudProvider : IAssistantProvider
         // Only Anthropic marks completion with a message_stop event; Gemini's stream just ends, so
         // for Gemini a clean end counts as complete once any data event arrived, while an empty
         // stream is still treated as cut short.
-        if (_id != AssistantProviderId.Gemini || !sawText)
+        if (_id != AssistantProviderId.Gemini || !sawEvent)
             throw new AssistantProviderException(AppText.F($"{DisplayName} response ended before completion."));
     }
     internal (string? Text, bool Done) ParseEvent(string payload)

@@ -5,15 +5,15 @@ namespace PyEditor.Core.Projects;
 /// <summary>Creates directly imported files or folders without partial output.</summary>
 public static class ProjectImport
 {
-    /// <summary>Copies a source into a collision-free destination direction, never moving the original item.</summary>
+    /// <summary>Copies a source into a collision-free destination, never moving the original item.</summary>
     public static string Copy(string source, string parent, string projectRoot)
     {
         if (!Directory.Exists(projectRoot)) throw new DirectoryNotFoundException(ProjectLocation.MissingMessage);
         if (!Directory.Exists(parent)) throw new DirectoryNotFoundException("The import destination no longer exists.");
         // Both paths are canonicalised before comparison so links or differing spellings cannot
         // place the destination outside the project.
-        var directionPath = GitPaths.CanonicalPath(parent); var projectPath = GitPaths.CanonicalPath(projectRoot);
-        if (!ProjectPaths.PathsEqual(directionPath, projectPath) && !ProjectPaths.IsInside(directionPath, projectPath))
+        var parentPath = GitPaths.CanonicalPath(parent); var projectPath = GitPaths.CanonicalPath(projectRoot);
+        if (!ProjectPaths.PathsEqual(parentPath, projectPath) && !ProjectPaths.IsInside(parentPath, projectPath))
             throw new IOException("Choose an import destination inside the project.");
 
         source = ProjectPaths.Normalize(source);
@@ -24,7 +24,7 @@ public static class ProjectImport
             var sourcePath = GitPaths.CanonicalPath(source);
             // Copying a folder into itself or a descendant would keep finding the copy while
             // enumerating it.
-            if (ProjectPaths.PathsEqual(directionPath, sourcePath) || ProjectPaths.IsInside(directionPath, sourcePath))
+            if (ProjectPaths.PathsEqual(parentPath, sourcePath) || ProjectPaths.IsInside(parentPath, sourcePath))
                 throw new IOException(PyEditor.Core.Localization.AppText.T("A folder cannot be imported inside itself."));
         }
         // The staging name sits in the destination folder so the final rename stays on one volume

@@ -62,9 +62,9 @@ public sealed class ToolRunner
     {
         // The project environment's ruff is preferred only in ProjectEnvironment mode; otherwise,
         // or when the file is absent, the bundled ruff is used, which may be null.
-        var env = Path.Combine(_project.EnvironmentPath, "Scripts", "ruff.exe");
-        if (_interpreter.Mode == InterpreterMode.ProjectEnvironment && File.Exists(env))
-            return env;
+        var projectRuff = Path.Combine(_project.EnvironmentPath, "Scripts", "ruff.exe");
+        if (_interpreter.Mode == InterpreterMode.ProjectEnvironment && File.Exists(projectRuff))
+            return projectRuff;
         return _toolchain.Ruff;
     }
 
