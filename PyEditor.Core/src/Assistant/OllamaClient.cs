@@ -166,7 +166,7 @@ public sealed class OllamaClient
     /// <param name="line">One JSON event from the pull stream.</param>
     public static OllamaPullProgress ParsePullEvent(string line)
     {
-        using var document = System.Text.Json.JsonDocument.Parse(line);
+        using var document = JsonDocument.Parse(line);
         var root = document.RootElement;
         // An "error" key with an empty string is not treated as a failure. Only a non-empty
         // message throws, and it throws before any progress is reported for that line.
@@ -182,8 +182,8 @@ public sealed class OllamaClient
         // A line without "status" falls back to a localized "Downloading", so every reported event
         // carries a non-null status.
         return new OllamaPullProgress(status ?? AppText.T("Downloading"),
-            c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetInt64() : null,
-            t.ValueKind == System.Text.Json.JsonValueKind.Number ? t.GetInt64() : null);
+            c.ValueKind == JsonValueKind.Number ? c.GetInt64() : null,
+            t.ValueKind == JsonValueKind.Number ? t.GetInt64() : null);
     }
 
     /// <summary>Removes a model and frees its disk. Deleting one that is not installed is an error.</summary>

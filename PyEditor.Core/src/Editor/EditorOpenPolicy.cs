@@ -1,3 +1,5 @@
+using PyEditor.Core.Localization;
+
 namespace PyEditor.Core.Editor;
 
 public static class EditorOpenPolicy
@@ -7,7 +9,7 @@ public static class EditorOpenPolicy
     /// </summary>
     public const long NotebookEditorLimit = 1024 * 1024;
 
-    public static string NotebookPreviewNotice => PyEditor.Core.Localization.AppText.T("This notebook is larger than 1 MB; showing Preview only");
+    public static string NotebookPreviewNotice => AppText.T("This notebook is larger than 1 MB; showing Preview only");
 
     /// <summary>
     /// Only .ipynb files are limited by size, so any other extension loads whatever its size.

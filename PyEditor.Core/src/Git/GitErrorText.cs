@@ -1,8 +1,10 @@
+using PyEditor.Core.Localization;
+
 namespace PyEditor.Core.Git;
 
 public static class GitErrorText
 {
-    private static string LockGuidance => PyEditor.Core.Localization.AppText.T("Close any Git operation or commit editor first. If no Git process is running and the lock is stale, remove the named index.lock file manually, then retry.");
+    private static string LockGuidance => AppText.T("Close any Git operation or commit editor first. If no Git process is running and the lock is stale, remove the named index.lock file manually, then retry.");
     /// <summary>
     /// Guidance is appended only once: text already containing it is returned unchanged. The lock
     /// check ignores case, the duplicate check does not.
@@ -15,5 +17,5 @@ public static class GitErrorText
     /// The partial-folder warning appears only when the caller reports that the destination exists.
     /// </summary>
     public static string CloneFailure(string output, string destination, bool exists) =>
-        PyEditor.Core.Localization.AppText.T("Clone failed.\n") + Describe(output.Trim()) + (exists ? PyEditor.Core.Localization.AppText.F($"\nA partial folder may remain at {destination}. Inspect it and choose a different location, or remove that incomplete folder before retrying.") : "");
+        AppText.T("Clone failed.\n") + Describe(output.Trim()) + (exists ? AppText.F($"\nA partial folder may remain at {destination}. Inspect it and choose a different location, or remove that incomplete folder before retrying.") : "");
 }

@@ -1,3 +1,5 @@
+using PyEditor.Core.Localization;
+
 namespace PyEditor.Core.Git;
 
 public static class GitMarkerDescriptions
@@ -8,15 +10,15 @@ public static class GitMarkerDescriptions
     /// </summary>
     public static string Describe(string marker) => marker switch
     {
-        "M" => PyEditor.Core.Localization.AppText.T("modified"),
-        "A" => PyEditor.Core.Localization.AppText.T("added"),
-        "D" => PyEditor.Core.Localization.AppText.T("deleted"),
-        "?" or "U" => PyEditor.Core.Localization.AppText.T("untracked"),
-        "R" => PyEditor.Core.Localization.AppText.T("renamed"),
-        "!" => PyEditor.Core.Localization.AppText.T("conflicted"),
-        "•" => PyEditor.Core.Localization.AppText.T("contains changes"),
-        "C" => PyEditor.Core.Localization.AppText.T("copied"),
-        "T" => PyEditor.Core.Localization.AppText.T("type changed"),
+        "M" => AppText.T("modified"),
+        "A" => AppText.T("added"),
+        "D" => AppText.T("deleted"),
+        "?" or "U" => AppText.T("untracked"),
+        "R" => AppText.T("renamed"),
+        "!" => AppText.T("conflicted"),
+        "•" => AppText.T("contains changes"),
+        "C" => AppText.T("copied"),
+        "T" => AppText.T("type changed"),
         _ => ""
     };
 }

@@ -1,4 +1,5 @@
 using PyEditor.Core.Processes;
+using PyEditor.Core.Localization;
 
 namespace PyEditor.Core.Git;
 
@@ -10,8 +11,8 @@ public static class GitSummaries
         // Both spellings of Git's up-to-date message are matched, compared after trimming. Any
         // other output, including empty, reports a generic completion.
         return output is "Already up to date." or "Already up-to-date."
-            ? PyEditor.Core.Localization.AppText.T("Already up to date.")
-            : PyEditor.Core.Localization.AppText.T("Pull completed");
+            ? AppText.T("Already up to date.")
+            : AppText.T("Pull completed");
     }
 
     /// <summary>
@@ -19,8 +20,8 @@ public static class GitSummaries
     /// blank output falls back to the translated label.
     /// </summary>
     public static string Fetch(ProcessResult result) => string.IsNullOrWhiteSpace(result.CombinedOutput)
-        ? PyEditor.Core.Localization.AppText.T("Fetch completed") : result.CombinedOutput.Trim();
+        ? AppText.T("Fetch completed") : result.CombinedOutput.Trim();
 
     public static string Push(ProcessResult result)
-        => PyEditor.Core.Localization.AppText.T("Push completed");
+        => AppText.T("Push completed");
 }

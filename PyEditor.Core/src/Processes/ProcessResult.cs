@@ -11,5 +11,5 @@ public sealed record ProcessResult(int ExitCode, string StandardOutput, string S
     /// <summary>Standard output followed by standard error, for tools that report on either stream.</summary>
     public string CombinedOutput => string.IsNullOrEmpty(StandardError) ? StandardOutput
         : string.IsNullOrEmpty(StandardOutput) ? StandardError
-        : StandardOutput.TrimEnd('\r', '\n') + System.Environment.NewLine + StandardError;
+        : StandardOutput.TrimEnd('\r', '\n') + Environment.NewLine + StandardError;
 }

@@ -1,4 +1,5 @@
 using PyEditor.Core.Git;
+using PyEditor.Core.Localization;
 
 namespace PyEditor.Core.Projects;
 
@@ -25,7 +26,7 @@ public static class ProjectImport
             // Copying a folder into itself or a descendant would keep finding the copy while
             // enumerating it.
             if (ProjectPaths.PathsEqual(parentPath, sourcePath) || ProjectPaths.IsInside(parentPath, sourcePath))
-                throw new IOException(PyEditor.Core.Localization.AppText.T("A folder cannot be imported inside itself."));
+                throw new IOException(AppText.T("A folder cannot be imported inside itself."));
         }
         // The staging name sits in the destination folder so the final rename stays on one volume
         // and no item appears under a real name until it is complete.

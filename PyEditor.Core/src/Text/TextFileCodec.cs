@@ -112,7 +112,7 @@ public static class TextFileCodec
         // Update existing lines in place so formatting, comments and unrelated lines are not rewritten.
         var builder = new StringBuilder();
         var lines = edited.Split('\n');
-        foreach (var line in Core.Text.LineDiff.Compute(Normalize(metadata.Text), edited))
+        foreach (var line in LineDiff.Compute(Normalize(metadata.Text), edited))
             if (line.Kind != DiffLineKind.Removed)
             {
                 builder.Append(line.Text);
