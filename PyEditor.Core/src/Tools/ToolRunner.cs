@@ -52,10 +52,9 @@ public sealed class ToolRunner
             env["PYTHONPATH"] = (env.TryGetValue("PYTHONPATH", out var existing) && existing is not null ? existing + Path.PathSeparator : "")
                 + _toolchain.PythonPath;
         }
-        var exe = _interpreter.Executable!;
         var args = new List<string> { "-m", module };
         args.AddRange(arguments);
-        return (new ProcessCommand(exe, args) { WorkingDirectory = _project.Root, Environment = env }, null);
+        return (new ProcessCommand(_interpreter.Executable!, args) { WorkingDirectory = _project.Root, Environment = env }, null);
     }
 
     public string? RuffExecutable()
