@@ -7,10 +7,10 @@ public static class MarkdownPreviewHtml
     /// The page runs its scripts from the library host, then posts a ready message so that render
     /// calls wait until pyPreviewRender exists.
     /// </summary>
-    public static string RendererPage => """
+    public static string RendererPage => $$"""
         <!doctype html><html><head><meta charset="utf-8">
-        <script src="https://pyeditor-markdown.local/lib/markdown-it.min.js"></script>
-        <script src="https://pyeditor-markdown.local/highlight/highlight.min.js"></script>
+        <script src="https://{{PreviewResources.LibraryHost}}/lib/markdown-it.min.js"></script>
+        <script src="https://{{PreviewResources.LibraryHost}}/highlight/highlight.min.js"></script>
         </head><body><script>
         (() => {
           const escape = s => s.replace(/&/g,'&amp;').replace(/</g,'&lt;').replace(/>/g,'&gt;');
