@@ -11,7 +11,7 @@ public static class AssistantProviders
     /// No client timeout here; a request lasts until its own cancellation.
     /// </summary>
     private static readonly HttpClient SharedClient = new() { Timeout = Timeout.InfiniteTimeSpan };
-    /// <param name="http">Test seam — собственный HttpClient вместо общего.</param>
+    /// <param name="http">Test seam: a client of its own instead of the shared one.</param>
     public static IAssistantProvider Create(AssistantProviderId id, AppSettings settings, Func<string> apiKey, HttpClient? http = null)
     {
         http ??= SharedClient;
@@ -27,7 +27,7 @@ public static class AssistantProviders
         _ => "https://console.anthropic.com/settings/keys",
     };
 
-    /// <summary>Prompt + ограниченный текущий файл + история. Общий для чата, шагов и деревьев ответов.</summary>
+    /// <summary>The system prompt with the bounded current file, then the history.</summary>
     public static List<AssistantMessage> BuildConversation(
         IEnumerable<AssistantMessage> history,
         string? projectName,
@@ -50,7 +50,7 @@ public static class AssistantProviders
         return messages;
     }
 
-    /// <summary>Содержимое всех fenced-блоков ответа в порядке появления.</summary>
+    /// <summary>The contents of every fenced block of a reply, in the order they appear.</summary>
     public static IReadOnlyList<string> CodeBlocks(string markdown)
     {
         var blocks = new List<string>();
