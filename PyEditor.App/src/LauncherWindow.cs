@@ -129,7 +129,7 @@ public sealed class LauncherWindow : Window
     /// <summary>Clones into <paramref name="folder"/> and opens the clone; git's output is shown when it fails.</summary>
     public async Task CloneRepositoryAsync(string repository, string folder)
     {
-        var clone = await RuntimeSummary.CloneAsync(repository, folder);
+        var clone = await RepositoryCloner.CloneAsync(repository, folder);
         if (clone.Result.Succeeded)
             WindowManager.OpenProject(clone.Folder);
         else

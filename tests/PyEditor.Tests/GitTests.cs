@@ -65,7 +65,7 @@ public sealed class GitTests
         Directory.CreateDirectory(bare);
         Assert.True((await new GitClient(bare).RunAsync(["init", "--bare"])).Succeeded);
 
-        var first = await RuntimeSummary.CloneAsync(bare, Path.Combine(folder.Path, "first"));
+        var first = await RepositoryCloner.CloneAsync(bare, Path.Combine(folder.Path, "first"));
         Assert.True(first.Result.Succeeded, first.Result.CombinedOutput);
         var alice = new GitClient(first.Folder);
         File.WriteAllText(Path.Combine(first.Folder, "app.py"), "print('v1')\n");
@@ -75,7 +75,7 @@ public sealed class GitTests
         Assert.True((await alice.PushAsync(setUpstream: status.Upstream is null, status.Branch)).Succeeded);
         Assert.Equal(0, (await alice.StatusAsync()).Ahead);
 
-        var second = await RuntimeSummary.CloneAsync(bare, Path.Combine(folder.Path, "second"));
+        var second = await RepositoryCloner.CloneAsync(bare, Path.Combine(folder.Path, "second"));
         Assert.Equal("print('v1')\n", File.ReadAllText(Path.Combine(second.Folder, "app.py")));
 
         File.WriteAllText(Path.Combine(first.Folder, "app.py"), "print('v2')\n");
@@ -93,7 +93,7 @@ public sealed class GitTests
         Assert.Equal("print('v2')\n", File.ReadAllText(Path.Combine(second.Folder, "app.py")));
         Assert.Equal("Already up to date.", GitSummaries.Pull(await bob.PullAsync()));
 
-        var again = await RuntimeSummary.CloneAsync(bare, second.Folder);
+        var again = await RepositoryCloner.CloneAsync(bare, second.Folder);
         Assert.False(again.Result.Succeeded);
         Assert.Contains("already exists", again.Result.CombinedOutput);
     }

@@ -390,7 +390,7 @@ public static class AutomationServer
 			case "clone":
 				if (window == null) return new { Error = "no project window" };
 				string[] cloneParts = argument.Split('|', 2);
-				var clone = await PyEditor.Desktop.RuntimeSummary.CloneAsync(cloneParts[0], cloneParts[1]);
+				var clone = await PyEditor.Desktop.RepositoryCloner.CloneAsync(cloneParts[0], cloneParts[1]);
 				return new { Success = clone.Result.Succeeded, clone.Folder, Output = clone.Result.CombinedOutput };
 			case "terminal-new":
 				if (window == null) return new { Error = "no project window" };

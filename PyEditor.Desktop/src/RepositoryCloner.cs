@@ -7,7 +7,7 @@ namespace PyEditor.Desktop;
 public sealed record CloneResult(ProcessResult Result, string Folder);
 
 /// <summary>The Git-backed jobs the launcher offers before any project is open.</summary>
-public static class RuntimeSummary
+public static class RepositoryCloner
 {
     /// <summary>
     /// Clones <paramref name="url"/> into <paramref name="folder"/>, which Git creates and which
