@@ -62,7 +62,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         var names = missing.Count <= 3
             ? string.Join(", ", missing)
             : $"{string.Join(", ", missing.Take(3))} and {missing.Count - 3} more";
-        var copy = missing.Count == 1 ? AppText.T("is") : AppText.T("are");
+        var verb = missing.Count == 1 ? AppText.T("is") : AppText.T("are");
         // The blocked list is only built for a win32 interpreter; any other interpreter always
         // gets an empty list and an installable prompt.
         var blocked = interpreter.Executable is { } located && Win32Wheels.IsWin32Interpreter(located)
@@ -71,10 +71,10 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         // With any blocked package the prompt carries the win32 explanation, and its second
         // argument turns false so no install is offered.
         var message = blocked.Count > 0
-            ? AppText.F($"{names} {copy} not installed in {interpreter.Description}. {string.Join(", ", blocked)}: {Win32Wheels.Explanation}")
+            ? AppText.F($"{names} {verb} not installed in {interpreter.Description}. {string.Join(", ", blocked)}: {Win32Wheels.Explanation}")
             : interpreter.Mode is InterpreterMode.ProjectEnvironment or InterpreterMode.Custom
-                ? AppText.F($"{names} {copy} not installed in {interpreter.Description}.")
-                : AppText.F($"{names} {copy} not installed in {interpreter.Description}. Py Editor creates a project .venv and installs the project's dependencies there.");
+                ? AppText.F($"{names} {verb} not installed in {interpreter.Description}.")
+                : AppText.F($"{names} {verb} not installed in {interpreter.Description}. Py Editor creates a project .venv and installs the project's dependencies there.");
         return (false, new DependencyPrompt(message, blocked.Count == 0));
     }
 
@@ -546,10 +546,10 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         if (File.Exists(document.Path)
             && File.GetLastWriteTimeUtc(document.Path) != document.LastWriteTimeUtc)
         {
-            var on_disk = TextFileCodec.Normalize(TextFileCodec.Decode(await File.ReadAllBytesAsync(document.Path), Path.GetExtension(document.Path)).Text);
+            var onDisk = TextFileCodec.Normalize(TextFileCodec.Decode(await File.ReadAllBytesAsync(document.Path), Path.GetExtension(document.Path)).Text);
             // A new timestamp with the same content, as from a touch, is not a conflict and the
             // save goes on.
-            if (on_disk != document.SavedText)
+            if (onDisk != document.SavedText)
             {
                 var choice = await _ui.AskExternalChangeAsync(document.Name, saving: true);
                 if (choice == ExternalChangeChoice.ReloadFromDisk)
@@ -563,7 +563,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                 }
                 // Overwrite: the choice stays valid, but the baseline must follow the disk
                 // so the later conflict check and the change bar are not fooled.
-                document.SavedText = on_disk;
+                document.SavedText = onDisk;
                 document.OriginalBytes = await File.ReadAllBytesAsync(document.Path);
             }
         }
@@ -1073,13 +1073,13 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                 .Select(p => ProjectPaths.PathsEqual(p, path) ? target : target + p[path.Length..]))
                 .Distinct(ProjectPaths.PathComparer)
                 .ToList();
-            if (BreakpointPathsChanged is { } strictHandler)
+            if (BreakpointPathsChanged is { } handlers)
             {
                 // Each handler is awaited in turn, so every one finishes before BreakpointsChanged
                 // is raised.
-                foreach (Func<IReadOnlyList<string>, Task> moved in strictHandler.GetInvocationList())
+                foreach (Func<IReadOnlyList<string>, Task> handler in handlers.GetInvocationList())
                 {
-                    await moved(changedPaths);
+                    await handler(changedPaths);
                 }
             }
             BreakpointsChanged?.Invoke();
