@@ -325,10 +325,9 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         // The flag is cleared in finally, so a failed switch never leaves saves unable to
         // reselect.
         _switching = true;
-        var previouslySelected = Selected;
+        var previous = Selected;
         try
         {
-            var previous = Selected;
             // Switching away must keep the previous file's changes, saving them first
             // when auto save is on, so nothing is lost or applied to the wrong file.
             if (previous is not null && !previous.IsImage && !ReferenceEquals(previous, document)
@@ -372,8 +371,8 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
                 // tab selected.
                 if (text is null)
                 {
-                    Selected = previouslySelected;
-                    if (previouslySelected is null)
+                    Selected = previous;
+                    if (previous is null)
                     {
                         Editor.ShowPlaceholder();
                     }
