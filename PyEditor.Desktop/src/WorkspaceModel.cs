@@ -39,7 +39,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
         var interpreter = Interpreter;
         var missing = interpreter.Executable is { } executable
             ? await ProjectDependencies.MissingAsync(Project.Root, executable)
-            : (IReadOnlyList<string>)[];
+            : [];
         // A newer check started while this one awaited the interpreter: its list wins, so this
         // result is dropped and no prompt is raised.
         if (check != _dependencyCheck)
