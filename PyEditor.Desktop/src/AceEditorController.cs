@@ -119,8 +119,8 @@ public sealed class AceEditorController
             return;
         // Malformed JSON and unparseable messages are dropped silently, so a faulty page script
         // cannot throw into the host.
-        PyEditor.Core.Editor.AceMessage? message;
-        try { message = PyEditor.Core.Editor.AceMessage.Parse(json); }
+        AceMessage? message;
+        try { message = AceMessage.Parse(json); }
         catch (JsonException) { return; }
         if (message is null)
             return;

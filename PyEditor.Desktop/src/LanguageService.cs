@@ -2,6 +2,7 @@ using System.Text.Json;
 using PyEditor.Core.Localization;
 using PyEditor.Core.Processes;
 using PyEditor.Core.Projects;
+using PyEditor.Core.Python;
 using PyEditor.Core.Tools;
 
 namespace PyEditor.Desktop;
@@ -53,7 +54,7 @@ public sealed class LanguageService(BundledToolchain toolchain)
                 return new(false, AppText.T("Rename needs a Python interpreter, a new name and the bundled rope script."));
             }
             // Like every Python child, rope starts from the base environment, so its errors come back as UTF-8.
-            var environment = PyEditor.Core.Python.PythonLaunch.BaseEnvironment();
+            var environment = PythonLaunch.BaseEnvironment();
             // The bundled runtime finds rope among the modules that ship with the app.
             if (usesBundledRuntime && toolchain.PythonPath is { } bundled)
             {

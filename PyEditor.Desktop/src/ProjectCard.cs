@@ -1,3 +1,7 @@
+using PyEditor.Core.Learn;
+using PyEditor.Core.Localization;
+using PyEditor.Core.Projects;
+
 namespace PyEditor.Desktop;
 
 /// <summary>
@@ -14,8 +18,8 @@ public sealed record ProjectCard(
 {
     // Starter projects that were never opened show their summary instead of a location
     // and opening date.
-    public string Description => IsStarter ? Summary ?? PyEditor.Core.Localization.AppText.T("Starter project") : Location;
-    public string Footer => IsStarter ? PyEditor.Core.Localization.AppText.T("Starter project · not opened yet") : LastOpened;
+    public string Description => IsStarter ? Summary ?? AppText.T("Starter project") : Location;
+    public string Footer => IsStarter ? AppText.T("Starter project · not opened yet") : LastOpened;
 
     public override string ToString() => Name + ", " + Footer;
 
@@ -24,7 +28,7 @@ public sealed record ProjectCard(
     /// </summary>
     public string Initials => string.Concat(Name.Split([' ', '_', '-'], StringSplitOptions.RemoveEmptyEntries).Take(2).Select(w => char.ToUpperInvariant(w[0])));
     public string Location => System.IO.Path.GetDirectoryName(Path) ?? Path;
-    public string LastOpened => PyEditor.Core.Localization.AppText.T("Opened ") + Relative(Opened);
+    public string LastOpened => AppText.T("Opened ") + Relative(Opened);
     /// <summary>
     /// Only starter projects open a file directly, and only when main.py exists in their folder.
     /// </summary>
@@ -32,14 +36,14 @@ public sealed record ProjectCard(
 
     public static IReadOnlyList<ProjectCard> Load()
         // Exclude recents that can no longer be opened.
-        => AppServices.Catalog.RecentProjects.Where(r => PyEditor.Core.Projects.ProjectPaths.OpeningError(r.LastKnownPath, true) is null)
+        => AppServices.Catalog.RecentProjects.Where(r => ProjectPaths.OpeningError(r.LastKnownPath, true) is null)
             .Select(r => new ProjectCard(
-                r.IsUnopenedStarter ? PyEditor.Core.Learn.LearnCatalog.Title(r.DisplayName) : r.DisplayName,
+                r.IsUnopenedStarter ? LearnCatalog.Title(r.DisplayName) : r.DisplayName,
                 r.LastKnownPath,
                 r.BookmarkId,
                 r.LastOpenedAt,
                 r.IsUnopenedStarter,
-                r.IsUnopenedStarter ? PyEditor.Core.Learn.LearnCatalog.ProjectSummary(r.LastKnownPath) : null))
+                r.IsUnopenedStarter ? LearnCatalog.ProjectSummary(r.LastKnownPath) : null))
             .ToList();
 
     /// <summary>
@@ -59,10 +63,10 @@ public sealed record ProjectCard(
     private static string Relative(DateTimeOffset date)
     {
         var age = DateTimeOffset.Now - date;
-        if (age.TotalMinutes < 1) return PyEditor.Core.Localization.AppText.T("just now");
-        if (age.TotalHours < 1) return PyEditor.Core.Localization.AppText.F($"{(int)age.TotalMinutes} min ago");
-        if (age.TotalDays < 1) return PyEditor.Core.Localization.AppText.F($"{(int)age.TotalHours} h ago");
-        if (age.TotalDays < 7) return PyEditor.Core.Localization.AppText.F($"{(int)age.TotalDays} days ago");
+        if (age.TotalMinutes < 1) return AppText.T("just now");
+        if (age.TotalHours < 1) return AppText.F($"{(int)age.TotalMinutes} min ago");
+        if (age.TotalDays < 1) return AppText.F($"{(int)age.TotalHours} h ago");
+        if (age.TotalDays < 7) return AppText.F($"{(int)age.TotalDays} days ago");
         return date.ToLocalTime().ToString("d MMM yyyy");
     }
 }
