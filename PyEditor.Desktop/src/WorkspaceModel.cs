@@ -26,7 +26,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
     /// <summary>The interpreter's imports with no installed distribution.</summary>
     public IReadOnlyList<string> MissingDependencies { get; private set; } = [];
 
-    public async Task<(bool Changed, DependencyPrompt? Prompt)> CheckDependenciesAsync(bool afterFailedRun = false)
+    public async Task<(bool Superseded, DependencyPrompt? Prompt)> CheckDependenciesAsync(bool afterFailedRun = false)
     {
         // Each call takes a new ticket; a call that finishes after a newer one started drops its
         // own result instead of replacing fresher data.
@@ -151,7 +151,7 @@ public sealed partial class WorkspaceModel : ObservableObject, IDisposable
     public event Action<string, int>? RevealRequested;
     public event Action? BreakpointsChanged;
     public event Func<IReadOnlyList<string>, Task>? BreakpointPathsChanged;
-    /// <summary>Source file and definition locations for a language navigation request.</summary>
+    /// <summary>Source file and reference locations for a Find References request.</summary>
     public event Action<string, IReadOnlyList<LanguageLocation>>? ReferencesFound;
 
     public WorkspaceModel(ProjectStore project, IEditorSurface editor, IWorkspaceUi ui)
