@@ -120,7 +120,7 @@ public sealed class GitPanel : UserControl, IFocusablePanel
         Grid.SetRow(unstagedList, 1);
         changesPane.Children.Add(unstagedList);
 
-        var leftPivot = new Pivot();
+        var diffHistoryPivot = new Pivot();
         var diffPane = new Grid();
         diffPane.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         diffPane.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -128,8 +128,8 @@ public sealed class GitPanel : UserControl, IFocusablePanel
         diffPane.Children.Add(_diffTitle);
         Grid.SetRow(_diff, 1);
         diffPane.Children.Add(_diff);
-        leftPivot.Items.Add(new PivotItem { Header = new TextBlock { Text = AppText.T("Diff"), FontSize = 13 }, Content = diffPane, Margin = new Thickness(0) });
-        leftPivot.Items.Add(new PivotItem { Header = new TextBlock { Text = AppText.T("History"), FontSize = 13 }, Content = history, Margin = new Thickness(0) });
+        diffHistoryPivot.Items.Add(new PivotItem { Header = new TextBlock { Text = AppText.T("Diff"), FontSize = 13 }, Content = diffPane, Margin = new Thickness(0) });
+        diffHistoryPivot.Items.Add(new PivotItem { Header = new TextBlock { Text = AppText.T("History"), FontSize = 13 }, Content = history, Margin = new Thickness(0) });
 
         // The first column, 260 wide, holds the commit bar. The changes lists sit in column 1, a
         // one-pixel divider in column 2, and the Diff/History pivot in column 3 at 1.3 times the
@@ -169,9 +169,9 @@ public sealed class GitPanel : UserControl, IFocusablePanel
         Grid.SetRow(divider, 1);
         Grid.SetColumn(divider, 2);
         _repository.Children.Add(divider);
-        Grid.SetRow(leftPivot, 1);
-        Grid.SetColumn(leftPivot, 3);
-        _repository.Children.Add(leftPivot);
+        Grid.SetRow(diffHistoryPivot, 1);
+        Grid.SetColumn(diffHistoryPivot, 3);
+        _repository.Children.Add(diffHistoryPivot);
 
         var initButton = Ui.TextButton(AppText.T("Initialize Repository"), (_, _) => InitAsync(), icon: "\uE710", primary: true);
         _noRepository = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };

@@ -112,8 +112,8 @@ public sealed class LearnPanel : UserControl
             WindowManager.OpenProject(folder, File.Exists(main) ? main : null);
             return;
         }
-        var folder2 = Path.Combine(model.Project.Root, "learn");
-        var target = Path.Combine(folder2, Path.GetFileName(item.SourcePath));
+        var learnFolder = Path.Combine(model.Project.Root, "learn");
+        var target = Path.Combine(learnFolder, Path.GetFileName(item.SourcePath));
         // An existing copy is opened as is, without asking, so edits made to it are never
         // overwritten by the source.
         if (!File.Exists(target))
@@ -128,7 +128,7 @@ public sealed class LearnPanel : UserControl
             }
             // The learn folder is created on first copy, since File.Copy will not create missing
             // directories.
-            Directory.CreateDirectory(folder2);
+            Directory.CreateDirectory(learnFolder);
             File.Copy(item.SourcePath, target);
         }
         await model.OpenFileAsync(target);

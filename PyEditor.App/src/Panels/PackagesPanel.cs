@@ -141,13 +141,13 @@ public sealed class PackagesPanel : UserControl
         workbench.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         workbench.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         workbench.Children.Add(list);
-        var verticalSplitter = new Border
+        var divider = new Border
         {
             Width = 1,
             Background = ThemeService.Brush("PyBorderBrush")
         };
-        Grid.SetColumn(verticalSplitter, 1);
-        workbench.Children.Add(verticalSplitter);
+        Grid.SetColumn(divider, 1);
+        workbench.Children.Add(divider);
         _log.Height = double.NaN;
         Grid.SetColumn(_log, 2);
         workbench.Children.Add(_log);

@@ -19,9 +19,9 @@ public sealed record ProfileRow(ProfileEntry Entry, double Duration)
         ? Entry.Calls.ToString("N0")
         : $"{Entry.Calls:N0}/{Entry.PrimitiveCalls:N0}";
 
-    public string OwnTime => Milliseconds(Entry.TotalTime);
+    public string OwnTime => FormatSeconds(Entry.TotalTime);
 
-    public string CumulativeTime => Milliseconds(Entry.CumulativeTime);
+    public string CumulativeTime => FormatSeconds(Entry.CumulativeTime);
 
     /// <summary>
     /// This is a percentage of Duration, e.g. 0.3 s of 1.2 s gives 25. It yields 0 when Duration is
@@ -34,6 +34,6 @@ public sealed record ProfileRow(ProfileEntry Entry, double Duration)
     /// <summary>
     /// For example, 1.5 gives "1.50 s" and 0.0042 gives "4.2 ms".
     /// </summary>
-    private static string Milliseconds(double seconds) =>
+    private static string FormatSeconds(double seconds) =>
         seconds >= 1 ? $"{seconds:0.00} s" : $"{seconds * 1000:0.0} ms";
 }
