@@ -213,10 +213,9 @@ public sealed class TestsPanel : UserControl, IDisposable
         // Once closing has begun, no new run may start; the caller gets an already completed task
         // instead of a new run.
         if (_closing) return Task.CompletedTask;
-        var activeRun = _runTask;
         // Only one run at a time: a second request while a run is active returns the active task
         // instead of starting another, so the buttons never overlap two pytest processes.
-        if (activeRun is { IsCompleted: false }) return _runTask!;
+        if (_runTask is { IsCompleted: false }) return _runTask;
 
         // The previous source belongs to a completed run, so it can be disposed before being
         // replaced.
