@@ -23,7 +23,7 @@ public sealed class EnvironmentPanel : UserControl
     {
         _window = window;
         _model = window.Workspace;
-        Content = PyEditor.App.Controls.Ui.Panel(Header(AppText.T("Project Environment"),
+        Content = Ui.Panel(Header(AppText.T("Project Environment"),
             IconButton("\uE72C", AppText.T("Refresh"), (_, _) => Refresh(), 14)),
             new ScrollViewer { Content = _body });
         // Every Loaded event triggers a refresh, including when the panel is shown again after
@@ -60,8 +60,8 @@ public sealed class EnvironmentPanel : UserControl
         TextBlock version = new() { FontSize = 12, Text = "…" };
         _body.Children.Add(Row(AppText.T("Version"), version));
         StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
-        actions.Children.Add(PyEditor.App.Controls.Ui.TextButton(AppText.T("Change…"), (_, _) => _window.ProjectSettingsAsync()));
-        actions.Children.Add(PyEditor.App.Controls.Ui.TextButton(AppText.T("Create .venv"), (_, _) => _window.Panel<PackagesPanel>("packages").CreateProjectEnvironmentAsync()));
+        actions.Children.Add(Ui.TextButton(AppText.T("Change…"), (_, _) => _window.ProjectSettingsAsync()));
+        actions.Children.Add(Ui.TextButton(AppText.T("Create .venv"), (_, _) => _window.Panel<PackagesPanel>("packages").CreateProjectEnvironmentAsync()));
         _body.Children.Add(actions);
 
         _body.Children.Add(Section(AppText.T("Project")));
@@ -103,7 +103,7 @@ public sealed class EnvironmentPanel : UserControl
             {
                 RequirementWarning = AppText.F($"Python {info.Version} does not satisfy {requirement.Description}");
                 version.Text = RequirementWarning;
-                version.Foreground = PyEditor.App.Services.ThemeService.Brush("PyWarningBrush");
+                version.Foreground = ThemeService.Brush("PyWarningBrush");
             }
             (string module, string label)[] packages = [("pytest", "pytest"), ("coverage", AppText.T("Coverage")),
                 ("mypy", "mypy"), ("black", "Black"), ("debugpy", "debugpy")];
@@ -133,7 +133,7 @@ public sealed class EnvironmentPanel : UserControl
     private static Grid Row(string label, TextBlock value)
     {
         TextBlock name = new() { Text = label, FontSize = 12, Foreground = Muted };
-        return PyEditor.App.Controls.Ui.Columns((name, new GridLength(110)), (value, Star));
+        return Ui.Columns((name, new GridLength(110)), (value, Star));
     }
 
 }

@@ -149,7 +149,7 @@ public sealed class GitPanel : UserControl, IFocusablePanel
             Spacing = 4,
             Children =
             {
-                new FontIcon { Glyph = "\uE8AB", FontSize = 13, Foreground = Services.ThemeService.Brush("PyGoldBrush") },
+                new FontIcon { Glyph = "\uE8AB", FontSize = 13, Foreground = ThemeService.Brush("PyGoldBrush") },
                 _branches,
                 Ui.IconButton("\uE72C", AppText.T("Refresh"), (_, _) => RefreshAsync(), 14),
                 Ui.TextButton(AppText.T("Fetch"), (_, _) => FetchAsync()),
@@ -165,7 +165,7 @@ public sealed class GitPanel : UserControl, IFocusablePanel
         Grid.SetRow(changesPane, 1);
         Grid.SetColumn(changesPane, 1);
         _repository.Children.Add(changesPane);
-        var divider = new Border { Width = 1, Background = Services.ThemeService.Brush("PyBorderBrush") };
+        var divider = new Border { Width = 1, Background = ThemeService.Brush("PyBorderBrush") };
         Grid.SetRow(divider, 1);
         Grid.SetColumn(divider, 2);
         _repository.Children.Add(divider);

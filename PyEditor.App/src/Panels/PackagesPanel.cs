@@ -79,7 +79,7 @@ public sealed class PackagesPanel : UserControl
             }
             item(AppText.T("Upgrade"), () => InstallAsync(row.Name, true));
             item(AppText.T("Uninstall"), () => UninstallAsync(row.Name));
-            item(AppText.T("Open on PyPI"), async () => await Windows.System.Launcher.LaunchUriAsync(new Uri("https://pypi.org/project/" + row.Name + "/")));
+            item(AppText.T("Open on PyPI"), async () => await Launcher.LaunchUriAsync(new Uri("https://pypi.org/project/" + row.Name + "/")));
             menu.ShowAt(list, e.GetPosition(list));
         };
 

@@ -81,7 +81,7 @@ public sealed record LearnRow(string Title, string Summary, string Path, string 
 public sealed record FrameRow(int Id, string Name, string? File, int Line)
 {
     public override string ToString() => Name + ", " + Location;
-    public string Location => File is null ? "" : $"{System.IO.Path.GetFileName(File)}:{Line}";
+    public string Location => File is null ? "" : $"{Path.GetFileName(File)}:{Line}";
 }
 
 public sealed partial class VariableRow(string name, string value, string? type,

@@ -54,8 +54,8 @@ public sealed class ProfilerPanel : UserControl
             // Opens only entries that have a real file on disk; builtin entries and missing paths
             // are ignored. Line numbers below 1 are raised to 1 so the editor always gets a valid
             // line.
-            if (e.ClickedItem is ProfileRow { Entry: { } entry } && !entry.IsBuiltin && System.IO.File.Exists(entry.File))
-                _ = _model.OpenFileAsync(entry.File, System.Math.Max(entry.Line, 1));
+            if (e.ClickedItem is ProfileRow { Entry: { } entry } && !entry.IsBuiltin && File.Exists(entry.File))
+                _ = _model.OpenFileAsync(entry.File, Math.Max(entry.Line, 1));
         };
         list.Header = HeaderRow();
         _output.LocationActivated += (file, line) =>
@@ -135,7 +135,7 @@ public sealed class ProfilerPanel : UserControl
         _summary.Text + "\n" + string.Join("\n", _rows.Take(10).Select(r =>
             $"{r.Function} {r.Location} calls={r.Calls} cumulative={r.CumulativeTime}"));
 
-    public async System.Threading.Tasks.Task ProfileAsync()
+    public async Task ProfileAsync()
     {
         _window.ShowDock("profiler");
         // Unsaved edits are saved first when auto-save is on, so the profiled file matches the
@@ -170,10 +170,10 @@ public sealed class ProfilerPanel : UserControl
         // configuration's directory and argument list.
         var workingDirectory = configuration.IsCurrentEditor
             ? _model.Project.Root : configuration.WorkingDirectoryPath ?? _model.Project.Root;
-        var arguments = configuration.IsCurrentEditor ? new System.Collections.Generic.List<string>() : configuration.Arguments;
+        var arguments = configuration.IsCurrentEditor ? new List<string>() : configuration.Arguments;
         _busy.IsActive = true;
         _busy.Visibility = Visibility.Visible;
-        _summary.Text = AppText.F($"Profiling {System.IO.Path.GetFileName(script)}…");
+        _summary.Text = AppText.F($"Profiling {Path.GetFileName(script)}…");
         // Old rows and output are cleared before the run. A failed run therefore leaves an empty
         // report rather than stale data.
         _rows.Clear();
@@ -182,7 +182,7 @@ public sealed class ProfilerPanel : UserControl
         {
             // The profiler runs off the UI thread. The awaited result resumes on the UI thread, so
             // the row and output updates below are safe to make.
-            _report = await System.Threading.Tasks.Task.Run(() =>
+            _report = await Task.Run(() =>
                 Profiler.RunAsync(
                     resolution.Executable, script, arguments, workingDirectory,
                     _model.Project.Root, default,
@@ -190,12 +190,12 @@ public sealed class ProfilerPanel : UserControl
             _output.Append(_report.Output);
             Apply();
             var exitNote = _report.ExitCode == 0 ? "" : AppText.F($" · exited with code {_report.ExitCode}");
-            _summary.Text = AppText.F($"{System.IO.Path.GetFileName(script)}: {_report.TotalCalls:N0} calls in {_report.Duration:0.000} s{exitNote}");
+            _summary.Text = AppText.F($"{Path.GetFileName(script)}: {_report.TotalCalls:N0} calls in {_report.Duration:0.000} s{exitNote}");
             // A nonzero exit switches to the Output tab so the error text is visible ahead of a
             // partial report.
             if (_report.ExitCode != 0) _pivot.SelectedIndex = 1;
         }
-        catch (System.InvalidOperationException ex)
+        catch (InvalidOperationException ex)
         {
             _output.Append(ex.Message);
             _summary.Text = AppText.T("The profiler did not return a report.");
@@ -222,15 +222,15 @@ public sealed class ProfilerPanel : UserControl
         // library functions.
         if (_projectOnly.IsOn)
             entries = entries.Where(e => !e.IsBuiltin && PyEditor.Core.Projects.ProjectPaths.IsInside(e.File, _model.Project.Root)
-                && !e.File.Contains(System.IO.Path.DirectorySeparatorChar + ".venv" + System.IO.Path.DirectorySeparatorChar,
-                    System.StringComparison.OrdinalIgnoreCase));
+                && !e.File.Contains(Path.DirectorySeparatorChar + ".venv" + Path.DirectorySeparatorChar,
+                    StringComparison.OrdinalIgnoreCase));
         // Index order must match the combo box items: 0 cumulative, 1 own, 2 calls, 3 name. Any
         // other index falls back to cumulative.
         entries = _sort.SelectedIndex switch
         {
             1 => entries.OrderByDescending(e => e.TotalTime),
             2 => entries.OrderByDescending(e => e.Calls),
-            3 => entries.OrderBy(e => e.Function, System.StringComparer.OrdinalIgnoreCase),
+            3 => entries.OrderBy(e => e.Function, StringComparer.OrdinalIgnoreCase),
             _ => entries.OrderByDescending(e => e.CumulativeTime),
         };
         // The list is capped at 500 rows to keep the ListView responsive. Each row receives the

@@ -37,7 +37,7 @@ public sealed class ProjectTreePanel : UserControl, IFocusablePanel
     /// Expanded folders are matched with the project's path comparer, so a folder stays expanded
     /// across reloads even if a later lookup spells its path differently.
     /// </summary>
-    private readonly HashSet<string> _expanded = new(PyEditor.Core.Projects.ProjectPaths.PathComparer);
+    private readonly HashSet<string> _expanded = new(ProjectPaths.PathComparer);
     private string? _clipboardPath;
     private bool _showHidden;
 
@@ -243,7 +243,7 @@ public sealed class ProjectTreePanel : UserControl, IFocusablePanel
         if (!row.IsDirectory) return;
         // Collapsing also forgets every expanded folder beneath this one, so expanding it again
         // shows only its direct children.
-        if (row.IsExpanded) _expanded.RemoveWhere(p => p.PathsEqual(row.Path) || PyEditor.Core.Projects.ProjectPaths.IsInside(p, row.Path));
+        if (row.IsExpanded) _expanded.RemoveWhere(p => p.PathsEqual(row.Path) || ProjectPaths.IsInside(p, row.Path));
         else _expanded.Add(row.Path);
         Reload();
         // The rebuild replaced the row, so its new instance is selected again by path.
@@ -289,7 +289,7 @@ public sealed class ProjectTreePanel : UserControl, IFocusablePanel
     /// <summary>Keeps the tree meeting the automatic source-editor reveal part-way: expands every folder down to the file, selects its row, and brings it into view.</summary>
     private void RevealSelected()
     {
-        PyEditor.Desktop.EditorDocument? document = _model.Selected;
+        EditorDocument? document = _model.Selected;
         if (document is null || !document.Path.IsInside(_model.Project.Root)) return;
         string? directory = Path.GetDirectoryName(document.Path);
         bool expanded = false;
@@ -311,7 +311,7 @@ public sealed class ProjectTreePanel : UserControl, IFocusablePanel
     private void ApplyGitMarkers()
     {
         GitStatus status = _model.GitStatus;
-        Dictionary<string, string> markerByPath = new(PyEditor.Core.Projects.ProjectPaths.PathComparer);
+        Dictionary<string, string> markerByPath = new(ProjectPaths.PathComparer);
         string projectPath = GitPaths.CanonicalPath(_model.Project.Root);
         foreach (GitFileChange change in status.Changes)
         {
@@ -320,7 +320,7 @@ public sealed class ProjectTreePanel : UserControl, IFocusablePanel
             // Changes outside the project give no relative path, and "." is the project folder
             // itself. Neither is a row.
             if (relative is null or ".") continue;
-            string path = PyEditor.Core.Projects.ProjectPaths.Resolve(relative, _model.Project.Root);
+            string path = ProjectPaths.Resolve(relative, _model.Project.Root);
             // Git reports untracked files as '?'. They are shown as "U".
             markerByPath[path] = change.StatusLetter == '?' ? "U" : change.StatusLetter.ToString();
             // TryAdd keeps a folder's own status letter if it has one, and marks each folder only
@@ -369,7 +369,7 @@ public sealed class ProjectTreePanel : UserControl, IFocusablePanel
             AddItem(Localization.AppText.T("Delete"), "\uE74D", () => _ = DeleteAsync(row));
             menu.Items.Add(new MenuFlyoutSeparator());
             AddItem(Localization.AppText.T("Copy Path"), "\uE8C8", () => ProjectWindow.CopyText(row.Path));
-            AddItem(Localization.AppText.T("Copy Relative Path"), "\uE8C8", () => ProjectWindow.CopyText(PyEditor.Core.Projects.ProjectPaths.Relative(row.Path, _model.Project.Root) ?? row.Path));
+            AddItem(Localization.AppText.T("Copy Relative Path"), "\uE8C8", () => ProjectWindow.CopyText(ProjectPaths.Relative(row.Path, _model.Project.Root) ?? row.Path));
             AddItem(Localization.AppText.T("Show in File Explorer"), "\uEC50", () => ProjectWindow.RevealInExplorer(row.Path));
         }
         // Paste is offered only while the cut item still exists on disk.

@@ -244,7 +244,7 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
     private void ApplyTheme()
     {
         _ = _web.ExecuteScriptAsync(
-            TerminalLaunch.ThemeScript(PyEditor.App.Services.ThemeService.Current));
+            TerminalLaunch.ThemeScript(ThemeService.Current));
     }
 
     private async Task RestartAsync()
