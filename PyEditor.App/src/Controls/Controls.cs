@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Automation.Provider;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using PyEditor.App.Services;
 using PyEditor.Core.Diagnostics;
@@ -362,7 +363,7 @@ public sealed class Splitter : Grid {
         PointerCaptureLost += (_, _) => _dragging = false;
     }
 
-    private void OnPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
+    private void OnPressed(object sender, PointerRoutedEventArgs e) {
         // Positions are taken relative to the root content, so they stay stable while the splitter
         // itself moves during the drag.
         _start = e.GetCurrentPoint(XamlRoot!.Content).Position;
@@ -372,7 +373,7 @@ public sealed class Splitter : Grid {
         e.Handled = true;
     }
 
-    private void OnMoved(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
+    private void OnMoved(object sender, PointerRoutedEventArgs e) {
         if (!_dragging) return;
         var p = e.GetCurrentPoint(XamlRoot!.Content).Position;
         var delta = _vertical ? p.X - _start.X : p.Y - _start.Y;
@@ -381,7 +382,7 @@ public sealed class Splitter : Grid {
         _set(Math.Clamp(_startSize + delta * _direction, _min, _max));
         e.Handled = true;
     }
-    private void OnReleased(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e) {
+    private void OnReleased(object sender, PointerRoutedEventArgs e) {
         if (!_dragging) return;
         _dragging = false;
         ReleasePointerCapture(e.Pointer);

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.UI.Xaml;
 using PyEditor.App.Controls;
+using PyEditor.Core.Git;
 
 namespace PyEditor.App.Panels;
 
@@ -33,7 +34,7 @@ public sealed partial class FileRow(string path, bool isDirectory, int depth) : 
         {
             // An empty description means no marker, and then the sentence omits that part rather
             // than leaving a stray comma.
-            string description = PyEditor.Core.Git.GitMarkerDescriptions.Describe(GitMarker);
+            string description = GitMarkerDescriptions.Describe(GitMarker);
             string markerPart = !string.IsNullOrEmpty(description) ? $", {description}" : "";
             string kind = IsDirectory
                 ? IsExpanded ? ", expanded" : ", collapsed"

@@ -1,4 +1,5 @@
 using Microsoft.UI.Xaml;
+using PyEditor.Core.Localization;
 
 namespace PyEditor.App.Panels;
 
@@ -15,8 +16,8 @@ public sealed record OutlineRow(string Name, string Signature, string Kind, int 
     /// row already shows visually, rather than leaving Narrator to
     /// walk each of the row's separate visual pieces in turn.
     /// </summary>
-    public override string ToString() => PyEditor.Core.Localization.AppText.F(
-        $"{PyEditor.Core.Localization.AppText.T(Kind)} {Name}, line {Line}");
+    public override string ToString() => AppText.F(
+        $"{AppText.T(Kind)} {Name}, line {Line}");
 
     /// <summary>
     /// The same 8 base plus 14 per level as the explorer, so depth 1 starts at 22.

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using PyEditor.Core.Git;
@@ -86,7 +87,7 @@ public sealed record FrameRow(int Id, string Name, string? File, int Line)
 
 public sealed partial class VariableRow(string name, string value, string? type,
                                         int reference, int depth)
-    : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+    : ObservableObject
 {
     public override string ToString() => Name + " = " + Value;
     public string Name { get; } = name;
@@ -105,7 +106,7 @@ public sealed partial class VariableRow(string name, string value, string? type,
     /// </summary>
     public string Chevron => Reference <= 0 ? "" : IsExpanded ? "\uE70D" : "\uE76C";
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [ObservableProperty]
     private bool isExpanded;
 
     /// <summary>

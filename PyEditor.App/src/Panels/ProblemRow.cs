@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml.Media;
 using PyEditor.App.Services;
 using PyEditor.Core.Diagnostics;
+using PyEditor.Core.Localization;
 
 namespace PyEditor.App.Panels;
 
@@ -16,7 +17,7 @@ public sealed record ProblemRow(Diagnostic Diagnostic, string RelativePath)
     /// from the row's separate pieces.
     /// </summary>
     public override string ToString() =>
-        $"{PyEditor.Core.Localization.AppText.T(Diagnostic.Severity.ToString())}: {Message}, {Location}";
+        $"{AppText.T(Diagnostic.Severity.ToString())}: {Message}, {Location}";
 
     public string Message => Diagnostic.Message;
 

@@ -3,7 +3,10 @@ using Microsoft.UI.Xaml.Controls;
 using PyEditor.App.Controls;
 using PyEditor.App.Views;
 using PyEditor.Core.Localization;
+using PyEditor.Core.Projects;
 using PyEditor.Core.Tools;
+using PyEditor.Desktop;
+using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -14,8 +17,8 @@ namespace PyEditor.App.Panels;
 public sealed class ProfilerPanel : UserControl
 {
     private readonly ProjectWindow _window;
-    private readonly PyEditor.Desktop.WorkspaceModel _model;
-    private readonly System.Collections.ObjectModel.ObservableCollection<ProfileRow> _rows = new();
+    private readonly WorkspaceModel _model;
+    private readonly ObservableCollection<ProfileRow> _rows = new();
     private readonly ComboBox _sort;
     private readonly ToggleSwitch _projectOnly;
     private readonly TextBlock _summary;
@@ -140,7 +143,7 @@ public sealed class ProfilerPanel : UserControl
         _window.ShowDock("profiler");
         // Unsaved edits are saved first when auto-save is on, so the profiled file matches the
         // editor.
-        if (PyEditor.Desktop.AppServices.Settings.Current.AutoSave) await _model.SaveAllAsync();
+        if (AppServices.Settings.Current.AutoSave) await _model.SaveAllAsync();
         _model.RefreshInterpreter();
         var resolution = _model.Interpreter;
         if (!resolution.IsAvailable)
@@ -221,7 +224,7 @@ public sealed class ProfilerPanel : UserControl
         // folder. A virtual environment inside the project would otherwise flood the list with
         // library functions.
         if (_projectOnly.IsOn)
-            entries = entries.Where(e => !e.IsBuiltin && PyEditor.Core.Projects.ProjectPaths.IsInside(e.File, _model.Project.Root)
+            entries = entries.Where(e => !e.IsBuiltin && ProjectPaths.IsInside(e.File, _model.Project.Root)
                 && !e.File.Contains(Path.DirectorySeparatorChar + ".venv" + Path.DirectorySeparatorChar,
                     StringComparison.OrdinalIgnoreCase));
         // Index order must match the combo box items: 0 cumulative, 1 own, 2 calls, 3 name. Any

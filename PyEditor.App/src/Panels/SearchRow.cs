@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using PyEditor.App.Controls;
+using PyEditor.Core.Localization;
 
 namespace PyEditor.App.Panels;
 
@@ -35,12 +36,12 @@ public sealed record SearchRow(
         // whatever IsHeader holds.
         if (IsFileName)
         {
-            return PyEditor.Core.Localization.AppText.F($"{RelativePath}, matching file name");
+            return AppText.F($"{RelativePath}, matching file name");
         }
 
         return IsHeader
             ? RelativePath
-            : PyEditor.Core.Localization.AppText.F($"Line {Line}: {Preview}");
+            : AppText.F($"Line {Line}: {Preview}");
     }
 
     /// <summary>
@@ -50,7 +51,7 @@ public sealed record SearchRow(
     public string LineText => IsHeader
         ? ""
         : IsFileName
-            ? PyEditor.Core.Localization.AppText.T("File")
+            ? AppText.T("File")
             : Line.ToString();
 
     /// <summary>

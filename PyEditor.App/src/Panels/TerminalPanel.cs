@@ -6,6 +6,7 @@ using Microsoft.Web.WebView2.Core;
 using PyEditor.App.Controls;
 using PyEditor.App.Services;
 using PyEditor.Core.Localization;
+using PyEditor.Core.Python;
 using PyEditor.Desktop;
 
 namespace PyEditor.App.Panels;
@@ -299,7 +300,7 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
         _model.RefreshInterpreter();
         var interpreter = _model.Interpreter;
         var environment = TerminalLaunch.EnvironmentFor(interpreter);
-        if (interpreter.Mode == PyEditor.Core.Python.InterpreterMode.ProjectEnvironment)
+        if (interpreter.Mode == InterpreterMode.ProjectEnvironment)
         {
             // A user-chosen shell (pwsh, bash, ...) may not read PROMPT, so the project venv
             // is also activated explicitly below, once the interpreter version is probed.
@@ -312,7 +313,7 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
             }
 
             var probed = interpreter.Executable is { } interpreterPath
-                ? await PyEditor.Core.Python.EnvironmentProbe.ProbeAsync(interpreterPath)
+                ? await EnvironmentProbe.ProbeAsync(interpreterPath)
                 : null;
 
             // The project folder might be gone (removed on disk) while the interpreter was probing;
@@ -321,8 +322,8 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
             {
                 return;
             }
-            string mark = PyEditor.Core.Python.TerminalActivation.Notice(probed?.Version);
-            commandLine = PyEditor.Core.Python.TerminalActivation.ShellCommand(
+            string mark = TerminalActivation.Notice(probed?.Version);
+            commandLine = TerminalActivation.ShellCommand(
                 commandLine, isProjectEnvironment: true, isCustomShell: usesCustomShell,
                 isPowerShell: title.Contains("PowerShell", StringComparison.OrdinalIgnoreCase),
                 notice: mark);
@@ -330,7 +331,7 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
             {
                 // A custom shell may never read PROMPT, so source the environment explicitly -
                 // and write its notice, which supplied custom commands would otherwise omit.
-                commandLine = PyEditor.Core.Python.TerminalActivation.CustomShellWithNotice(commandLine, python, mark);
+                commandLine = TerminalActivation.CustomShellWithNotice(commandLine, python, mark);
             }
             else if (usesCustomShell)
             {
