@@ -263,7 +263,7 @@ public sealed partial class AssistantPanel : UserControl, IFocusablePanel, IDisp
                 // The list is replaced only when the names or their order differ, so a periodic
                 // poll that returns the same models keeps the current selection and does not fire
                 // SelectionChanged.
-                if (!((IEnumerable<object>)_models.Items).OfType<string>().SequenceEqual(models))
+                if (!_models.Items.OfType<string>().SequenceEqual(models))
                 {
                     _models.ItemsSource = models;
                     // The saved model wins if the provider still offers it; otherwise the first
@@ -477,7 +477,7 @@ public sealed partial class AssistantPanel : UserControl, IFocusablePanel, IDisp
     /// <summary>UI-automation hook: retry a failed response.</summary>
     public void InvokeRetry(int index) => _messages[index].RetryCommand.Execute(null);
     /// <summary>UI-automation hook: select an exact model.</summary>
-    public void SelectModel(string model) => _models.SelectedItem = ((IEnumerable<object>)_models.Items).OfType<string>().FirstOrDefault(name => name == model);
+    public void SelectModel(string model) => _models.SelectedItem = _models.Items.OfType<string>().FirstOrDefault(name => name == model);
     /// <summary>UI-automation hook: refresh Ollama models.</summary>
     public Task RefreshModelsAsync(bool background) => LoadModelsAsync(background);
 
@@ -508,7 +508,7 @@ public sealed partial class AssistantPanel : UserControl, IFocusablePanel, IDisp
     {
         Busy = _streaming is not null, RefreshingModels = _modelRefresh is not null, Loaded = _loaded,
         ActivationRefreshes = _activationRefreshes, Provider = AppServices.Settings.Current.AssistantProvider.ToString(),
-        Models = ((IEnumerable<object>)_models.Items).OfType<string>().ToArray(), Selected = _models.SelectedItem as string,
+        Models = _models.Items.OfType<string>().ToArray(), Selected = _models.SelectedItem as string,
         ModelsEnabled = _models.IsEnabled, SendEnabled = _send.IsEnabled, Note = _note.Text, Context = _contextNote.Text,
         ContextLength = AppServices.Settings.Current.OllamaContextLength,
         Names = new[] { AutomationProperties.GetName(_provider), AutomationProperties.GetName(_models), AutomationProperties.GetName(_prompt) },
