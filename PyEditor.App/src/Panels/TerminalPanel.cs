@@ -322,20 +322,20 @@ public sealed class TerminalPanel : UserControl, IFocusablePanel, IDisposable
             {
                 return;
             }
-            string mark = TerminalActivation.Notice(probed?.Version);
+            string notice = TerminalActivation.Notice(probed?.Version);
             commandLine = TerminalActivation.ShellCommand(
                 commandLine, isProjectEnvironment: true, isCustomShell: usesCustomShell,
                 isPowerShell: title.Contains("PowerShell", StringComparison.OrdinalIgnoreCase),
-                notice: mark);
+                notice: notice);
             if (usesCustomShell && interpreter.Executable is { } python)
             {
                 // A custom shell may never read PROMPT, so source the environment explicitly -
                 // and write its notice, which supplied custom commands would otherwise omit.
-                commandLine = TerminalActivation.CustomShellWithNotice(commandLine, python, mark);
+                commandLine = TerminalActivation.CustomShellWithNotice(commandLine, python, notice);
             }
             else if (usesCustomShell)
             {
-                await _web.ExecuteScriptAsync(TerminalLaunch.WriteScript(mark));
+                await _web.ExecuteScriptAsync(TerminalLaunch.WriteScript(notice));
             }
         }
 
