@@ -298,9 +298,9 @@ public sealed partial class ProjectWindow
     }
 
     /// <summary>
-    /// A run entry in the set also enables the debug and console panels, even when they are not
+    /// A run entry in the set also hides the debug and console panels, even when they are not
     /// listed themselves.
     /// </summary>
-    internal static bool IsPanelEnabled(HashSet<string> set, string id)
-        => set.Contains(id) || ((id == "debug" || id == "console") && set.Contains("run"));
+    internal static bool IsPanelHidden(HashSet<string> hidden, string id)
+        => hidden.Contains(id) || ((id == "debug" || id == "console") && hidden.Contains("run"));
 }

@@ -132,11 +132,11 @@ public sealed partial class ProjectWindow
         }
         foreach (var (id, button) in _dockRailButtons)
         {
-            button.Visibility = IsPanelEnabled(hidden, id) ? Visibility.Collapsed : Visibility.Visible;
+            button.Visibility = IsPanelHidden(hidden, id) ? Visibility.Collapsed : Visibility.Visible;
         }
         foreach (var (id, entry) in _dockTools)
         {
-            entry.Button.Visibility = IsPanelEnabled(hidden, id) ? Visibility.Collapsed : Visibility.Visible;
+            entry.Button.Visibility = IsPanelHidden(hidden, id) ? Visibility.Collapsed : Visibility.Visible;
         }
 
         // An unknown or hidden left tool always falls back to Project, which this method never
@@ -157,11 +157,11 @@ public sealed partial class ProjectWindow
         {
             ShowRight(null);
         }
-        if (IsPanelEnabled(hidden, _layout.BottomTool))
+        if (IsPanelHidden(hidden, _layout.BottomTool))
         {
             // Another visible dock tool takes the place of a hidden one, in dictionary order; when
             // none is left the dock closes.
-            if (_dockTools.Keys.FirstOrDefault(id => !IsPanelEnabled(hidden, id)) is { } first)
+            if (_dockTools.Keys.FirstOrDefault(id => !IsPanelHidden(hidden, id)) is { } first)
             {
                 // Only the tool is swapped: a closed dock stays closed.
                 var dockVisible = _layout.BottomVisible;
