@@ -223,10 +223,10 @@ public sealed partial class ProjectWindow
         // The point is shifted down 40 pixels relative to the editor.
         menu.ShowAt(Editor, new FlyoutShowOptions { Position = new Windows.Foundation.Point(x, y + 40) });
 
-        void Entry(string label, string sender, string shortcut)
+        void Entry(string label, string command, string shortcut)
         {
             var item = new MenuFlyoutItem { Text = label, KeyboardAcceleratorTextOverride = shortcut };
-            item.Click += (_, _) => _ = Editor.RunCommandAsync(sender);
+            item.Click += (_, _) => _ = Editor.RunCommandAsync(command);
             menu.Items.Add(item);
         }
 

@@ -475,7 +475,7 @@ public static class AutomationServer
 					}
 					if (argument.StartsWith("run-", StringComparison.Ordinal) && dialog is Views.ProjectSettingsDialog settingsDialog)
                         return settingsDialog.AutomationRunCommand(argument);
-					if (argument == "layout" && dialog is Views.LocalHistoryDialog helpDialog) return helpDialog.LayoutState;
+					if (argument == "layout" && dialog is Views.LocalHistoryDialog historyDialog) return historyDialog.LayoutState;
 					if (argument == "accessibility") return AccessibilityInspection.Read(dialog);
 					if (argument == "info") return new { Title = dialog.Title?.ToString(), Content = (dialog.Content as TextBlock)?.Text ?? dialog.Content?.ToString(), Texts = DialogTexts(dialog), dialog.PrimaryButtonText, dialog.SecondaryButtonText, dialog.CloseButtonText, Bounds = DialogBounds(dialog) };
                     // Unknown arguments map to no name, which matches no button, not even an unnamed
@@ -522,12 +522,12 @@ public static class AutomationServer
             case "settings":
                 Views.Settings.SettingsWindow.Show(argument.Length == 0 ? null : argument); return new { Accepted = true };
             case "close-dialogs":
-                var close = window?.Content?.XamlRoot;
-                if (close == null) return new { Error = "no project window" };
+                var root = window?.Content?.XamlRoot;
+                if (root == null) return new { Error = "no project window" };
                 int closed = 0;
                 // Only dialogs in the active window's XamlRoot are hidden. Dialogs in other
                 // windows stay open.
-                foreach (var popup in VisualTreeHelper.GetOpenPopupsForXamlRoot(close)) if (popup.Child is ContentDialog dialog) { dialog.Hide(); closed++; }
+                foreach (var popup in VisualTreeHelper.GetOpenPopupsForXamlRoot(root)) if (popup.Child is ContentDialog dialog) { dialog.Hide(); closed++; }
                 return new { Closed = closed };
             case "history":
                 var historyDocument = window?.Workspace.Selected;

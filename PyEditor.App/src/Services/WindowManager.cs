@@ -138,8 +138,8 @@ public static class WindowManager {
     public static void ShowErrorOnActiveWindow(string title, string message) {
         // Errors show on the active project window, otherwise on the start screen; with neither,
         // the message is dropped.
-        var xamlRoot = ActiveProject as Window ?? _launcher as Window;
-        if (xamlRoot?.Content?.XamlRoot is { } root)
+        var window = ActiveProject as Window ?? _launcher as Window;
+        if (window?.Content?.XamlRoot is { } root)
             _ = Dialogs.ShowMessageAsync(root, title, message);
     }
 }

@@ -250,16 +250,16 @@ internal static class SettingsPages
         Grid.SetColumn(check, 1);
         titleRow.Children.Add(check);
 
-        var bar = new Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(2), Background = ThemeService.Brush("PyPanelBrush") };
+        var card = new Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(2), Background = ThemeService.Brush("PyPanelBrush") };
         var box = new StackPanel();
         // Only the top corners are rounded, matching the card's outer border. The caption area
         // below stays square.
         box.Children.Add(new Border { CornerRadius = new CornerRadius(8, 8, 0, 0), Child = snippet });
         box.Children.Add(new StackPanel { Padding = new Thickness(12, 8, 12, 10), Spacing = 2, Children = { titleRow, SettingsUi.Caption(AppText.T(palette.Description)) } });
-        bar.Child = box;
+        card.Child = box;
         // Screen readers announce the card by its theme name.
-        AutomationProperties.SetName(bar, palette.DisplayName);
-        return (bar, check);
+        AutomationProperties.SetName(card, palette.DisplayName);
+        return (card, check);
     }
 
     // Editing gathers engine, shortcuts, surface, typography, palette and saving.
