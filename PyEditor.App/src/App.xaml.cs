@@ -9,7 +9,7 @@ using Windows.ApplicationModel.Activation;
 
 namespace PyEditor.App;
 
-public partial class App : Microsoft.UI.Xaml.Application
+public partial class App : Application
 {
     public App()
     {
@@ -24,7 +24,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             WindowManager.ShowErrorOnActiveWindow(AppText.T("Something went wrong"), e.Exception.Message);
         };
 
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) =>
+        TaskScheduler.UnobservedTaskException += (_, e) =>
         {
             Log.Error("Unobserved task exception", e.Exception);
             e.SetObserved();

@@ -31,7 +31,7 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
     /// Checks the project's dependencies and shows, refreshes or hides the dependency bar.
     /// afterFailedRun is passed straight through to the workspace check.
     /// </summary>
-    public async System.Threading.Tasks.Task CheckDependenciesAsync(bool afterFailedRun = false)
+    public async Task CheckDependenciesAsync(bool afterFailedRun = false)
     {
         var (ready, prompt) = await Workspace.CheckDependenciesAsync(afterFailedRun);
         if (ready)
@@ -269,6 +269,6 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
         Command("help.logs", () => RevealInExplorer(AppServices.Paths.LogsDirectory));
         Command("help.feedback", () => FeedbackWindow.Open());
         Command("help.about", AboutAsync);
-        Command("help.updates", () => UpdateService.CheckAsync(true, PyEditor.App.Services.UpdateUi.Instance));
+        Command("help.updates", () => UpdateService.CheckAsync(true, UpdateUi.Instance));
     }
 }

@@ -166,7 +166,7 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
 
     private async void MissingProjectLocate_Click(object sender, RoutedEventArgs e)
     {
-        if (await PyEditor.App.Services.Dialogs.PickFolderAsync(this) is { } root)
+        if (await Dialogs.PickFolderAsync(this) is { } root)
             await LocateMissingProjectAsync(root);
     }
 

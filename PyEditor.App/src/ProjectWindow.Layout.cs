@@ -25,7 +25,7 @@ public sealed partial class ProjectWindow
 {
     /// <summary>Creates — and caches, so docked dialogs keep their state across
     /// activations — a panel by id.</summary>
-    public T Panel<T>(string id) where T : Microsoft.UI.Xaml.Controls.UserControl
+    public T Panel<T>(string id) where T : UserControl
     {
         // An id is built once, so every later call returns the same instance with its state.
         if (_panels.TryGetValue(id, out var cached))

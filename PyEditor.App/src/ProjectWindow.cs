@@ -58,12 +58,12 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
         ProjectMenu.Items.Add(Item(AppText.T("Welcome to Py Editor"), "file.launcher", "Ctrl+Shift+H"));
         // Paths are normalised and then compared case-insensitively, so the open project is left
         // out even when its stored path differs in form or casing.
-        string current = System.IO.Path.GetFullPath(Workspace.Project.Root);
+        string current = Path.GetFullPath(Workspace.Project.Root);
         // Unopened starters and paths that fail the opening check are dropped before Take. The
         // menu therefore shows up to eight usable projects, not the first eight records.
         var recent = AppServices.Catalog.RecentProjects
             .Where(r => !r.IsUnopenedStarter && ProjectPaths.OpeningError(r.LastKnownPath, true) == null
-                && !string.Equals(System.IO.Path.GetFullPath(r.LastKnownPath), current, StringComparison.OrdinalIgnoreCase))
+                && !string.Equals(Path.GetFullPath(r.LastKnownPath), current, StringComparison.OrdinalIgnoreCase))
             .Take(8).ToList();
         if (recent.Count > 0)
         {
@@ -137,7 +137,7 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
         AddLeft("structure", "\uE8FD", AppText.T("Code Structure"), null, () => new Panels.StructurePanel(this));
         AddLeft("pins", "\uE718", AppText.T("Pins"), null, () => new Panels.PinsPanel(this));
         // This divider separates the left tools from the dock shortcuts below it.
-        LeftRail.Children.Add(new Microsoft.UI.Xaml.Controls.Border { Height = 1, Width = 24, Background = ThemeService.Brush("PyBorderBrush"), Margin = new Microsoft.UI.Xaml.Thickness(0, 6, 0, 6) });
+        LeftRail.Children.Add(new Border { Height = 1, Width = 24, Background = ThemeService.Brush("PyBorderBrush"), Margin = new Thickness(0, 6, 0, 6) });
         // Dock rail buttons sit on the left rail but open the bottom dock. Each id here has to
         // match an id passed to AddDock below. Debug, tests and profiler are reachable only
         // through their dock tabs.
@@ -146,7 +146,7 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
         AddDockRail("console", "\uE756", AppText.T("Python Console"));
         AddDockRail("terminal", "\uE7FC", AppText.T("Terminal"), "Ctrl+`");
         // This divider separates the run group from the source control and packages group.
-        LeftRail.Children.Add(new Microsoft.UI.Xaml.Controls.Border { Height = 1, Width = 24, Background = ThemeService.Brush("PyBorderBrush"), Margin = new Microsoft.UI.Xaml.Thickness(0, 6, 0, 6) });
+        LeftRail.Children.Add(new Border { Height = 1, Width = 24, Background = ThemeService.Brush("PyBorderBrush"), Margin = new Thickness(0, 6, 0, 6) });
         AddDockRail("git", "\uE8AB", AppText.T("Source Control"));
         AddDockRail("packages", "\uE7B8", AppText.T("Packages"));
         // Learn is added after the dock buttons, so it appears last on the left rail.
@@ -216,8 +216,8 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
         var b = new PyEditor.App.Controls.SelectableToolButton
         {
             Content = title,
-            Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["PyToolbarButton"],
-            Padding = new Microsoft.UI.Xaml.Thickness(10, 3, 10, 3),
+            Style = (Style)Application.Current.Resources["PyToolbarButton"],
+            Padding = new Thickness(10, 3, 10, 3),
             DeselectRequested = ToggleDock,
         };
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(b, title);

@@ -29,7 +29,7 @@ namespace PyEditor.App;
 
 public sealed partial class ProjectWindow : Window, IWorkspaceUi
 {
-    private readonly PyEditor.Core.Projects.WindowState _layout;
+    private readonly WindowState _layout;
     private bool _closingConfirmed;
     private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _layoutTimer;
     private MenuFlyoutItem _runToCursorMenu = null!;

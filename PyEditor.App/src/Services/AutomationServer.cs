@@ -453,7 +453,7 @@ public static class AutomationServer
 			case "dialog":
 				// Dialogs may be hosted by any project window or by the launcher, so every
 				// XamlRoot is searched, not just the active one.
-				var windows = WindowManager.OpenProjects.Cast<Microsoft.UI.Xaml.Window>().ToList();
+				var windows = WindowManager.OpenProjects.Cast<Window>().ToList();
 				if (WindowManager.Launcher is { } launcherWindow) windows.Add(launcherWindow);
                 var visibleDialogs = new List<ContentDialog>();
 				foreach (var candidate in windows)
@@ -569,7 +569,7 @@ public static class AutomationServer
         return new { dialog.XamlRoot!.Size.Width, dialog.XamlRoot.Size.Height, Buttons = buttons };
     }
 
-    static System.Collections.Generic.IReadOnlyList<string> DialogTexts(DependencyObject root)
+    static IReadOnlyList<string> DialogTexts(DependencyObject root)
     {
         var texts = new List<string>();
         var queue = new Queue<DependencyObject>();

@@ -23,7 +23,7 @@ public sealed partial class EditorHost : UserControl, IEditorSurface
 {
     private readonly WebView2 _web;
     private readonly ScrollViewer _imageViewer;
-    private readonly Microsoft.UI.Xaml.Controls.Image _image;
+    private readonly Image _image;
     private readonly WelcomeView _placeholder;
     private readonly AceEditorController _ace;
     private readonly TextBlock _previewNotice;
@@ -78,7 +78,7 @@ public sealed partial class EditorHost : UserControl, IEditorSurface
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Visibility = Visibility.Collapsed
         };
-        _image = new Microsoft.UI.Xaml.Controls.Image { Stretch = Stretch.None };
+        _image = new Image { Stretch = Stretch.None };
         _previewNotice = new()
         {
             TextWrapping = TextWrapping.Wrap,

@@ -118,7 +118,7 @@ public sealed class LocalHistoryDialog : ContentDialog
         Versions = _rows.Count
     };
 
-    private async System.Threading.Tasks.Task LoadAsync(ListView list)
+    private async Task LoadAsync(ListView list)
     {
         // A null text is treated as empty, so the byte count and diff always have a string to work
         // on.
@@ -141,14 +141,14 @@ public sealed class LocalHistoryDialog : ContentDialog
         else list.SelectedIndex = 0;
     }
 
-    private async System.Threading.Tasks.Task ShowDiffAsync(Panels.HistoryRow row)
+    private async Task ShowDiffAsync(Panels.HistoryRow row)
     {
         _shown = row;
-        string saved = await System.Threading.Tasks.Task.Run(() =>
+        string saved = await Task.Run(() =>
             AppServices.History.Content(row.Snapshot.ContentHash, _document.Path, _model.Project.Root));
         // Long files: keep the UI responsive rather than diffing thousands of lines on the
         // dispatcher thread.
-        string diff = await System.Threading.Tasks.Task.Run(() =>
+        string diff = await Task.Run(() =>
             Core.Text.LineDiff.Unified(saved, _current, _document.Name + " (" + row.When + ")", _document.Name + " (current)"));
         // A row selected meanwhile shows its own diff.
         if (_shown != row) return;

@@ -102,7 +102,7 @@ public sealed class NewProjectDialog : ContentDialog
                     // A template whose Python requirement no installed interpreter satisfies stops
                     // here as an IOException, before any folder exists, and the message shows in
                     // the dialog.
-                    interpreter = selection.Interpreter ?? throw new System.IO.IOException(selection.Problem);
+                    interpreter = selection.Interpreter ?? throw new IOException(selection.Problem);
                 }
                 else
                 {

@@ -22,7 +22,7 @@ public sealed class ProjectSettingsDialog : ContentDialog
 {
     private readonly Window _owner;
     private readonly WorkspaceModel _model;
-    private readonly PyEditor.Core.Projects.ProjectWorkspaceState _state;
+    private readonly ProjectWorkspaceState _state;
     private ListView? _runList;
     private TextBox? _runName;
     private Button? _runAdd;
@@ -177,7 +177,7 @@ public sealed class ProjectSettingsDialog : ContentDialog
     {
         var list = new ListView { SelectionMode = ListViewSelectionMode.Single, MinWidth = 200, MaxHeight = 380 };
         var editor = new StackPanel { Spacing = 8 };
-        PyEditor.Core.Projects.RunConfiguration? editing = null;
+        RunConfiguration? editing = null;
         var name = new TextBox { Header = T("Name") };
         var script = new LiteralTextBox { Header = T("Script (relative to the project)"), PlaceholderText = "main.py" };
         var module = new LiteralTextBox { Header = T("or Module"), PlaceholderText = "package.cli" };
@@ -238,7 +238,7 @@ public sealed class ProjectSettingsDialog : ContentDialog
             {
                 // A blank module means none. Any other text must pass IsValidModuleName once
                 // trimmed, or the error shows and the stored entry stays unchanged.
-                if(!string.IsNullOrWhiteSpace(module.Text) && !PyEditor.Core.Projects.RunConfiguration.IsValidModuleName(module.Text.Trim()))
+                if(!string.IsNullOrWhiteSpace(module.Text) && !RunConfiguration.IsValidModuleName(module.Text.Trim()))
                     throw new ProjectConfigurationException(T("Enter a dotted Python module name, up to 120 characters (for example, package.main)."));
                 var scriptText = script.Text.Trim().Replace('\\', '/');
                 // A blank working directory becomes "." so the entry always resolves to a folder
@@ -263,7 +263,7 @@ public sealed class ProjectSettingsDialog : ContentDialog
                 var index = _state.RunConfigurations.IndexOf(editing);
                 // Names are checked against the whole list with the edited entry swapped in, so
                 // renaming an entry to its own unchanged name does not count as a duplicate.
-                var validation = PyEditor.Core.Projects.RunConfiguration.ValidateNames(
+                var validation = RunConfiguration.ValidateNames(
                     _state.RunConfigurations.Select((c, i) => i == index ? updated : c));
                 if(validation is not null) throw new ProjectConfigurationException(validation);
                 // Records are replaced, not mutated: the new instance goes into the same slot and
@@ -292,11 +292,11 @@ public sealed class ProjectSettingsDialog : ContentDialog
             // Otherwise it is a blank entry that runs in the project root.
             var path = _model.Selected is { IsPython: true } document ? document.Path : null;
             var config = path is null
-                ? new PyEditor.Core.Projects.RunConfiguration { Id = Guid.NewGuid().ToString("D"), Name = "New Configuration", WorkingDirectoryPath = _model.Project.Root }
-                : PyEditor.Core.Projects.RunConfiguration.ForScript(path, _model.Project.Root);
+                ? new RunConfiguration { Id = Guid.NewGuid().ToString("D"), Name = "New Configuration", WorkingDirectoryPath = _model.Project.Root }
+                : RunConfiguration.ForScript(path, _model.Project.Root);
             // The name is made unique among all existing entries before the new one is added, so a
             // second Add does not hit the duplicate check.
-            config = config with { Name = PyEditor.Core.Projects.RunConfiguration.UniqueName(
+            config = config with { Name = RunConfiguration.UniqueName(
                 config.Name, _state.RunConfigurations) };
             _state.RunConfigurations.Add(config);
             Load();
@@ -339,7 +339,7 @@ public sealed class ProjectSettingsDialog : ContentDialog
         var right = new ScrollViewer { Content = editor };
         Grid.SetColumn(right, 1);
         grid.Children.Add(right);
-        var notice = PyEditor.Core.Projects.ProjectDiscovery.EnvironmentFileNotice(_model.Project.Root);
+        var notice = ProjectDiscovery.EnvironmentFileNotice(_model.Project.Root);
         var banner = new TextBlock { Text = notice ?? "", TextWrapping = TextWrapping.Wrap,
             Visibility = notice is null ? Visibility.Collapsed : Visibility.Visible,
             Margin = new Thickness(0, 6, 0, 6) };
