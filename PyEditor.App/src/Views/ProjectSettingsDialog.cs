@@ -312,7 +312,7 @@ public sealed class ProjectSettingsDialog : ContentDialog
             // If the removed entry was the selected one, the selection falls back to the
             // "current-editor" id so it never points at an entry that is gone.
             if(_state.SelectedRunConfigurationId == editing.Id)
-                _state.SelectedRunConfigurationId = "current-editor";
+                _state.SelectedRunConfigurationId = RunConfiguration.CurrentEditorId;
             editing = null;
             Load();
         }
