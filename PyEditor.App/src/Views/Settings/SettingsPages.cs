@@ -725,7 +725,6 @@ internal static class SettingsPages
             signIn.Click += async (_, _) =>
             {
                 signIn.IsEnabled = false;
-                var capturedGitHub = gh;
                 // The code callback can arrive off the UI thread. Copying the code, setting the
                 // status and opening the browser are queued onto the dispatcher.
                 Action<string> requestOneTimeCode = code =>
@@ -737,7 +736,7 @@ internal static class SettingsPages
                         _ = Launcher.LaunchUriAsync(new Uri("https://github.com/login/device"));
                     });
                 };
-                InteractiveProcess process = GitHubCli.StartSignIn(capturedGitHub, requestOneTimeCode);
+                InteractiveProcess process = GitHubCli.StartSignIn(gh, requestOneTimeCode);
                 var exit = await process.Completion;
                 // The process is disposed only after it exits, and the button is then enabled
                 // again.
