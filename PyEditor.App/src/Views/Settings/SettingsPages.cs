@@ -273,7 +273,7 @@ internal static class SettingsPages
         // Range(9, 32) yields 32 sizes, 9 through 40.
         var size = SettingsUi.Picker(Enumerable.Range(9, 32).Select(number => (number.ToString(), number)),
             SettingsUi.Current.FontSize, value => SettingsUi.Update(settings => settings.FontSize = value), minWidth: 90);
-        var darkTheme = SettingsUi.Picker(SyntaxThemes.Dark.Select(theme => (theme.Item1, theme.Item2)),
+        var darkTheme = SettingsUi.Picker(SyntaxThemes.Dark.Select(theme => (theme.Name, theme.Theme)),
             SettingsUi.Current.DarkSyntaxTheme, value => SettingsUi.Update(settings => settings.DarkSyntaxTheme = value), minWidth: 200);
 
         var saveCaption = SettingsUi.Caption(SaveFootnote(SettingsUi.Current.AutoSave));
