@@ -526,7 +526,7 @@ internal static class SettingsPages
 
         group.Add(SettingsUi.Block(SettingsUi.Caption(id switch
         {
-            _ when id == AssistantProviderId.Ollama => AppText.T("Requests go to Ollama at 127.0.0.1. Only enabled context is included. Ollama decides where the selected model runs."),
+            AssistantProviderId.Ollama => AppText.T("Requests go to Ollama at 127.0.0.1. Only enabled context is included. Ollama decides where the selected model runs."),
             AssistantProviderId.Gemini => AppText.T("Requests and enabled context are sent directly to Google Gemini. Your API key is stored in Windows Credential Manager."),
             _ => AppText.T("Requests and enabled context are sent directly to Anthropic. Your API key is stored in Windows Credential Manager."),
         })));
@@ -536,7 +536,7 @@ internal static class SettingsPages
 
     private static string ProviderName(AssistantProviderId id) => id switch
     {
-        _ when id == AssistantProviderId.Ollama => "Ollama",
+        AssistantProviderId.Ollama => "Ollama",
         AssistantProviderId.Gemini => "Gemini",
         _ => "Anthropic",
     };
