@@ -175,7 +175,7 @@ public sealed partial class EditorHost : UserControl, IEditorSurface
                 'ctrl+`','ctrl+,','ctrl+b','ctrl+j','shift+alt+f','f2','ctrl+shift+r','ctrl+alt+o','ctrl+=','ctrl+-','ctrl+0','ctrl+shift+n','alt+f4']);
               window.addEventListener('keydown', (e) => {
                 if (e.key === 'Control' || e.key === 'Shift' || e.key === 'Alt') return;
-                let key = e.key.length === 1 ? e.key.toLowerCase() : e.key.toLowerCase();
+                let key = e.key.toLowerCase();
                 if (e.code === 'Backquote') key = '`';
                 if (e.code === 'Equal') key = '=';
                 if (e.code === 'Minus') key = '-';
