@@ -168,26 +168,7 @@ public sealed partial class EditorHost : UserControl, IEditorSurface
             })();
             """);
             if (_closed) return;
-            await core.AddScriptToExecuteOnDocumentCreatedAsync("""
-            (() => {
-              const owned = new Set(['ctrl+s','ctrl+shift+s','ctrl+n','ctrl+o','ctrl+w','ctrl+tab','ctrl+shift+tab','ctrl+p','ctrl+shift+p',
-                'ctrl+shift+f','ctrl+shift+o','ctrl+shift+e','ctrl+shift+g','ctrl+shift+a','ctrl+shift+h','f5','shift+f5','f6','ctrl+f5','f8','ctrl+f10','f10','f11','shift+f11',
-                'ctrl+`','ctrl+,','ctrl+b','ctrl+j','shift+alt+f','f2','ctrl+shift+r','ctrl+alt+o','ctrl+=','ctrl+-','ctrl+0','ctrl+shift+n','alt+f4']);
-              window.addEventListener('keydown', (e) => {
-                if (e.key === 'Control' || e.key === 'Shift' || e.key === 'Alt') return;
-                let key = e.key.toLowerCase();
-                if (e.code === 'Backquote') key = '`';
-                if (e.code === 'Equal') key = '=';
-                if (e.code === 'Minus') key = '-';
-                if (e.code === 'Comma') key = ',';
-                const combo = (e.ctrlKey ? 'ctrl+' : '') + (e.shiftKey ? 'shift+' : '') + (e.altKey ? 'alt+' : '') + key;
-                if (!owned.has(combo)) return;
-                e.preventDefault();
-                e.stopPropagation();
-                window.chrome.webview.postMessage({ channel: 'key', body: combo });
-              }, true);
-            })();
-            """);
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(AceEditorController.HostKeysScript);
             if (_closed) return;
             core.WebMessageReceived += (_, args) => _ace.HandleMessage(args.WebMessageAsJson);
             // Keep navigation pinned to the embedded page (like WKNavigationDelegate in
