@@ -33,13 +33,13 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
     /// </summary>
     public async Task CheckDependenciesAsync(bool afterFailedRun = false)
     {
-        var (ready, prompt) = await Workspace.CheckDependenciesAsync(afterFailedRun);
-        if (ready)
+        var (superseded, prompt) = await Workspace.CheckDependenciesAsync(afterFailedRun);
+        if (superseded)
         {
             DependencyBar.IsOpen = false;
             return;
         }
-        // No prompt while not ready means nothing new to ask; the bar is closed only once no
+        // No prompt from a current check means nothing new to ask; the bar is closed only once no
         // dependencies remain missing, so a still-relevant warning stays visible.
         if (prompt is null)
         {
