@@ -34,11 +34,8 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
     public async Task CheckDependenciesAsync(bool afterFailedRun = false)
     {
         var (superseded, prompt) = await Workspace.CheckDependenciesAsync(afterFailedRun);
-        if (superseded)
-        {
-            DependencyBar.IsOpen = false;
-            return;
-        }
+        // A newer check replaced this one: its result decides the bar, which may already show it.
+        if (superseded) return;
         // No prompt from a current check means nothing new to ask; the bar is closed only once no
         // dependencies remain missing, so a still-relevant warning stays visible.
         if (prompt is null)
