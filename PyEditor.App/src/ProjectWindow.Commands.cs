@@ -47,7 +47,7 @@ public sealed partial class ProjectWindow : Window, IWorkspaceUi
         // only the message and the close button.
         DependencyBar.ActionButton.Visibility = prompt.CanInstall ? Visibility.Visible : Visibility.Collapsed;
         DependencyBar.Title = PyEditor.Desktop.DependencyPrompt.Title;
-        ((Button)DependencyBar.ActionButton).Content = PyEditor.Desktop.DependencyPrompt.InstallAction;
+        DependencyBar.ActionButton.Content = PyEditor.Desktop.DependencyPrompt.InstallAction;
         DependencyBar.Message = prompt.Message;
         DependencyBar.IsOpen = true;
     }
